@@ -1,0 +1,16 @@
+using InsightViewer.Core.RemoteFocus;
+using VideoOS.Platform.Client;
+
+namespace InsightViewer.Client
+{
+    /// <summary>
+    /// Interaction logic for TiltToolbarPluginWpfUserControl.xaml
+    /// </summary>
+    public partial class InsightViewerRemoteFocusToolbarPluginWpfUserControl : ToolbarPluginWpfUserControl
+    {
+        public InsightViewerRemoteFocusToolbarPluginWpfUserControl()
+        {
+            InitializeComponent();
+        }
+    }
+}

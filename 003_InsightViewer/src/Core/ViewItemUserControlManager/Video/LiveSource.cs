@@ -1,0 +1,79 @@
+using System;
+using VideoOS.Platform;
+using VideoOS.Platform.Live;
+
+namespace InsightViewer.Core.ViewItemUserControlManager.Video
+{
+    /// <summary>
+    /// Base class for a live stream. Subclasses create the SDK source in OpenVideoLive. Start and
+    /// stop only toggle LiveModeStart, and both do nothing until a source is opened.
+    /// </summary>
+    public abstract class LiveSource
+    {
+        protected BitmapLiveSource _bitmapLiveSource;
+
+        public Action<LiveSourceBitmapContent> LiveContentEvent;
+
+        public Action<VideoUtility.TLiveStatusFlags> LiveStatusEvent;
+
+        public abstract void OpenVideoLive(Item camera);
+
+        public abstract void CloseVideoLive();
+
+        public LiveSource()
+        {
+        }
+
+        /// <summary>
+        /// Streaming stops before the source is released.
+        /// </summary>
+        public void Close()
+        {
+            StopVideoLive();
+            CloseVideoLive();
+        }
+
+        public void StartVideoLive()
+        {
+            if (_bitmapLiveSource != null)
+            {
+                _bitmapLiveSource.LiveModeStart = true;
+            }
+        }
+
+        public void StopVideoLive()
+        {
+            if (_bitmapLiveSource != null)
+            {
+                _bitmapLiveSource.LiveModeStart = false;
+            }
+        }
+
+        /// <summary>
+        /// Turns the SDK status bits into independent booleans. Several can be true at once, for
+        /// example recording together with a live feed. The None flag is true only when no bit at
+        /// all is set.
+        /// </summary>
+        protected void OnLiveStatusEvent(object sender, EventArgs e)
+        {
+            if (e is LiveStatusEventArgs e1)
+            {
+                var liveStatueflag = new VideoUtility.TLiveStatusFlags
+                {
+                    bLiveStatusNone = e1.CurrentStatusFlags == StatusFlags.None,
+                    bLiveStatusMotion = (e1.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion,
+                    bLiveStatusNotification = (e1.CurrentStatusFlags & StatusFlags.Notification) ==
+                                              StatusFlags.Notification,
+                    bLiveStatusOffline = (e1.CurrentStatusFlags & StatusFlags.CameraConnectionLost) == StatusFlags.CameraConnectionLost,
+                    bLiveStatusRec = (e1.CurrentStatusFlags & StatusFlags.Recording) == StatusFlags.Recording,
+                    bLiveStatusLiveFeed = (e1.CurrentStatusFlags & StatusFlags.LiveFeed) == StatusFlags.LiveFeed,
+                    bLiveStatusClientLive = (e1.CurrentStatusFlags & StatusFlags.ClientLiveStopped) == StatusFlags.ClientLiveStopped,
+                    bLiveStatusDBFail = (e1.CurrentStatusFlags & StatusFlags.DatabaseFail) ==
+                                        StatusFlags.DatabaseFail,
+                    bLiveStatusDiskFull = (e1.CurrentStatusFlags & StatusFlags.DatabaseDiskFull) == StatusFlags.DatabaseDiskFull
+                };
+                LiveStatusEvent?.Invoke(liveStatueflag);
+            }
+        }
+    }
+}
