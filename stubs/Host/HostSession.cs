@@ -1,0 +1,80 @@
+// Stand-in for the host programs: loads the plug-in definitions, calls Init and starts the
+// background plug-ins that target the environment, and closes them again.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using VideoOS.Platform;
+using VideoOS.Platform.Background;
+
+namespace Host
+{
+    /// <summary>
+    /// The plug-ins loaded in one host process.
+    /// </summary>
+    public class HostSession
+    {
+        private readonly List<BackgroundPlugin> _backgroundPlugins = new List<BackgroundPlugin>();
+
+        private HostSession(EnvironmentType environment)
+        {
+            Environment = environment;
+        }
+
+        public EnvironmentType Environment { get; }
+
+        public List<PluginDefinition> Definitions { get; } = new List<PluginDefinition>();
+
+        /// <summary>
+        /// Loads each plug-in assembly, creates its definitions, calls Init and starts the background plug-ins.
+        /// </summary>
+        public static HostSession Start(EnvironmentType environment, IEnumerable<string> assemblyPaths)
+        {
+            EnvironmentManager.Instance.EnvironmentType = environment;
+            var session = new HostSession(environment);
+            foreach (string path in assemblyPaths)
+            {
+                Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(path));
+                foreach (Type type in assembly.GetTypes().Where(t => typeof(PluginDefinition).IsAssignableFrom(t) && !t.IsAbstract))
+                {
+                    session.Definitions.Add((PluginDefinition)Activator.CreateInstance(type));
+                }
+            }
+            foreach (PluginDefinition definition in session.Definitions)
+            {
+                EnvironmentManager.Instance.Log(false, "Host", "Init " + definition.Name);
+                definition.Init();
+            }
+            foreach (PluginDefinition definition in session.Definitions)
+            {
+                foreach (BackgroundPlugin plugin in definition.BackgroundPlugins)
+                {
+                    if (plugin.TargetEnvironments != null && plugin.TargetEnvironments.Contains(environment))
+                    {
+                        EnvironmentManager.Instance.Log(false, "Host", "Start background plug-in " + plugin.Name);
+                        plugin.Init();
+                        session._backgroundPlugins.Add(plugin);
+                    }
+                }
+            }
+            return session;
+        }
+
+        /// <summary>
+        /// Closes the started background plug-ins, then the definitions.
+        /// </summary>
+        public void Close()
+        {
+            foreach (BackgroundPlugin plugin in _backgroundPlugins)
+            {
+                plugin.Close();
+            }
+            _backgroundPlugins.Clear();
+            foreach (PluginDefinition definition in Definitions)
+            {
+                definition.Close();
+            }
+        }
+    }
+}
