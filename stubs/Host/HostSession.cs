@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using VideoOS.Platform;
 using VideoOS.Platform.Background;
+using VideoOS.Platform.StandIn;
 
 namespace Host
 {
@@ -32,6 +33,11 @@ namespace Host
         public static HostSession Start(EnvironmentType environment, IEnumerable<string> assemblyPaths)
         {
             EnvironmentManager.Instance.EnvironmentType = environment;
+            if (environment == EnvironmentType.Service)
+            {
+                // The event server holds the message communication service the other host processes connect to.
+                MessageService.Start(MessageService.Port);
+            }
             var session = new HostSession(environment);
             foreach (string path in assemblyPaths)
             {
