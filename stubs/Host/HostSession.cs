@@ -17,6 +17,7 @@ namespace Host
     public class HostSession
     {
         private readonly List<BackgroundPlugin> _backgroundPlugins = new List<BackgroundPlugin>();
+        private readonly List<string> _pluginFolders = new List<string>();
 
         private HostSession(EnvironmentType environment)
         {
@@ -39,8 +40,17 @@ namespace Host
                 MessageService.Start(MessageService.Port);
             }
             var session = new HostSession(environment);
+            // Like the host programs, assemblies a plug-in names (e.g. a resource reader) are also
+            // looked up in the plug-in's own folder.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+            {
+                string file = new AssemblyName(args.Name).Name + ".dll";
+                string found = session._pluginFolders.Select(folder => Path.Combine(folder, file)).FirstOrDefault(File.Exists);
+                return found == null ? null : Assembly.LoadFrom(found);
+            };
             foreach (string path in assemblyPaths)
             {
+                session._pluginFolders.Add(Path.GetDirectoryName(Path.GetFullPath(path)));
                 Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(path));
                 foreach (Type type in assembly.GetTypes().Where(t => typeof(PluginDefinition).IsAssignableFrom(t) && !t.IsAbstract))
                 {

@@ -475,7 +475,7 @@ namespace DeepSearchServer.Background.Core
             };
 
             var keepfreePercentage = DeepSearchSrvGlobals.GetKeepFreeSpacePercentage();
-            DeleteOldDatabasesToFreeUpSpace(DeepSearchSrvGlobals.GetDatabaseFolder(), keepfreePercentage, deleteCondition);
+            DatabaseUtils.DeleteOldDatabasesToFreeUpSpace(DeepSearchSrvGlobals.GetDatabaseFolder(), keepfreePercentage, deleteCondition);
         }
 
         private readonly ConcurrentDictionary<FQID, ObjectMetaDBHandler> _dbHandlers = new ConcurrentDictionary<FQID, ObjectMetaDBHandler>();
