@@ -110,12 +110,18 @@ namespace VideoOS.Platform
             {
                 return folder;
             }
-            for (var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(SiteFile).Assembly.Location)); dir != null; dir = dir.Parent)
+            // The assembly's own folder (its code base, should the runner have copied it), then the
+            // application's and the current folder.
+            var starts = new[] { Path.GetDirectoryName(new Uri(typeof(SiteFile).Assembly.CodeBase).LocalPath), AppDomain.CurrentDomain.BaseDirectory, Environment.CurrentDirectory };
+            foreach (string start in starts)
             {
-                string candidate = Path.Combine(dir.FullName, "stubs", "site");
-                if (File.Exists(Path.Combine(candidate, "site.json")))
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    return candidate;
+                    string candidate = Path.Combine(dir.FullName, "stubs", "site");
+                    if (File.Exists(Path.Combine(candidate, "site.json")))
+                    {
+                        return candidate;
+                    }
                 }
             }
             throw new MIPException("Site file not found: set VIDEOOS_SITE to the folder of site.json");

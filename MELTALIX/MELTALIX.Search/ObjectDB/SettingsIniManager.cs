@@ -19,7 +19,7 @@ namespace MELTALIX.Search.ObjectDB
         public static readonly string DefaultDatabasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VIVOTEK Inc", "Milestone", "ObjectMetaInfo");
 
         public SettingsIniManager()
-            : this(Path.Combine(Path.GetDirectoryName(typeof(SettingsIniManager).Assembly.Location), FileName))
+            : this(Path.Combine(Path.GetDirectoryName(new Uri(typeof(SettingsIniManager).Assembly.CodeBase).LocalPath), FileName))
         {
         }
 

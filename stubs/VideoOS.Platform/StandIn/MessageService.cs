@@ -65,9 +65,16 @@ namespace VideoOS.Platform.StandIn
             get { return (string)SiteFile.Instance.ManagementServer["Address"] ?? "127.0.0.1"; }
         }
 
+        /// <summary>
+        /// The site file's port, unless VIDEOOS_MESSAGE_PORT names another (several sites on one machine).
+        /// </summary>
         public static int Port
         {
-            get { return (int)SiteFile.Instance.ManagementServer["MessageServicePort"]; }
+            get
+            {
+                int port;
+                return int.TryParse(Environment.GetEnvironmentVariable("VIDEOOS_MESSAGE_PORT"), out port) ? port : (int)SiteFile.Instance.ManagementServer["MessageServicePort"];
+            }
         }
 
         /// <summary>
