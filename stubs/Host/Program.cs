@@ -2,6 +2,7 @@
 // example that loads the plug-ins and does the host's part. Host.exe <Service|Administration|SmartClient> <plug-in dll>...
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using VideoOS.Platform;
@@ -26,9 +27,7 @@ namespace Host
             {
                 if (environment == EnvironmentType.Service)
                 {
-                    var stopped = new ManualResetEvent(false);
-                    Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
-                    stopped.WaitOne();
+                    WaitForStop();
                 }
                 else
                 {
@@ -41,6 +40,27 @@ namespace Host
                 session.Close();
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Waits for Ctrl+C or, under Mono, for SIGINT or SIGTERM (through Mono.Posix, when present).
+        /// </summary>
+        private static void WaitForStop()
+        {
+            var stopped = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stopped.Set(); };
+            const string posix = ", Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
+            Type signalType = Type.GetType("Mono.Unix.UnixSignal" + posix);
+            Type signumType = Type.GetType("Mono.Unix.Native.Signum" + posix);
+            if (signalType != null && signumType != null)
+            {
+                Array signals = Array.CreateInstance(signalType, 2);
+                signals.SetValue(Activator.CreateInstance(signalType, Enum.Parse(signumType, "SIGINT")), 0);
+                signals.SetValue(Activator.CreateInstance(signalType, Enum.Parse(signumType, "SIGTERM")), 1);
+                MethodInfo waitAny = signalType.GetMethod("WaitAny", new[] { signals.GetType() });
+                new Thread(() => { waitAny.Invoke(null, new object[] { signals }); stopped.Set(); }) { IsBackground = true }.Start();
+            }
+            stopped.WaitOne();
         }
     }
 }
