@@ -34,6 +34,7 @@ namespace Host
         public static HostSession Start(EnvironmentType environment, IEnumerable<string> assemblyPaths)
         {
             EnvironmentManager.Instance.EnvironmentType = environment;
+            CameraStandIn.HostStartUtc = DateTime.UtcNow;
             if (environment == EnvironmentType.Service)
             {
                 // The event server holds the message communication service the other host processes connect to.

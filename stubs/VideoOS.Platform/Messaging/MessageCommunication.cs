@@ -226,6 +226,10 @@ namespace VideoOS.Platform.Messaging
                         while ((line = reader.ReadLine()) != null)
                         {
                             MessageFrame frame = MessageFrame.Deserialize(line);
+                            if (frame == null)
+                            {
+                                continue;
+                            }
                             if (frame.Type == MessageFrame.Registered)
                             {
                                 lock (_acknowledged)

@@ -46,9 +46,19 @@ namespace VideoOS.Platform.StandIn
             return JsonConvert.SerializeObject(frame, Formatting.None, _settings);
         }
 
+        /// <summary>
+        /// The frame of a line, or null when it cannot be read (e.g. data of a type this process does not know).
+        /// </summary>
         public static MessageFrame Deserialize(string line)
         {
-            return JsonConvert.DeserializeObject<MessageFrame>(line, _settings);
+            try
+            {
+                return JsonConvert.DeserializeObject<MessageFrame>(line, _settings);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
     }
 
@@ -118,7 +128,7 @@ namespace VideoOS.Platform.StandIn
                 while ((line = reader.ReadLine()) != null)
                 {
                     MessageFrame frame = MessageFrame.Deserialize(line);
-                    switch (frame.Type)
+                    switch (frame?.Type)
                     {
                         case MessageFrame.Hello:
                             session.EndPoint = frame.Sender;
