@@ -122,6 +122,15 @@ namespace Plugins.Tests
             Assert.Subset(new HashSet<string>(JsonConvert.DeserializeObject<QueryResponseData>(messages[0].Value).Results.Select(r => r.ObjectID)), new HashSet<string>(served.Keys));
         }
 
+        [Fact]
+        public void HelpPage_IsTheUserControlOfThePluginNode()
+        {
+            System.Windows.Forms.UserControl page = _server.Session.Definitions.Single().GenerateUserControl();
+
+            Assert.IsType<DeepSearchServer.Admin.HelpPage>(page);
+            Assert.Contains("Deep Search Server", page.Controls[0].Text);
+        }
+
         private static StartSearchRequestData Request(DateTime start, DateTime end)
         {
             return new StartSearchRequestData { SearchRequestId = Guid.NewGuid().ToString(), CameraIds = { CameraA }, StartTime = start, EndTime = end, Criteria = new SearchCriteriaModel() };
