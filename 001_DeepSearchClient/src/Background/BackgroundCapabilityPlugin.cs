@@ -25,9 +25,9 @@ namespace DeepSearchClient.Background
         public override string Name => "MELTALIX Deep Search Plug-in";      
         
         /// <summary>
-        /// Runs only in the service environment.
+        /// Runs in the Smart Client, whose search reads DeepSearchFeaturesDict in the same process.
         /// </summary>
-        public override List<EnvironmentType> TargetEnvironments => new List<EnvironmentType>() { EnvironmentType.Service };
+        public override List<EnvironmentType> TargetEnvironments => new List<EnvironmentType>() { EnvironmentType.SmartClient };
 
         public override void Init()
         {

@@ -29,7 +29,7 @@ namespace DeepSearchClient.SearchAgent
 
         public override void Init()
         {
-            Icon categoryIcon = Resource.VivotekDeepSearch;
+            Icon categoryIcon = Resource.MeltalixDeepSearch;
             List<SearchFilter> DeepSearchFilter_list = new List<SearchFilter>() { DeepSearchClientSearchDefinition.DeepSearchFilter };
             this.SearchFilterCategory = new OtherSearchFilterCategory("VIVOTEK Deep Search", categoryIcon, DeepSearchFilter_list);
             ReadSettingPluginConfigutaion();
@@ -57,7 +57,7 @@ namespace DeepSearchClient.SearchAgent
                             Int32 val = Int32.Parse(n.Attributes["value"].Value);
                             // Clamps to 100..50000, so 20 becomes 100 and 90000 becomes 50000;
                             // only the first matching entry is used.
-                            VIVOTEK.Enhancer.Config.DeepSearchConfig.ResultLimit = Math.Max(100, Math.Min(val, 50000));
+                            MELTALIX.Enhancer.Config.DeepSearchConfig.ResultLimit = Math.Max(100, Math.Min(val, 50000));
                             break;
                         }
                     }

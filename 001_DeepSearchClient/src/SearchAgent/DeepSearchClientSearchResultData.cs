@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
+using Point = System.Windows.Point;
 using VideoOS.Platform.Search.Results;
 using VideoOS.Platform.Search;
 
