@@ -27,15 +27,12 @@ namespace DeepSearchClient.SearchUserControl
 
         public override void Init()
         {
+            SearchResultUserControlTypes[DeepSearchClientSearchResultData.ResultType] = typeof(DeepSearchClientResultUserControl);
         }
 
         public override void Close()
         {
-        }
-
-        public override SearchResultUserControl GenerateSearchResultUserControl(Guid searchResultUserControlType)
-        {
-            return searchResultUserControlType == DeepSearchClientSearchResultData.ResultType ? new DeepSearchClientResultUserControl() : null;
+            SearchResultUserControlTypes.Clear();
         }
     }
 }

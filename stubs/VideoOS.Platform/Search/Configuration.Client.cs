@@ -21,7 +21,7 @@ namespace VideoOS.Platform
         {
             lock (_itemConfigurationLock)
             {
-                return ReadItemConfigurations(pluginId)
+                return ReadItemConfigurations(pluginId).Children<JObject>()
                     .Select(ToItem)
                     .Where(item => item.FQID.Kind == kind && (parent == null || item.FQID.ParentId == parent.FQID.ObjectId))
                     .ToList();

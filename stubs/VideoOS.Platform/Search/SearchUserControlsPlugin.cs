@@ -1,10 +1,12 @@
 // Stand-in for the host SDK (VideoOS.Platform): part of the Smart Client's search.
 using System;
+using System.Collections.Generic;
 
 namespace VideoOS.Platform.Search
 {
     /// <summary>
-    /// Hands the host the user controls that show a plug-in's search results.
+    /// Hands the host the user controls that show a plug-in's search results. The plug-in names
+    /// them in Init, so that no WPF type is touched before the search workspace opens.
     /// </summary>
     public abstract class SearchUserControlsPlugin
     {
@@ -17,8 +19,17 @@ namespace VideoOS.Platform.Search
         public abstract void Close();
 
         /// <summary>
-        /// The control for results whose SearchResultUserControlType is the given id, or null.
+        /// Result type (SearchResultData.SearchResultUserControlType) → type of the SearchResultUserControl that shows it.
         /// </summary>
-        public abstract SearchResultUserControl GenerateSearchResultUserControl(Guid searchResultUserControlType);
+        protected Dictionary<Guid, Type> SearchResultUserControlTypes { get; } = new Dictionary<Guid, Type>();
+
+        /// <summary>
+        /// A new control for results of the given type, or null when the plug-in has none.
+        /// </summary>
+        public SearchResultUserControl GenerateSearchResultUserControl(Guid searchResultUserControlType)
+        {
+            Type type;
+            return SearchResultUserControlTypes.TryGetValue(searchResultUserControlType, out type) ? (SearchResultUserControl)Activator.CreateInstance(type) : null;
+        }
     }
 }
