@@ -41,8 +41,25 @@ namespace Host
             var session = new HostSession(environment);
             foreach (string path in assemblyPaths)
             {
+                // Like the host programs, a plug-in's dependencies are found in its own folder.
+                string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+                {
+                    string file = Path.Combine(folder, new AssemblyName(args.Name).Name + ".dll");
+                    return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+                };
                 Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(path));
-                foreach (Type type in assembly.GetTypes().Where(t => typeof(PluginDefinition).IsAssignableFrom(t) && !t.IsAbstract))
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    // Under Mono the WPF types of a plug-in do not load; the others still do.
+                    types = ex.Types;
+                }
+                foreach (Type type in types.Where(IsPluginDefinition))
                 {
                     session.Definitions.Add((PluginDefinition)Activator.CreateInstance(type));
                 }
@@ -65,6 +82,19 @@ namespace Host
                 }
             }
             return session;
+        }
+
+        private static bool IsPluginDefinition(Type type)
+        {
+            try
+            {
+                return type != null && typeof(PluginDefinition).IsAssignableFrom(type) && !type.IsAbstract;
+            }
+            catch (TypeLoadException)
+            {
+                // A type with fields of WPF types does not load under Mono.
+                return false;
+            }
         }
 
         /// <summary>

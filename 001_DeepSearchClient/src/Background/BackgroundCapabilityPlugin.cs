@@ -25,7 +25,7 @@ namespace DeepSearchClient.Background
         public override string Name => "MELTALIX Deep Search Plug-in";      
         
         /// <summary>
-        /// Runs in the Smart Client, whose search reads DeepSearchFeaturesDict in the same process.
+        /// Runs in the Smart Client, which keeps DeepSearchFeaturesDict in its own process.
         /// </summary>
         public override List<EnvironmentType> TargetEnvironments => new List<EnvironmentType>() { EnvironmentType.SmartClient };
 

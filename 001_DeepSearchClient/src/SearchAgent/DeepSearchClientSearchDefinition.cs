@@ -79,7 +79,7 @@ namespace DeepSearchClient.SearchAgent
                 ? new SearchCriteriaModel()
                 : JsonConvert.DeserializeObject<SearchCriteriaModel>(filterValue.Text);
             criteria.IsReidSearch = true;
-            criteria.ButtonReSearchMode = ButtonReSearchMode.All;
+            criteria.ButtonReSearchMode = ReSearchMode.All;
             criteria.ReidSearchCriteria = result.ReidSearchCriteria;
             SearchScope.SetFilterValue(DeepSearchFilter, new StringFilterValue(JsonConvert.SerializeObject(criteria)));
             Task.Run(() => Search(Guid.NewGuid(), _lastFrom, _lastTo, _lastItems, _lastAscendingSortOrder, CancellationToken.None));

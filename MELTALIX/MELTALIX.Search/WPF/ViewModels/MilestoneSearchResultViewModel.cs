@@ -42,7 +42,7 @@ namespace MELTALIX.Search.WPF.ViewModels
         /// <summary>
         /// The person a re-identification search looks for.
         /// </summary>
-        public ReidSearchCriteria ReidSearchCriteria { get; } = new ReidSearchCriteria();
+        public ReidSearchCriteriaModel ReidSearchCriteria { get; } = new ReidSearchCriteriaModel();
 
         public string WKTTrace
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using MELTALIX.Search.WPF.Models;
 using MELTALIX.Search.WPF.ViewModels;
+using VideoOS.Platform;
 
 namespace MELTALIX.Search.WinForms.Views
 {
@@ -35,9 +36,9 @@ namespace MELTALIX.Search.WinForms.Views
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 BackgroundColor = Color.White
             };
-            _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "IsActive", HeaderText = "Deep Search", DataPropertyName = "IsActive", FillWeight = 15 });
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "CameraName", HeaderText = "Camera", DataPropertyName = "Name", ReadOnly = true, FillWeight = 35 });
-            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Features", HeaderText = "Features", DataPropertyName = "Features", ReadOnly = true, FillWeight = 50 });
+            _grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "IsActive", HeaderText = "Deep Search", DataPropertyName = "IsActive", FillWeight = 12 });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "CameraName", HeaderText = "Camera", DataPropertyName = "Name", ReadOnly = true, FillWeight = 28 });
+            _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Features", HeaderText = "Features", DataPropertyName = "Features", ReadOnly = true, FillWeight = 60 });
             _grid.DataSource = _cameras;
             _grid.CellBeginEdit += Grid_CellBeginEdit;
             _grid.CurrentCellDirtyStateChanged += (s, e) =>
@@ -64,7 +65,7 @@ namespace MELTALIX.Search.WinForms.Views
                 HandleCancelButtonClick?.Invoke(this, EventArgs.Empty);
             };
 
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, Padding = new Padding(4) };
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, Padding = new Padding(4) };
             buttons.Controls.Add(_refreshButton);
             buttons.Controls.Add(_saveButton);
             buttons.Controls.Add(_cancelButton);
@@ -83,8 +84,7 @@ namespace MELTALIX.Search.WinForms.Views
         public event EventHandler HandleCancelButtonClick;
 
         /// <summary>
-        /// Shows exactly the given saved set; a camera still in the grid keeps its name, any
-        /// other is named by its id until the next Refresh.
+        /// Shows exactly the given saved set, each camera under its name in the site's configuration.
         /// </summary>
         public void SetCameraConfigs(CameraConfigDataGridModel cameraConfigs)
         {
@@ -102,7 +102,7 @@ namespace MELTALIX.Search.WinForms.Views
                 _cameras.Add(new CameraConfigDataViewModel
                 {
                     Id = id,
-                    Name = known != null ? known.Name : config.CameraGuid,
+                    Name = known?.Name ?? Configuration.Instance.GetItem(id, Kind.Camera)?.Name ?? config.CameraGuid,
                     Features = config.Features,
                     IsActive = config.IsRecordingActive
                 });
