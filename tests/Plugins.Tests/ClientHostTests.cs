@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using DeepSearchClient;
 using DeepSearchClient.Admin;
 using DeepSearchClient.Background;
+using DeepSearchServer;
 using Host;
 using MELTALIX.Search.WinForms.Views;
 using MELTALIX.Search.WPF.Models;
@@ -130,6 +131,30 @@ namespace Plugins.Tests
             {
                 session.Close();
                 ClearSavedItems();
+            }
+        }
+
+        [Fact]
+        public void CapabilityPlugin_WithNothingSaved_AsksTheEventServer()
+        {
+            ClearSavedItems();
+            BackgroundCapabilityPlugin.DeepSearchFeaturesDict.Clear();
+            HostSession service = HostSession.Start(EnvironmentType.Service, new[] { typeof(DeepSearchServerDefinition).Assembly.Location });
+            HostSession client = null;
+            try
+            {
+                client = HostSession.Start(EnvironmentType.SmartClient, new[] { ClientDll });
+                DateTime until = DateTime.UtcNow.AddSeconds(10);
+                while (BackgroundCapabilityPlugin.DeepSearchFeaturesDict.Count < 3 && DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.Equal(new[] { Entrance, "c0000000-0000-4000-8000-00000000000b", Parking }, BackgroundCapabilityPlugin.DeepSearchFeaturesDict.Keys.OrderBy(k => k));
+            }
+            finally
+            {
+                client?.Close();
+                service.Close();
             }
         }
 
