@@ -68,10 +68,11 @@ namespace DeepSearchClient.SearchUserControl
                 SearchResult.Thumbnail = MilestoneSearchResultViewModel.LoadBase64(result.ObjectThumbnail);
             }
 
-            // IsLoading stays true on this path; only the snapshot wait below clears it.
+            // With the snapshot already there loading ends here; otherwise the snapshot wait below ends it.
             if (result.CameraThumbnail != null)
             {
                 SearchResult.CameraThumbnail = result.CameraThumbnail;
+                IsLoading = false;
             }
             else
             {
