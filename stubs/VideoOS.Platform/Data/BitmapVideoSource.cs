@@ -1,130 +1,175 @@
-// Stand-in for the host SDK (VideoOS.Platform): recorded video of a camera as decoded frames. The
-// camera stand-ins record blank placeholder frames, one a second, up to the present.
+// Stand-in for the host SDK (VideoOS.Platform.Data): recorded video of a camera as decoded frames.
 using System;
-using System.Runtime.InteropServices;
+using System.Drawing;
+using Newtonsoft.Json.Linq;
 
 namespace VideoOS.Platform.Data
 {
-    public enum BitmapFormat
-    {
-        YV12,
-        BGR24,
-        BGRA32
-    }
-
     /// <summary>
-    /// A decoded frame in unmanaged memory: planes Y, U, V (YV12).
+    /// A decoded frame; its memory is freed on Dispose.
     /// </summary>
     public class BitmapData : IDisposable
     {
-        private IntPtr[] _planes;
-        private readonly int[] _widths;
-        private readonly int[] _heights;
+        private readonly PlanarFrame _frame;
 
-        public BitmapData(DateTime dateTime, int width, int height)
+        internal BitmapData(PlanarFrame frame)
         {
-            DateTime = dateTime;
-            Format = BitmapFormat.YV12;
-            _widths = new[] { width, width / 2, width / 2 };
-            _heights = new[] { height, height / 2, height / 2 };
-            _planes = new IntPtr[3];
-            for (int i = 0; i < 3; i++)
-            {
-                int size = _widths[i] * _heights[i];
-                _planes[i] = Marshal.AllocHGlobal(size);
-                byte[] blank = new byte[size];
-                for (int j = 0; j < size; j++)
-                {
-                    blank[j] = (byte)(i == 0 ? 16 : 128);
-                }
-                Marshal.Copy(blank, 0, _planes[i], size);
-            }
+            _frame = frame;
         }
 
-        public DateTime DateTime { get; }
+        public BitmapFormat Format
+        {
+            get { return _frame.Format; }
+        }
 
-        public BitmapFormat Format { get; }
+        public DateTime DateTime
+        {
+            get { return _frame.DateTime; }
+        }
 
         public int GetPlaneWidth(int plane)
         {
-            return _widths[plane];
+            return _frame.GetPlaneWidth(plane);
         }
 
         public int GetPlaneHeight(int plane)
         {
-            return _heights[plane];
+            return _frame.GetPlaneHeight(plane);
         }
 
         public int GetPlaneStride(int plane)
         {
-            return _widths[plane];
+            return _frame.GetPlaneStride(plane);
         }
 
         public IntPtr GetPlanePointer(int plane)
         {
-            return _planes[plane];
+            return _frame.GetPlanePointer(plane);
         }
 
         public void Dispose()
         {
-            if (_planes != null)
-            {
-                foreach (IntPtr plane in _planes)
-                {
-                    Marshal.FreeHGlobal(plane);
-                }
-                _planes = null;
-            }
+            _frame.Dispose();
         }
     }
 
     /// <summary>
-    /// Reads a camera's recorded frames (times in UTC).
+    /// Reads a camera's recording frame by frame around a position. Frames are one frame period
+    /// apart from the recording's begin (the storage's retention back) to now; sequences are minutes.
     /// </summary>
     public class BitmapVideoSource
     {
-        private const int FrameWidth = 320;
-        private const int FrameHeight = 240;
-        private bool _isOpen;
+        private static readonly TimeSpan Sequence = TimeSpan.FromMinutes(1);
+        private readonly Item _camera;
+        private JObject _site;
+        private TimeSpan _period;
+        private DateTime _position;
+        private bool _open;
 
-        public BitmapVideoSource(Item item)
+        public BitmapVideoSource(Item camera)
         {
-            Item = item;
+            _camera = camera;
         }
 
-        public Item Item { get; }
+        public bool KeepAspectRatio { get; private set; }
+
+        public void SetKeepAspectRatio(bool keepAspectRatio, bool keepAspectRatioForFisheye)
+        {
+            KeepAspectRatio = keepAspectRatio;
+        }
 
         public void Init(int width, int height)
         {
-            _isOpen = true;
+            _site = MediaStandIn.CameraOf(_camera);
+            if (!MediaStandIn.IsUp(_site) || _site["RecordingStorage"] == null)
+            {
+                throw new MIPException("No recording of " + _camera.Name);
+            }
+            _period = MediaStandIn.FramePeriod(_site);
+            _position = DateTime.UtcNow;
+            _open = true;
         }
 
         /// <summary>
-        /// The frame at or just before the time, or null when none was recorded then.
+        /// Moves to a time; the mode ("Forward", "Reverse", "Stop") only says how the client plays.
         /// </summary>
-        public object GetAtOrBefore(DateTime dateTime)
+        public void GoTo(DateTime time, string mode)
         {
-            DateTime utc = dateTime.ToUniversalTime();
-            return _isOpen && utc <= DateTime.UtcNow ? new BitmapData(Truncate(utc), FrameWidth, FrameHeight) : null;
+            CheckOpen();
+            _position = Clamp(time);
         }
 
-        /// <summary>
-        /// The recorded frame nearest to the time, or null when there is none.
-        /// </summary>
-        public object GetNearest(DateTime dateTime)
+        public object GetAtOrBefore(DateTime time)
         {
-            DateTime utc = dateTime.ToUniversalTime();
-            return _isOpen ? new BitmapData(Truncate(utc <= DateTime.UtcNow ? utc : DateTime.UtcNow), FrameWidth, FrameHeight) : null;
+            CheckOpen();
+            if (MediaStandIn.FrameTime(time, _period) < MediaStandIn.RecordingBegin(_site))
+            {
+                return null;
+            }
+            return FrameAt(time);
+        }
+
+        public BitmapData GetBegin()
+        {
+            CheckOpen();
+            return FrameAt(MediaStandIn.RecordingBegin(_site).Add(_period));
+        }
+
+        public BitmapData GetEnd()
+        {
+            CheckOpen();
+            return FrameAt(DateTime.UtcNow);
+        }
+
+        public object GetNext()
+        {
+            CheckOpen();
+            return FrameAt(_position + _period);
+        }
+
+        public BitmapData GetPrevious()
+        {
+            CheckOpen();
+            return FrameAt(_position - _period);
+        }
+
+        public BitmapData GetNextSequence()
+        {
+            CheckOpen();
+            return FrameAt(_position + Sequence);
+        }
+
+        public BitmapData GetPreviousSequence()
+        {
+            CheckOpen();
+            return FrameAt(_position - Sequence);
         }
 
         public void Close()
         {
-            _isOpen = false;
+            _open = false;
         }
 
-        private static DateTime Truncate(DateTime utc)
+        private BitmapData FrameAt(DateTime time)
         {
-            return new DateTime(utc.Ticks - utc.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+            _position = MediaStandIn.FrameTime(Clamp(time), _period);
+            return new BitmapData(MediaStandIn.BlankFrame(MediaStandIn.Resolution(_site), BitmapFormat.YV12, _position));
+        }
+
+        private DateTime Clamp(DateTime time)
+        {
+            DateTime utc = time.Kind == DateTimeKind.Local ? time.ToUniversalTime() : time;
+            DateTime begin = MediaStandIn.RecordingBegin(_site);
+            DateTime now = DateTime.UtcNow;
+            return utc < begin ? begin : utc > now ? now : utc;
+        }
+
+        private void CheckOpen()
+        {
+            if (!_open)
+            {
+                throw new MIPException("Video source not initialized");
+            }
         }
     }
 }

@@ -33,11 +33,12 @@ namespace MELTALIX.Search.WPF.Models
         }
 
         /// <summary>
-        /// The frame nearest to the time, or null.
+        /// The frame nearest to the time: the one at or before it, or the first recorded one when
+        /// the time is before the recording.
         /// </summary>
         public BitmapSource GetNearest(DateTime time)
         {
-            return ToBitmapSource(_source.GetNearest(time.ToUniversalTime()) as BitmapData);
+            return ToBitmapSource((_source.GetAtOrBefore(time.ToUniversalTime()) as BitmapData) ?? _source.GetBegin());
         }
 
         public void Close()
