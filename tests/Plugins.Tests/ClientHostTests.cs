@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using DeepSearchClient;
 using DeepSearchClient.Admin;
 using DeepSearchClient.Background;
-using DeepSearchServer;
 using Host;
 using MELTALIX.Search.WinForms.Views;
 using MELTALIX.Search.WPF.Models;
@@ -19,9 +18,10 @@ using Xunit;
 namespace Plugins.Tests
 {
     /// <summary>
-    /// The client plug-in's jobs in the Management Client and Smart Client stand-ins.
+    /// The client plug-in's jobs in the Management Client and Smart Client stand-ins; in the
+    /// server's collection, so that no other host environment starts meanwhile.
     /// </summary>
-    [Collection("Client host")]
+    [Collection("Server")]
     public class ClientHostTests
     {
         internal const string Entrance = "c0000000-0000-4000-8000-00000000000a";
@@ -137,13 +137,12 @@ namespace Plugins.Tests
         [Fact]
         public void CapabilityPlugin_WithNothingSaved_AsksTheEventServer()
         {
+            // The collection's fixture runs the event server host with 002.
             ClearSavedItems();
             BackgroundCapabilityPlugin.DeepSearchFeaturesDict.Clear();
-            HostSession service = HostSession.Start(EnvironmentType.Service, new[] { typeof(DeepSearchServerDefinition).Assembly.Location });
-            HostSession client = null;
+            HostSession client = HostSession.Start(EnvironmentType.SmartClient, new[] { ClientDll });
             try
             {
-                client = HostSession.Start(EnvironmentType.SmartClient, new[] { ClientDll });
                 DateTime until = DateTime.UtcNow.AddSeconds(10);
                 while (BackgroundCapabilityPlugin.DeepSearchFeaturesDict.Count < 3 && DateTime.UtcNow < until)
                 {
@@ -153,8 +152,7 @@ namespace Plugins.Tests
             }
             finally
             {
-                client?.Close();
-                service.Close();
+                client.Close();
             }
         }
 

@@ -19,7 +19,7 @@ namespace Plugins.Tests
     /// The rules of the object search that load without WPF: the result caches and the search
     /// control's exchange with the event server.
     /// </summary>
-    [Collection("Client host")]
+    [Collection("Server")]
     public class ClientSearchTests
     {
         private static readonly DateTime From = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
