@@ -53,7 +53,17 @@ namespace Host
             {
                 session._pluginFolders.Add(Path.GetDirectoryName(Path.GetFullPath(path)));
                 Assembly assembly = Assembly.LoadFrom(Path.GetFullPath(path));
-                foreach (Type type in assembly.GetTypes().Where(t => typeof(PluginDefinition).IsAssignableFrom(t) && !t.IsAbstract))
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    // Under Mono the WPF types of a plug-in do not load; the others still do.
+                    types = ex.Types;
+                }
+                foreach (Type type in types.Where(IsPluginDefinition))
                 {
                     session.Definitions.Add((PluginDefinition)Activator.CreateInstance(type));
                 }
@@ -76,6 +86,19 @@ namespace Host
                 }
             }
             return session;
+        }
+
+        private static bool IsPluginDefinition(Type type)
+        {
+            try
+            {
+                return type != null && typeof(PluginDefinition).IsAssignableFrom(type) && !type.IsAbstract;
+            }
+            catch (TypeLoadException)
+            {
+                // A type with fields of WPF types does not load under Mono.
+                return false;
+            }
         }
 
         /// <summary>
