@@ -8,7 +8,7 @@ using System.Windows.Forms.VisualStyles;
 using VideoOS.Platform;
 using VideoOS.Platform.Admin;
 using VideoOS.Platform.UI;
-using VIVOTEK.MIP.Utils;
+using MELTALIX.MIP.Utils;
 using InsightViewer.Core;
 
 namespace InsightViewer.Admin

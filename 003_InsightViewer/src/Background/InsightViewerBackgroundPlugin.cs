@@ -11,7 +11,6 @@ using VideoOS.Platform.Messaging;
 using MELTALIX.MIP.Utils.Metadata;
 using InsightViewer.Core;
 using InsightViewer.Core.Background;
-using InsightViewer.Core.Background.Rendering;
 
 namespace InsightViewer.Background
 {

@@ -6,11 +6,11 @@ using System.Windows.Forms;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
 using VideoOS.Platform.Messaging;
-using InsightViewer.Core.InsightViewerCommon;
+using static InsightViewer.Core.InsightViewerCommon;
 using InsightViewer.Core.ViewItemUserControlManager;
 using InsightViewer.Core;
 using MELTALIX.Enhancer.Fisheye;
-using InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
+using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
 using MELTALIX.MIP.Utils.DriverCommand;
 using Message = VideoOS.Platform.Messaging.Message;
 
@@ -221,7 +221,7 @@ namespace InsightViewer.Client
 
         private void RemoteFocusCgiDriverHandler(Item item, bool isVisible)
         {
-            SendRemoteFocusVisibilityToRemoteFocusToolbar(true);
+            SendRemoteFocusVisibilityToRemoteFocusToolbar(isVisible);
         }
 
         private void SendRemoteFocusVisibilityToRemoteFocusToolbar(bool isVisible)
@@ -579,8 +579,8 @@ namespace InsightViewer.Client
             // is applied only when the screen point under the cursor is the video panel or the
             // picture-in-picture panel. The panel is docked to fill at (0,0), so e.X and e.Y are
             // also panel coordinates.
-            IntPtr c = WindowFromPoint(PointToScreen(e.Location));
-            if (c == panel.Handle || c == panelPIP.Handle)
+            System.Windows.Forms.Control c = GetChildAtPoint(e.Location);
+            if (c == panel || c == panelPIP)
             {
                 _viewItemUserControlManager.MouseWheel(e.Delta, e.X, e.Y);
             }

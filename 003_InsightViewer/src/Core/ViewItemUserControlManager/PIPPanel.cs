@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
+using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
 using MELTALIX.Enhancer.DllLoader;
 using VideoOS.Platform;
 
@@ -18,7 +18,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         public Action<RendererFisheyePTZ> SetPanTiltZoom;
         public Action RendererOneFrame;
         private readonly BorderPanel _borderPanel;
-        private readonly Control _ctrl;
+        private readonly System.Windows.Forms.Control _ctrl;
         private readonly object _lock;
         private bool _pipFirstImg = true;
         private RendererOption _rrOption;
@@ -38,7 +38,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager
 
 
 
-        public PIPPanel(Control ctrl, BorderPanel borderPanel, Renderer renderer, RendererOption rrOption, object rendererLock)
+        public PIPPanel(System.Windows.Forms.Control ctrl, BorderPanel borderPanel, Renderer renderer, RendererOption rrOption, object rendererLock)
         {
             _ctrl = ctrl;
             _borderPanel = borderPanel;

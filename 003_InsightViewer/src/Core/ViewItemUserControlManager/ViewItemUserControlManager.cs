@@ -11,10 +11,10 @@ using InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource;
 using VideoOS.Platform;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.Live;
-using VIVOTEK.Enhancer.DllLoader;
-using VIVOTEK.Enhancer.Fisheye;
-using VIVOTEK.Enhancer.Shapes;
-using VIVOTEK.Enhancer.Shapes.Shapes;
+using MELTALIX.Enhancer.DllLoader;
+using MELTALIX.Enhancer.Fisheye;
+using MELTALIX.Enhancer.Shapes;
+using MELTALIX.Enhancer.Shapes.Shapes;
 using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
 
 namespace InsightViewer.Core.ViewItemUserControlManager

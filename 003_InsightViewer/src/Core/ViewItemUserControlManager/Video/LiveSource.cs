@@ -50,6 +50,24 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
         }
 
         /// <summary>
+        /// Hands each decoded live frame on, then frees it.
+        /// </summary>
+        protected void OnLiveContentEvent(object sender, EventArgs e)
+        {
+            if (e is LiveContentEventArgs args && args.LiveContent is LiveSourceBitmapContent content)
+            {
+                try
+                {
+                    LiveContentEvent?.Invoke(content);
+                }
+                finally
+                {
+                    content.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
         /// Turns the SDK status bits into independent booleans. Several can be true at once, for
         /// example recording together with a live feed. The None flag is true only when no bit at
         /// all is set.

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using VIVOTEK.Enhancer.DllLoader;
-using VIVOTEK.Enhancer.Fisheye;
-using VIVOTEK.Enhancer.Shapes.Shapes;
+using MELTALIX.Enhancer.DllLoader;
+using MELTALIX.Enhancer.Fisheye;
+using MELTALIX.Enhancer.Shapes.Shapes;
 using InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer;
 using VideoOS.Platform.Data;
 using BitmapData = VideoOS.Platform.Data.BitmapData;
@@ -20,7 +20,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
     {
         private readonly object _lock = new object();
 
-        private Control _ctrl;
+        private System.Windows.Forms.Control _ctrl;
 
         private string _text;
 
@@ -31,7 +31,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
         private string _cameraName = string.Empty;
         public string CameraName { get => _cameraName; set => _cameraName = value; }
 
-        public void Init(Control ctrl, VideoUtility.BorderPanel borderPanel = null)
+        public void Init(System.Windows.Forms.Control ctrl, VideoUtility.BorderPanel borderPanel = null)
         {
             _ctrl = ctrl;
         }

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using MELTALIX.Enhancer.DllLoader;
 using VideoOS.Platform.Live;
 using VideoOS.Platform;
-using MELTALIX.Enhancer.Layouts.PictureInPictures;
 using System.Windows.Forms;
 using System.Drawing;
 using MELTALIX.Enhancer.Shapes;
-using VideoUtility;
+using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
+using Shapes = MELTALIX.Enhancer.Shapes.Shapes;
 using VideoOS.Platform.Data;
 using InsightViewer.Core.ViewItemUserControlManager.Control;
 using MELTALIX.Enhancer.Fisheye;
@@ -589,7 +589,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
                     return 0u;
                 case "Panorama":
                     return 1u;
-                case "Dual-Panorama":
+                case DewarpTypeStr.DewarpTypeDualPanorama:
                     return 2u;
                 // Unknown names fall back to "Original", which turns dewarping off.
                 default:

@@ -2,28 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Diagnostics; //Trace用
-using System.Windows;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using System.Windows.Forms;
 using System.Drawing.Imaging;
 using GeneratedGUIDString = System.String;
-using VIVOTEK.Enhancer;
-using VIVOTEK.Enhancer.Shapes;
-using VIVOTEK.Enhancer.Shapes.Shapes;
-using VIVOTEK.Enhancer.Fisheye;
-using VIVOTEK.Enhancer.Fisheye.Dewarpers.Base;
-using VIVOTEK.Enhancer.Fisheye.Dewarpers.Fast;
-using VIVOTEK.Enhancer.Fisheye.Dewarpers.Accurate;
-using VideoUtility;
+using MELTALIX.Enhancer;
+using MELTALIX.Enhancer.Shapes;
+using MELTALIX.Enhancer.Shapes.Shapes;
+using MELTALIX.Enhancer.Fisheye;
+using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
 using Newtonsoft.Json.Linq;
 using VideoOS.Platform.Live;
-using VIVOTEK.MIP.Utils;
+using MELTALIX.MIP.Utils;
 using VideoOS.Platform;
 using VideoOS.Platform.Data;
 using VideoOS.Platform.UI;
-using DComposition;
 
 namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
 {
@@ -59,7 +51,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
         /// The Safe suffix marks setters meant to be callable from threads other than the UI
         /// thread.
         /// </summary>
-        void RendererSetVCAOptionSafe(DllLoader.RendererVCAOption option);
+        void RendererSetVCAOptionSafe(MELTALIX.Enhancer.DllLoader.RendererVCAOption option);
         void RendererSetVCALineDetectionSafe(List<LineDetection> shapes);
         void RendererSetVCAFieldDetectionSafe(List<FieldDetection> shapes);
         void RendererSetVCAExclusiveAreaSafe(List<Polygon> shapes);
