@@ -33,7 +33,7 @@ namespace MELTALIX.Enhancer.DllLoader
         private List<RendererVCAFace> _faces = new List<RendererVCAFace>();
         private RendererVCACellMotion _cellMotion = new RendererVCACellMotion();
         private Size _vcaOutputSize;
-        private Bitmap _vcaBitmap;
+        private VcaOverlay _vcaOverlay;
         private string _statusText;
         private RendererVTextColor _statusColor;
         private RendererFisheyePTZ _ptz = new RendererFisheyePTZ { Zoom = 1 };
@@ -165,24 +165,23 @@ namespace MELTALIX.Enhancer.DllLoader
         }
 
         /// <summary>
-        /// Draws the VCA shapes into the overlay bitmap at the output size, over the picture's place.
+        /// Takes the VCA shapes and option set so far as the overlay that frames are drawn with.
         /// </summary>
         public void VcaUpdateBitmap()
         {
             lock (_sync)
             {
-                _vcaBitmap?.Dispose();
-                _vcaBitmap = null;
-                if (_vcaOutputSize.Width <= 0 || _vcaOutputSize.Height <= 0)
+                _vcaOverlay = new VcaOverlay
                 {
-                    return;
-                }
-                var bitmap = new Bitmap(_vcaOutputSize.Width, _vcaOutputSize.Height, PixelFormat.Format32bppArgb);
-                using (Graphics g = Graphics.FromImage(bitmap))
-                {
-                    DrawVca(g, PictureDestination(_vcaOutputSize));
-                }
-                _vcaBitmap = bitmap;
+                    Option = _vcaOption,
+                    Lines = _lines,
+                    Fields = _fields,
+                    ExclusiveAreas = _exclusiveAreas,
+                    Humans = _humans,
+                    Vehicles = _vehicles,
+                    Faces = _faces,
+                    CellMotion = _cellMotion,
+                };
             }
         }
 
@@ -218,9 +217,9 @@ namespace MELTALIX.Enhancer.DllLoader
                             : PictureDestination(size);
                         DrawPicture(frame, source, destination);
                     }
-                    if (!dewarp && _vcaBitmap != null)
+                    if (!dewarp && _vcaOverlay != null && _vcaOutputSize.Width > 0 && _vcaOutputSize.Height > 0)
                     {
-                        g.DrawImageUnscaled(_vcaBitmap, 0, 0);
+                        DrawVca(g, _vcaOverlay, PictureDestination(_vcaOutputSize));
                     }
                     DrawTexts(g, size, text, dewarp);
                 }
@@ -356,8 +355,6 @@ namespace MELTALIX.Enhancer.DllLoader
             {
                 _disposed = true;
                 _option.InVPicture.Buffer = IntPtr.Zero;
-                _vcaBitmap?.Dispose();
-                _vcaBitmap = null;
             }
         }
 
@@ -492,9 +489,10 @@ namespace MELTALIX.Enhancer.DllLoader
             }
         }
 
-        private void DrawVca(Graphics g, Rectangle picture)
+        private static void DrawVca(Graphics g, VcaOverlay vca, Rectangle picture)
         {
-            if (!_vcaOption.Enable)
+            RendererVCAOption option = vca.Option;
+            if (!option.Enable)
             {
                 return;
             }
@@ -506,37 +504,37 @@ namespace MELTALIX.Enhancer.DllLoader
             };
             using (var font = new Font(FontFamily.GenericSansSerif, 8f))
             {
-                if (_vcaOption.ShowCellMotion && _cellMotion.Rows > 0 && _cellMotion.Columns > 0)
+                if (option.ShowCellMotion && vca.CellMotion.Rows > 0 && vca.CellMotion.Columns > 0)
                 {
                     using (var brush = new SolidBrush(Color.FromArgb(80, Color.Orange)))
                     {
-                        float cellWidth = (float)picture.Width / _cellMotion.Columns;
-                        float cellHeight = (float)picture.Height / _cellMotion.Rows;
-                        for (int i = 0; i < _cellMotion.Cells.Length && i < _cellMotion.Rows * _cellMotion.Columns; i++)
+                        float cellWidth = (float)picture.Width / vca.CellMotion.Columns;
+                        float cellHeight = (float)picture.Height / vca.CellMotion.Rows;
+                        for (int i = 0; i < vca.CellMotion.Cells.Length && i < vca.CellMotion.Rows * vca.CellMotion.Columns; i++)
                         {
-                            if (_cellMotion.Cells[i])
+                            if (vca.CellMotion.Cells[i])
                             {
-                                g.FillRectangle(brush, picture.X + (i % _cellMotion.Columns) * cellWidth, picture.Y + (i / _cellMotion.Columns) * cellHeight, cellWidth, cellHeight);
+                                g.FillRectangle(brush, picture.X + (i % vca.CellMotion.Columns) * cellWidth, picture.Y + (i / vca.CellMotion.Columns) * cellHeight, cellWidth, cellHeight);
                             }
                         }
                     }
                 }
-                if (_vcaOption.ShowExclusiveArea)
+                if (option.ShowExclusiveArea)
                 {
-                    DrawPolygons(g, font, _exclusiveAreas, Color.Gray, map);
+                    DrawPolygons(g, font, option, vca.ExclusiveAreas, Color.Gray, map);
                 }
-                if (_vcaOption.ShowRule)
+                if (option.ShowRule)
                 {
-                    DrawPolygons(g, font, _fields, Color.Cyan, map);
+                    DrawPolygons(g, font, option, vca.Fields, Color.Cyan, map);
                     using (var pen = new Pen(Color.Yellow, 2))
                     {
-                        foreach (RendererVCALineDetection line in _lines)
+                        foreach (RendererVCALineDetection line in vca.Lines)
                         {
                             if (line.Points != null && line.Points.Length > 1)
                             {
                                 PointF[] points = Array.ConvertAll(line.Points, p => map(p));
                                 g.DrawLines(pen, points);
-                                if (_vcaOption.ShowRuleName && line.Name != null)
+                                if (option.ShowRuleName && line.Name != null)
                                 {
                                     g.DrawString(line.Name, font, Brushes.Yellow, points[0]);
                                 }
@@ -544,13 +542,13 @@ namespace MELTALIX.Enhancer.DllLoader
                         }
                     }
                 }
-                DrawObjects(g, font, _humans, Color.LimeGreen, mapBox, map);
-                DrawObjects(g, font, _vehicles, Color.Magenta, mapBox, map);
-                if (_vcaOption.ShowTrackingBlock)
+                DrawObjects(g, font, option, vca.Humans, Color.LimeGreen, mapBox, map);
+                DrawObjects(g, font, option, vca.Vehicles, Color.Magenta, mapBox, map);
+                if (option.ShowTrackingBlock)
                 {
                     using (var pen = new Pen(Color.DeepSkyBlue, 2))
                     {
-                        foreach (RendererVCAFace face in _faces)
+                        foreach (RendererVCAFace face in vca.Faces)
                         {
                             RectangleF box = mapBox(face.Box);
                             g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
@@ -560,7 +558,7 @@ namespace MELTALIX.Enhancer.DllLoader
             }
         }
 
-        private void DrawPolygons(Graphics g, Font font, List<RendererVCAPolygon> polygons, Color color, Func<Point, PointF> map)
+        private static void DrawPolygons(Graphics g, Font font, RendererVCAOption option, List<RendererVCAPolygon> polygons, Color color, Func<Point, PointF> map)
         {
             using (var pen = new Pen(color, 2))
             using (var brush = new SolidBrush(color))
@@ -573,7 +571,7 @@ namespace MELTALIX.Enhancer.DllLoader
                     }
                     PointF[] points = Array.ConvertAll(polygon.Points, p => map(p));
                     g.DrawPolygon(pen, points);
-                    if (_vcaOption.ShowRuleName && polygon.Name != null)
+                    if (option.ShowRuleName && polygon.Name != null)
                     {
                         g.DrawString(polygon.Name, font, brush, points[0]);
                     }
@@ -581,7 +579,7 @@ namespace MELTALIX.Enhancer.DllLoader
             }
         }
 
-        private void DrawObjects(Graphics g, Font font, List<RendererVCAObject> objects, Color color, Func<Rectangle, RectangleF> mapBox, Func<Point, PointF> map)
+        private static void DrawObjects(Graphics g, Font font, RendererVCAOption option, List<RendererVCAObject> objects, Color color, Func<Rectangle, RectangleF> mapBox, Func<Point, PointF> map)
         {
             using (var pen = new Pen(color, 2))
             using (var alarmPen = new Pen(Color.Red, 2))
@@ -590,19 +588,19 @@ namespace MELTALIX.Enhancer.DllLoader
                 foreach (RendererVCAObject item in objects)
                 {
                     RectangleF box = mapBox(item.Box);
-                    if (_vcaOption.ShowTrackingBlock)
+                    if (option.ShowTrackingBlock)
                     {
                         g.DrawRectangle(item.Alarmed ? alarmPen : pen, box.X, box.Y, box.Width, box.Height);
                     }
-                    if (_vcaOption.ShowTrackingPosition)
+                    if (option.ShowTrackingPosition)
                     {
                         PointF position = map(item.Position);
                         g.FillEllipse(brush, position.X - 3, position.Y - 3, 6, 6);
                     }
                     var label = new List<string>();
-                    if (_vcaOption.ShowObjectID) label.Add("#" + item.Id);
-                    if (_vcaOption.ShowObjectSpeed) label.Add(item.Speed + " km/h");
-                    if (_vcaOption.ShowObjectDuration) label.Add(item.Duration + " s");
+                    if (option.ShowObjectID) label.Add("#" + item.Id);
+                    if (option.ShowObjectSpeed) label.Add(item.Speed + " km/h");
+                    if (option.ShowObjectDuration) label.Add(item.Duration + " s");
                     if (label.Count > 0)
                     {
                         g.DrawString(string.Join(" ", label), font, brush, box.X, box.Bottom + 1);
@@ -661,6 +659,21 @@ namespace MELTALIX.Enhancer.DllLoader
         private static byte Clamp(int value)
         {
             return (byte)(value < 0 ? 0 : value > 255 ? 255 : value);
+        }
+
+        /// <summary>
+        /// The VCA shapes and option the frames are drawn with.
+        /// </summary>
+        private class VcaOverlay
+        {
+            public RendererVCAOption Option;
+            public List<RendererVCALineDetection> Lines;
+            public List<RendererVCAPolygon> Fields;
+            public List<RendererVCAPolygon> ExclusiveAreas;
+            public List<RendererVCAObject> Humans;
+            public List<RendererVCAObject> Vehicles;
+            public List<RendererVCAFace> Faces;
+            public RendererVCACellMotion CellMotion;
         }
     }
 }

@@ -102,7 +102,7 @@ namespace VideoOS.Platform.Data
     /// </summary>
     internal sealed class PlanarFrame : IDisposable
     {
-        private const byte BlankLuma = 48;
+        private const byte BlankLuma = 96;
         private const byte BlankChroma = 128;
         private readonly IntPtr[] _planes;
         private readonly int[] _widths;
