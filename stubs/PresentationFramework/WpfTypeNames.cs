@@ -10,4 +10,23 @@ namespace System.Windows.Controls
     public class UserControl
     {
     }
+
+    /// <summary>
+    /// The WPF controls the plug-ins' XAML names its parts with, as names only.
+    /// </summary>
+    public class Button
+    {
+    }
+
+    public class CheckBox
+    {
+    }
+
+    public class StackPanel
+    {
+    }
+
+    public class TextBlock
+    {
+    }
 }
