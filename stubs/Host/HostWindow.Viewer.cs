@@ -60,6 +60,8 @@ namespace Host
         partial void AddSmartClientNodes(TreeView tree, List<PluginDefinition> definitions)
         {
             ClientControl.Instance.UiThreadControl = this;
+            // Like the Smart Client, the host logs what a plug-in throws on the UI thread and goes on.
+            Application.ThreadException += (s, e) => EnvironmentManager.Instance.ExceptionHandler("SmartClient", e.Exception);
             Playback = new PlaybackClock();
             var viewItemPlugins = definitions.SelectMany(d => d.ViewItemPlugins).ToList();
             var toolbarPlugins = definitions.SelectMany(d => d.ViewItemToolbarPlugins).ToList();
@@ -97,6 +99,7 @@ namespace Host
                 WindowState == FormWindowState.Minimized ? "MinimizeWindow" : WindowState == FormWindowState.Maximized ? "MaximizeWindow" : "RestoreWindow"));
             FormClosed += (s, e) =>
             {
+                Show((TreeNode)null);
                 Playback.Close();
                 _viewerClosers.ForEach(close => close());
             };

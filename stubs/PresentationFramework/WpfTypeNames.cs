@@ -30,3 +30,13 @@ namespace System.Windows.Controls
     {
     }
 }
+
+namespace System.Windows.Shapes
+{
+    /// <summary>
+    /// The base type of WPF shapes, as a name only.
+    /// </summary>
+    public class Shape
+    {
+    }
+}

@@ -121,10 +121,10 @@ namespace MELTALIX.MIP.Utils.DriverCommand
         {
             var data = new DriverCommandData { Command = command, Parameters = parameters };
             _pending[data.RequestId] = onResponse;
-            EnvironmentManager.Instance.PostMessage(new Message(MessageId.Control.DriverCommand, camera.FQID, data));
+            EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(MessageId.Control.DriverCommand, camera.FQID, data));
         }
 
-        private object OnDriverCommandResponse(Message message, FQID destination, FQID sender)
+        private object OnDriverCommandResponse(VideoOS.Platform.Messaging.Message message, FQID destination, FQID sender)
         {
             var response = message.Data as DriverCommandResponseData;
             Action<DriverCommandResponseData> onResponse;

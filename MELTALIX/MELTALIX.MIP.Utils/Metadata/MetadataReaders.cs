@@ -114,7 +114,7 @@ namespace MELTALIX.MIP.Utils.Metadata
         public void StartMetadataPlayback()
         {
             _started = true;
-            Collection<object> answers = EnvironmentManager.Instance.SendMessage(new Message(MessageId.SmartClient.GetCurrentPlaybackTimeRequest, (FQID)null));
+            Collection<object> answers = EnvironmentManager.Instance.SendMessage(new VideoOS.Platform.Messaging.Message(MessageId.SmartClient.GetCurrentPlaybackTimeRequest, (FQID)null));
             if (answers != null && answers.Count > 0 && answers[0] is DateTime)
             {
                 Raise((DateTime)answers[0]);
@@ -141,7 +141,7 @@ namespace MELTALIX.MIP.Utils.Metadata
             }
         }
 
-        private object OnPlaybackCurrentTime(Message message, FQID destination, FQID sender)
+        private object OnPlaybackCurrentTime(VideoOS.Platform.Messaging.Message message, FQID destination, FQID sender)
         {
             if (_started && message.Data is DateTime)
             {

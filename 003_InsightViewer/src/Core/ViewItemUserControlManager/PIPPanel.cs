@@ -404,7 +404,13 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                 GCHandle handle = GCHandle.Alloc(_pipRGBData, GCHandleType.Pinned);
                 IntPtr scan0 = handle.AddrOfPinnedObject();
 
-                return new Bitmap(iDstW, iDstH, strideRGB, System.Drawing.Imaging.PixelFormat.Format24bppRgb, scan0);
+                using (var pinned = new Bitmap(iDstW, iDstH, strideRGB, System.Drawing.Imaging.PixelFormat.Format24bppRgb, scan0))
+                {
+                    // A copy, so the buffer can be let go; GDI+ under Mono also fails to draw a bitmap over outside memory.
+                    var copy = new Bitmap(pinned);
+                    handle.Free();
+                    return copy;
+                }
             }
             catch (Exception ex)
             {
