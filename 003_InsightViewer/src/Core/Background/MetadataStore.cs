@@ -109,6 +109,7 @@ namespace InsightViewer.Core.Background
         {
             StopMetadataLiveClearTimer();
             _cancellationTokenSource.Cancel();
+            SetMetadata(null);
             ClientControl.Instance.CallOnUiThread(() =>
             {
                 AddOn.ShapesOverlayRemove(_metadataObjectsShapeId);
