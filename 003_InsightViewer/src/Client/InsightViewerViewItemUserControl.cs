@@ -568,18 +568,13 @@ namespace InsightViewer.Client
 
         #region PTZ
 
-        /// <summary>
-        /// POINT is two 32-bit ints, which matches System.Drawing.Point passed by value.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "WindowFromPoint")]
-        private static extern IntPtr WindowFromPoint(Point pt);
         private void ViewItemUserControlMouseWheel(object sender, MouseEventArgs e)
         {
             // Wheel messages go to the focused control even when the cursor is elsewhere, so zoom
-            // is applied only when the screen point under the cursor is the video panel or the
+            // is applied only when the control under the cursor is the video panel or the
             // picture-in-picture panel. The panel is docked to fill at (0,0), so e.X and e.Y are
             // also panel coordinates.
-            System.Windows.Forms.Control c = GetChildAtPoint(e.Location);
+            Control c = GetChildAtPoint(e.Location);
             if (c == panel || c == panelPIP)
             {
                 _viewItemUserControlManager.MouseWheel(e.Delta, e.X, e.Y);
