@@ -165,17 +165,20 @@ namespace Plugins.Tests
             HostSession session = HostSession.Start(EnvironmentType.Administration, new[] { ClientDll });
             try
             {
-                using (var window = new HostWindow(session))
+                UiThread.Invoke(() =>
                 {
-                    window.Show();
-                    TreeNode node = All(window.Tree.Nodes).First(n => n.Text == nodeText);
-                    window.Tree.SelectedNode = node;
-                    Application.DoEvents();
-                    Control shown = window.Controls.OfType<Panel>().Single().Controls.Cast<Control>().Single();
-                    check(shown);
-                    window.Tree.SelectedNode = null;
-                    window.Show((TreeNode)null);
-                }
+                    using (var window = new HostWindow(session))
+                    {
+                        window.Show();
+                        TreeNode node = All(window.Tree.Nodes).First(n => n.Text == nodeText);
+                        window.Tree.SelectedNode = node;
+                        Application.DoEvents();
+                        Control shown = window.Controls.OfType<Panel>().Single().Controls.Cast<Control>().Single();
+                        check(shown);
+                        window.Tree.SelectedNode = null;
+                        window.Show((TreeNode)null);
+                    }
+                });
             }
             finally
             {

@@ -125,7 +125,8 @@ namespace Plugins.Tests
         [Fact]
         public void HelpPage_IsTheUserControlOfThePluginNode()
         {
-            System.Windows.Forms.UserControl page = _server.Session.Definitions.Single().GenerateUserControl();
+            System.Windows.Forms.UserControl page = null;
+            UiThread.Invoke(() => page = _server.Session.Definitions.Single().GenerateUserControl());
 
             Assert.IsType<DeepSearchServer.Admin.HelpPage>(page);
             Assert.Contains("Deep Search Server", page.Controls[0].Text);

@@ -28,7 +28,6 @@ namespace Plugins.Tests
     {
         public const string ParkingCamera = "c0000000-0000-4000-8000-00000000000c";
         public const string ViewItemId = "e1000000-0000-4000-8000-000000000001";
-        private readonly Thread _uiThread;
 
         public ViewerFixture()
         {
@@ -48,19 +47,13 @@ namespace Plugins.Tests
             string dll = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ViewerFixture).Assembly.CodeBase).LocalPath), "InsightViewer.dll");
             SmartClient = HostSession.Start(EnvironmentType.SmartClient, new[] { dll });
             Administration = HostSession.Start(EnvironmentType.Administration, new[] { dll });
-            var ready = new ManualResetEvent(false);
-            _uiThread = new Thread(() =>
+            UiThread.Invoke(() =>
             {
                 ClientWindow = new HostWindow(SmartClient);
                 AdminWindow = new HostWindow(Administration);
                 ClientWindow.Show();
                 AdminWindow.Show();
-                ready.Set();
-                Application.Run();
             });
-            _uiThread.SetApartmentState(ApartmentState.STA);
-            _uiThread.Start();
-            ready.WaitOne();
             WaitFor(() => View != null && Renderer(0).Option.InVPicture.Buffer != IntPtr.Zero);
         }
 
@@ -188,9 +181,7 @@ namespace Plugins.Tests
             {
                 ClientWindow.Close();
                 AdminWindow.Close();
-                Application.ExitThread();
             });
-            _uiThread.Join(5000);
             SmartClient.Close();
             Administration.Close();
         }
