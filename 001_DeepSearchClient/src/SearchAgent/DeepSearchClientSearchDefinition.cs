@@ -54,6 +54,8 @@ namespace DeepSearchClient.SearchAgent
             _lastItems = items.ToList();
             _lastAscendingSortOrder = ascendingSortOrder;
             var filterValue = SearchScope.GetFilterValue(DeepSearchFilter) as StringFilterValue;
+            // The image viewers' overlay (InsightViewer) follows the Deep Search filter while it is selected.
+            MELTALIX.Enhancer.Config.OverlayConfig.DeepSearchFilterSelected = filterValue != null;
             _agent.Search(sessionId, from, to, _lastItems, filterValue, ascendingSortOrder, cancellationToken);
         }
 
