@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using VideoOS.Platform;
 using VideoOS.Platform.Messaging;
@@ -16,8 +15,7 @@ namespace MELTALIX.MIP.Utils.DriverCommand
         public const string CapabilityCommand = "GetRemoteFocusCapability";
         public const string RemoteFocusCommand = "RemoteFocusCgi";
 
-        private readonly ConcurrentDictionary<string, Action<DriverCommandResponseData>> _pending = new ConcurrentDictionary<string, Action<DriverCommandResponseData>>();
-        private object _receiver;
+        private readonly DriverCommandChannel _channel = new DriverCommandChannel();
         private Item _camera;
 
         /// <summary>
@@ -37,20 +35,12 @@ namespace MELTALIX.MIP.Utils.DriverCommand
 
         public void Init()
         {
-            if (_receiver == null)
-            {
-                _receiver = EnvironmentManager.Instance.RegisterReceiver(OnDriverCommandResponse, new MessageIdFilter(MessageId.Control.DriverCommandResponse));
-            }
+            _channel.Open();
         }
 
         public void Close()
         {
-            if (_receiver != null)
-            {
-                EnvironmentManager.Instance.UnRegisterReceiver(_receiver);
-                _receiver = null;
-            }
-            _pending.Clear();
+            _channel.Close();
             _camera = null;
         }
 
@@ -64,7 +54,7 @@ namespace MELTALIX.MIP.Utils.DriverCommand
             {
                 return;
             }
-            Post(camera, CapabilityCommand, new Dictionary<string, string>(), response =>
+            _channel.Post(camera, CapabilityCommand, new Dictionary<string, string>(), response =>
             {
                 if (_camera != null && _camera.FQID.EqualGuids(camera.FQID))
                 {
@@ -82,7 +72,7 @@ namespace MELTALIX.MIP.Utils.DriverCommand
             string parameters = CgiParameters(motor, ZoomSpeed, FocusSpeed);
             if (camera != null && parameters != null)
             {
-                Post(camera, RemoteFocusCommand, new Dictionary<string, string> { ["Cgi"] = parameters }, response =>
+                _channel.Post(camera, RemoteFocusCommand, new Dictionary<string, string> { ["Cgi"] = parameters }, response =>
                 {
                     if (!response.Success)
                     {
@@ -115,24 +105,6 @@ namespace MELTALIX.MIP.Utils.DriverCommand
                 default:
                     return null;
             }
-        }
-
-        private void Post(Item camera, string command, Dictionary<string, string> parameters, Action<DriverCommandResponseData> onResponse)
-        {
-            var data = new DriverCommandData { Command = command, Parameters = parameters };
-            _pending[data.RequestId] = onResponse;
-            EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(MessageId.Control.DriverCommand, camera.FQID, data));
-        }
-
-        private object OnDriverCommandResponse(VideoOS.Platform.Messaging.Message message, FQID destination, FQID sender)
-        {
-            var response = message.Data as DriverCommandResponseData;
-            Action<DriverCommandResponseData> onResponse;
-            if (response?.RequestId != null && _pending.TryRemove(response.RequestId, out onResponse))
-            {
-                onResponse(response);
-            }
-            return null;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,8 +17,7 @@ namespace MELTALIX.MIP.Utils.DriverCommand
         public const string GetObjectMetaCommand = "GetVCAObjectMeta";
 
         private static readonly TimeSpan _timeout = TimeSpan.FromSeconds(10);
-        private readonly ConcurrentDictionary<string, Action<DriverCommandResponseData>> _pending = new ConcurrentDictionary<string, Action<DriverCommandResponseData>>();
-        private object _receiver;
+        private readonly DriverCommandChannel _channel = new DriverCommandChannel();
 
         /// <summary>
         /// Raised with a camera and its features string when the camera answered.
@@ -35,20 +33,12 @@ namespace MELTALIX.MIP.Utils.DriverCommand
 
         public void Init()
         {
-            if (_receiver == null)
-            {
-                _receiver = EnvironmentManager.Instance.RegisterReceiver(OnDriverCommandResponse, new MessageIdFilter(MessageId.Control.DriverCommandResponse));
-            }
+            _channel.Open();
         }
 
         public void Close()
         {
-            if (_receiver != null)
-            {
-                EnvironmentManager.Instance.UnRegisterReceiver(_receiver);
-                _receiver = null;
-            }
-            _pending.Clear();
+            _channel.Close();
         }
 
         /// <summary>
@@ -88,7 +78,7 @@ namespace MELTALIX.MIP.Utils.DriverCommand
                 ["StartTime"] = startTime.ToUnixTimeMilliseconds().ToString(),
                 ["EndTime"] = endTime.ToUnixTimeMilliseconds().ToString()
             };
-            Post(camera, GetObjectMetaCommand, parameters, response =>
+            _channel.Post(camera, GetObjectMetaCommand, parameters, response =>
             {
                 if (response.Success)
                 {
@@ -104,36 +94,16 @@ namespace MELTALIX.MIP.Utils.DriverCommand
         private Task<DriverCommandResponseData> SendAsync(Item camera, string command, Dictionary<string, string> parameters)
         {
             var completion = new TaskCompletionSource<DriverCommandResponseData>(TaskCreationOptions.RunContinuationsAsynchronously);
-            string requestId = Post(camera, command, parameters, response => completion.TrySetResult(response));
+            string requestId = _channel.Post(camera, command, parameters, response => completion.TrySetResult(response));
             Task.Delay(_timeout).ContinueWith(_ =>
             {
-                Action<DriverCommandResponseData> ignored;
-                if (_pending.TryRemove(requestId, out ignored))
+                if (_channel.Cancel(requestId))
                 {
                     LogPrint?.Invoke($"[Driver] {camera.Name}: {command} timed out");
                     completion.TrySetResult(null);
                 }
             });
             return completion.Task;
-        }
-
-        private string Post(Item camera, string command, Dictionary<string, string> parameters, Action<DriverCommandResponseData> onResponse)
-        {
-            var data = new DriverCommandData { Command = command, Parameters = parameters };
-            _pending[data.RequestId] = onResponse;
-            EnvironmentManager.Instance.PostMessage(new VideoOS.Platform.Messaging.Message(MessageId.Control.DriverCommand, camera.FQID, data));
-            return data.RequestId;
-        }
-
-        private object OnDriverCommandResponse(VideoOS.Platform.Messaging.Message message, FQID destination, FQID sender)
-        {
-            var response = message.Data as DriverCommandResponseData;
-            Action<DriverCommandResponseData> onResponse;
-            if (response?.RequestId != null && _pending.TryRemove(response.RequestId, out onResponse))
-            {
-                onResponse(response);
-            }
-            return null;
         }
     }
 }
