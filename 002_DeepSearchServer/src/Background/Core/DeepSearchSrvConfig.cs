@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using MELTALIX.MIP.Utils.Common;
 using MELTALIX.Search.ObjectDB;
 using VideoOS.Platform;
 using VideoOS.Platform.ConfigurationItems;
@@ -17,13 +18,7 @@ namespace DeepSearchServer.Background.Core
         /// </summary>
         public IList<Item> FindMELTALIXCameras()
         {
-            List<Item> cameras = new List<Item>();
-            var rootItems = Configuration.Instance.GetItemsByKind(Kind.Camera);
-            rootItems?.ForEach(camera =>
-            {
-                cameras.AddRange(FindMELTALIXCameras(camera));
-            });
-            return cameras;
+            return MIPUtils.FindMELTALIXCameras();
         }
 
         /// <summary>
@@ -121,37 +116,6 @@ namespace DeepSearchServer.Background.Core
             {
                 return false;
             }
-        }
-
-        private IList<Item> FindMELTALIXCameras(Item parent)
-        {
-            List<Item> cameras = new List<Item>();
-            var children = parent?.GetChildren();
-            if (children == null) return cameras;
-            children.ForEach(child =>
-            {
-                if (child.FQID.Kind == Kind.Camera && child.FQID.FolderType == FolderType.No)
-                {
-                    try
-                    {
-                        var cameraItem = new Camera(child.FQID);
-                        var hw = new Hardware(EnvironmentManager.Instance.CurrentSite.ServerId, cameraItem.ParentItemPath);
-                        if (hw.Model.Contains("MELTALIX"))
-                        {
-                            cameras.Add(child);
-                        }
-                    }
-                    catch (MIPException) { }
-                }
-                else
-                {
-                    if (child.HasChildren != HasChildren.No)
-                    {
-                        cameras.AddRange(FindMELTALIXCameras(child));
-                    }
-                }
-            });
-            return cameras;
         }
     }
 }
