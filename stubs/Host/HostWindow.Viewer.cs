@@ -160,8 +160,7 @@ namespace Host
             var command = message.Data as PlaybackCommandData;
             if (command?.Command == "Goto")
             {
-                Time = command.DateTime;
-                TimeChanged?.Invoke(this, EventArgs.Empty);
+                MoveTo(command.DateTime);
             }
             return null;
         }
@@ -351,11 +350,16 @@ namespace Host
             OnUiThread(_timeLabel, () => _timeLabel.Text = "Playback " + _playback.Time.ToLocalTime().ToString("HH:mm:ss.f"));
         }
 
+        /// <summary>
+        /// Runs the action on the UI thread: through the control, or through the host window while
+        /// the control has no handle yet.
+        /// </summary>
         private static void OnUiThread(Control control, Action action)
         {
-            if (control.IsHandleCreated && control.InvokeRequired)
+            Control uiThread = control.IsHandleCreated ? control : ClientControl.Instance.UiThreadControl;
+            if (uiThread != null && uiThread.IsHandleCreated && uiThread.InvokeRequired)
             {
-                control.BeginInvoke(action);
+                uiThread.BeginInvoke(action);
             }
             else
             {

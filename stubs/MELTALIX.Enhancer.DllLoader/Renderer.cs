@@ -472,6 +472,8 @@ namespace MELTALIX.Enhancer.DllLoader
                         int sx = (int)(source.X + (column + 0.5f) * source.Width / destination.Width);
                         if (sx < 0 || sy < 0 || sx >= width || sy >= height)
                         {
+                            // Outside the picture: black, as a write-only lock's bits start undefined.
+                            line[column * 3] = line[column * 3 + 1] = line[column * 3 + 2] = 0;
                             continue;
                         }
                         int c = y[sy * stride + sx] - 16;

@@ -56,6 +56,16 @@ namespace Plugins.Tests
         {
             DateTime now = Today.AddMinutes(-1);
             var handler = new ObjectMetaDBHandler { DatabaseRootFolderPath = TempFolder(), CameraInfo = new CameraInfo { Id = "cam", Name = "cam" }, UtcNow = () => now };
+            // While a database is being created, the handler already counts it as its own and connected.
+            const string created = ": created database ";
+            var connectedWhileCreated = new List<bool>();
+            handler.PrintMessage = message =>
+            {
+                if (message.Contains(created))
+                {
+                    connectedWhileCreated.Add(handler.IsDatabaseConnected(message.Substring(message.IndexOf(created) + created.Length)));
+                }
+            };
             handler.CreateTodayDatabase();
             string yesterday = handler.DatabaseFullName;
             handler.InsertObjectMetadata("cam", JsonConvert.SerializeObject(new { Objects = new[] { Human("1", 1000) } }));
@@ -66,6 +76,7 @@ namespace Plugins.Tests
             handler.InsertObjectMetadata("cam", JsonConvert.SerializeObject(new { Objects = new[] { Human("2", 9000) } }));
 
             Assert.NotEqual(yesterday, handler.DatabaseFullName);
+            Assert.Equal(new[] { true, true }, connectedWhileCreated);
             Assert.False(handler.IsDatabaseConnected(yesterday));
             Assert.True(handler.IsDatabaseConnected(handler.DatabaseFullName));
             Assert.Equal("LINESTRING Z(10 20 1000, 30 40 2000, 10 20 5000, 30 40 6000)", ReadObjects(yesterday).Single(o => o.Key == "1").Value);

@@ -74,8 +74,14 @@ namespace Plugins.Tests
             object manager = _fixture.Manager(0);
             object playback = Get(Get(manager, "_videoSourceController"), "_playbackSource");
             WaitFor(() => (DateTime)Get(playback, "_currentShownTime") == time);
-            WaitFor(() => ((InsightViewer.Core.ViewItemUserControlManager.Metadata.Maxime)Get(Get(manager, "_vcaMetadata"), "_maxime")).MetaDataTime == time);
+            Func<DateTime> metadataTime = () => ((InsightViewer.Core.ViewItemUserControlManager.Metadata.Maxime)Get(Get(manager, "_vcaMetadata"), "_maxime")).MetaDataTime;
+            WaitFor(() => metadataTime() == time);
             Assert.Null(Get(_fixture.Renderer(0), "_statusText"));
+
+            // "Next frame" on the selected view item moves the client's time, and the metadata follows.
+            _fixture.Ui(() => _fixture.View.Select(0));
+            _fixture.Ui(() => _fixture.ClientWindow.Playback.Command("Next"));
+            WaitFor(() => _fixture.ClientWindow.Playback.Time > time && metadataTime() == _fixture.ClientWindow.Playback.Time);
         }
 
         [Fact]
@@ -100,6 +106,7 @@ namespace Plugins.Tests
             Assert.True(ptz.Zoom > 1.5f, "zoom " + ptz.Zoom);
             Assert.True(ptz.Tilt > 0, "tilt " + ptz.Tilt);
             Assert.True(_fixture.Ui(() => pip.Visible));
+            WaitFor(() => _fixture.Ui(() => ((Bitmap)pip.BackgroundImage).GetPixel(pip.BackgroundImage.Width / 10, pip.BackgroundImage.Height * 8 / 10).R > 60));
 
             // Opening the view again restores the saved view item with its PTZ.
             _fixture.Ui(() => _fixture.ClientWindow.Show(_fixture.ClientWindow.Tree.Nodes.Cast<TreeNode>().Single(n => n.Text == "Views").Nodes[0]));

@@ -32,7 +32,7 @@ namespace MELTALIX.Search.ObjectDB
         public Action<string> PrintMessage { get; set; }
 
         /// <summary>
-        /// The full path of the database of the day, once created.
+        /// The full path of the database of the day, from the moment the handler opens it.
         /// </summary>
         public string DatabaseFullName { get; private set; }
 
@@ -60,6 +60,7 @@ namespace MELTALIX.Search.ObjectDB
                     return true;
                 }
                 CloseConnection();
+                DatabaseFullName = fullName;
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(fullName));
@@ -76,7 +77,6 @@ namespace MELTALIX.Search.ObjectDB
                         }
                         PrintMessage?.Invoke($"[DB] {CameraInfo.Name}: created database {fullName}");
                     }
-                    DatabaseFullName = fullName;
                     return true;
                 }
                 catch (Exception ex)

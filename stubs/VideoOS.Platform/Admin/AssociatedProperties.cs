@@ -43,7 +43,17 @@ namespace VideoOS.Platform
         {
             string path = AssociatedPropertiesPath(properties.AssociatedFQID, properties.PluginId);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, JsonConvert.SerializeObject(properties.Properties, Formatting.Indented));
+            // Written beside the file and then put in its place, so that a reader never sees a partial file.
+            string written = path + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllText(written, JsonConvert.SerializeObject(properties.Properties, Formatting.Indented));
+            if (File.Exists(path))
+            {
+                File.Replace(written, path, null);
+            }
+            else
+            {
+                File.Move(written, path);
+            }
         }
 
         private static string AssociatedPropertiesPath(FQID fqid, Guid pluginId)

@@ -401,16 +401,16 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                     }
                 }
 
-                GCHandle handle = GCHandle.Alloc(_pipRGBData, GCHandleType.Pinned);
-                IntPtr scan0 = handle.AddrOfPinnedObject();
-
-                using (var pinned = new Bitmap(iDstW, iDstH, strideRGB, System.Drawing.Imaging.PixelFormat.Format24bppRgb, scan0))
+                // The rows are copied into a bitmap of its own: GDI+ under Mono draws a bitmap made
+                // over outside memory, or a copy of one, as black.
+                var bitmap = new Bitmap(iDstW, iDstH, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                System.Drawing.Imaging.BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, iDstW, iDstH), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                for (int y = 0; y < iDstH; y++)
                 {
-                    // A copy, so the buffer can be let go; GDI+ under Mono also fails to draw a bitmap over outside memory.
-                    var copy = new Bitmap(pinned);
-                    handle.Free();
-                    return copy;
+                    Marshal.Copy(_pipRGBData, y * strideRGB, bits.Scan0 + y * bits.Stride, strideRGB);
                 }
+                bitmap.UnlockBits(bits);
+                return bitmap;
             }
             catch (Exception ex)
             {
