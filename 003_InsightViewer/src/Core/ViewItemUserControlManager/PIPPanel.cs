@@ -401,9 +401,10 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                     }
                 }
 
-                // The rows are copied into a bitmap of its own: GDI+ under Mono draws a bitmap made
-                // over outside memory, or a copy of one, as black.
-                var bitmap = new Bitmap(iDstW, iDstH, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                // The 24-bit rows are copied into a 32-bit bitmap of its own: GDI+ under Mono draws a
+                // bitmap made over outside memory, or a copy of one, as black, and a 24-bit
+                // background image of the double-buffered panel as black too.
+                var bitmap = new Bitmap(iDstW, iDstH);
                 System.Drawing.Imaging.BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, iDstW, iDstH), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 for (int y = 0; y < iDstH; y++)
                 {
