@@ -82,6 +82,20 @@ namespace Plugins.Tests
             _fixture.Ui(() => _fixture.View.Select(0));
             _fixture.Ui(() => _fixture.ClientWindow.Playback.Command("Next"));
             WaitFor(() => _fixture.ClientWindow.Playback.Time > time && metadataTime() == _fixture.ClientWindow.Playback.Time);
+
+            // The stopped client sends no other frame: what is painted shows the human's box (green, red when
+            // alarmed) at its new place.
+            WaitFor(() =>
+            {
+                Rectangle box = ((List<RendererVCAObject>)Get(_fixture.Renderer(0), "_humans"))[0].Box;
+                using (Bitmap frame = _fixture.PresentedFrame(0))
+                {
+                    int side = Math.Min(frame.Width, frame.Height);
+                    int x = (frame.Width - side) / 2 + box.X * side / 10000;
+                    int y = (frame.Height - side) / 2 + (box.Y + box.Height / 2) * side / 10000;
+                    return Enumerable.Range(-2, 5).Select(d => frame.GetPixel(x + d, y)).Any(c => c.B < 100 && (c.G > 150 && c.R < 100 || c.R > 200 && c.G < 80));
+                }
+            });
         }
 
         [Fact]

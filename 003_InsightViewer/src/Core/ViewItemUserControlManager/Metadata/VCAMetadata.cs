@@ -97,7 +97,8 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
 
         /// <summary>
         /// Reads one metadata document: a project brings the rules, a metadata frame the objects.
-        /// An empty document hands on an empty set of objects.
+        /// An empty document hands on an empty set of objects. The shapes are repainted in live
+        /// and in playback, where a stopped client sends no other frame to draw them on.
         /// </summary>
         public void ProcessMetadataString(string xml)
         {
@@ -136,7 +137,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
                     _liveClearTimer.Stop();
                     _liveClearTimer.Start();
                 }
-                Raise(() => UpdateVCAShapesEvent?.Invoke(raised, _mode == Mode.ClientLive));
+                Raise(() => UpdateVCAShapesEvent?.Invoke(raised, true));
             }
         }
 
