@@ -25,7 +25,10 @@ namespace DeepSearchClient.Admin
                     _messageCommunication.ConnectionStateChangedEvent += MessageCommunication_ConnectionStateChangedEvent;
                 }
             }
-            catch (Exception ) { }
+            catch (Exception )
+            {
+                return false;
+            }
             return true;
         }
 

@@ -37,11 +37,12 @@ namespace DeepSearchClient.Background
 
             if (!_useItemConfiguration)
             {
-                // Connect always returns true, so this log line is never reached as written; the
-                // connection state is checked later through IsConnected.
+                // When messaging cannot be started, nothing is asked of the capability service; a
+                // connection that is started is checked later through IsConnected.
                 if (!_vcaCapsCommunicationClient.Connect())
                 {
                     EnvironmentManager.Instance.Log(false, DeepSearchClientPluginDefinition.LOGTAG, "Communicate to VCA capability srv failed");
+                    return;
                 }
                 // The handler is attached before the request is sent so that no response arrives
                 // unhandled.
@@ -111,7 +112,10 @@ namespace DeepSearchClient.Background
             {
                 return camera.FQID.ObjectId.ToString();
             }).ToList();
-            _vcaCapsCommunicationClient.GetVCACaps(iDs);
+            if (!_vcaCapsCommunicationClient.GetVCACaps(iDs))
+            {
+                EnvironmentManager.Instance.Log(false, DeepSearchClientPluginDefinition.LOGTAG, "Request to VCA capability srv failed");
+            }
         }
 
         private void VCACapsCommunicationClient_OnFeaturesResponse(string cameraId, string features)

@@ -44,7 +44,10 @@ namespace DeepSearchClient.Background.Core
                     _filterRegistration = _messageCommunication.RegisterCommunicationFilter(OnResponseMessage, _communicationIdFilter);
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                return false;
+            }
 
             return true;
         }

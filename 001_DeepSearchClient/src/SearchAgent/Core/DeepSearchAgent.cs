@@ -82,7 +82,7 @@ namespace DeepSearchClient.SearchAgent.Core
             // A null or empty filter text leaves default criteria in place instead of letting JSON
             // deserialization run on an empty string. The cast to object forces a reference
             // comparison, so any overloaded equality operator on the filter type is bypassed.
-            if ((object)filterValue != null && filterValue.Text.Length != 0)
+            if ((object)filterValue != null && !string.IsNullOrEmpty(filterValue.Text))
             {
                 criteria = JsonConvert.DeserializeObject<SearchCriteriaModel>(filterValue.Text);
             }

@@ -45,7 +45,10 @@ namespace DeepSearchClient.SearchAgent.Core
                     _completedRegistration = _messageCommunication.RegisterCommunicationFilter(OnSearchCompleted, _completedFilter);
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                return false;
+            }
 
             return true;
         }

@@ -56,9 +56,10 @@ namespace DeepSearchClient.SearchAgent.Core
 
         private void ReadBitmapVideoSource(Item cameraId, DateTime from, DateTime to, CancellationTokenSource cts)
         {
+            BitmapVideoSourceWrapper videoSource = null;
             try
             {
-                var videoSource = new BitmapVideoSourceWrapper(cameraId);
+                videoSource = new BitmapVideoSourceWrapper(cameraId);
                 videoSource.Init();
 
                 if (!SnapshotDict.ContainsKey(cameraId.FQID))
@@ -93,11 +94,13 @@ namespace DeepSearchClient.SearchAgent.Core
                     }
                     now = now.AddMinutes(60);
                 }
-
-                videoSource.Close();
             }
             catch (Exception)//Should not happen
             {
+            }
+            finally
+            {
+                videoSource?.Close();
             }
         }
 
