@@ -135,6 +135,32 @@ namespace Plugins.Tests
             Assert.Null(utils.GetMethod("GetFrameBaseMetadata").Invoke(null, new object[] { source, DateTime.UtcNow.AddMinutes(1) }));
         }
 
+        [Fact]
+        public void BorderPanel_PartialRepaint_DrawsTheBorderAtThePanelEdge()
+        {
+            using (var panel = new BorderPanel { Size = new System.Drawing.Size(120, 120), BorderColor = System.Drawing.Color.White })
+            using (var bitmap = new System.Drawing.Bitmap(120, 120))
+            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                Call(panel, "OnPaint", new System.Windows.Forms.PaintEventArgs(graphics, new System.Drawing.Rectangle(40, 40, 40, 40)));
+                Assert.Equal(255, bitmap.GetPixel(0, 60).R);
+                Assert.Equal(0, bitmap.GetPixel(40, 60).A);
+            }
+        }
+
+        [Fact]
+        public void NormalRenderer_DisposesTheFrameBufferItReplaces()
+        {
+            var renderer = new InsightViewer.Core.ViewItemUserControlManager.Video.NormalRenderer();
+            renderer.Init(new System.Windows.Forms.Panel { Size = new System.Drawing.Size(64, 48) });
+            Func<VideoOS.Platform.Live.LiveSourceBitmapContent> frame = () => new VideoOS.Platform.Live.LiveSourceBitmapContent(new PlanarFrame(new System.Drawing.Size(8, 6), BitmapFormat.BGR24, DateTime.UtcNow));
+            renderer.RenderImage(frame(), true);
+            var first = (System.Drawing.Bitmap)Get(renderer, "_bitmapBuffer");
+            renderer.RenderImage(frame(), true);
+            Assert.Throws<ArgumentException>(() => first.Width);
+            renderer.Close();
+        }
+
         private static BitmapData Frame(DateTime time)
         {
             ConstructorInfo frameConstructor = typeof(BitmapData).Assembly.GetType("VideoOS.Platform.Data.PlanarFrame").GetConstructors()[0];

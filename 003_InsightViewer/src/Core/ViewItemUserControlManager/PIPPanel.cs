@@ -234,7 +234,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager
             }
             if (_pipFirstImg || ((_borderPanel.Visible) && (_rrOption.FisheyeOption.PresentType == PIP_PRESENT_TYPE)))
             {
+                Image previous = _borderPanel.BackgroundImage;
                 _borderPanel.BackgroundImage = PropertyBitmap_YV12toRGB(PANEL_PIP_WIDTH, PANEL_PIP_HEIGHT);
+                previous?.Dispose();
                 _pipFirstImg = false;
             }
             else
@@ -343,8 +345,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                         int stride = (int)_rrOption.InVPicture.Stride;
                         // Each chroma row is half the luma stride.
                         int strideHalf = stride / 2;
-                        int byY = height * width;
-                        int byV = height * width * 5 / 4;
+                        // The planes follow one another at the stride, as the renderer copies them.
+                        int byY = height * stride;
+                        int byV = height * stride * 5 / 4;
 
                         // Letterbox height at panel width. Example: 1920x1080 into 120 wide gives
                         // 67 rows and topGap (120-67)/2 = 26. A square fisheye picture gives 120

@@ -59,7 +59,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             }
             catch (Exception)
             {
-
+                _metadataLiveReader = null;
             }
         }
 
@@ -73,7 +73,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             }
             catch (Exception)
             {
-
+                _playbackMetadata = null;
             }
         }
 
@@ -120,9 +120,15 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             try
             {
                 // Both readers are stopped whatever the mode, since either one may have been
-                // started.
-                StopMetadataLive();
-                StopMetadataPlayback();
+                // started; playback is stopped even when stopping live throws.
+                try
+                {
+                    StopMetadataLive();
+                }
+                finally
+                {
+                    StopMetadataPlayback();
+                }
             }
             catch (Exception)
             {

@@ -69,33 +69,33 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
                             IntPtr pointer = liveSourceBitmapContent.GetPlanePointer(0);
 
                             // The bitmap wraps the SDK's plane memory without copying it, so it
-                            // must not outlive this call.
-                            var bmpSource = new Bitmap(width, height, stride, PixelFormat.Format24bppRgb, pointer);
-                            var bmpOutput = new Bitmap(_ctrl.Width, _ctrl.Height);
-                            var g = Graphics.FromImage(bmpOutput);
+                            // must not outlive this call; both bitmaps are freed even when drawing throws.
+                            using var bmpSource = new Bitmap(width, height, stride, PixelFormat.Format24bppRgb, pointer);
+                            using var bmpOutput = new Bitmap(_ctrl.Width, _ctrl.Height);
+                            using var g = Graphics.FromImage(bmpOutput);
                             g.FillRectangle(Brushes.Black, new Rectangle(0, 0, _ctrl.Width, _ctrl.Height));
                             g.DrawImage(bmpSource, FitCenterRectangle(bmpSource.Width, bmpSource.Height, _ctrl.Width, _ctrl.Height));
 
                             // The buffer keeps the letterboxed frame without the status text. The
                             // text is added per paint so it can change without a new frame. The
-                            // previous buffer is replaced without being disposed.
+                            // previous buffer is disposed when it is replaced.
+                            _bitmapBuffer?.Dispose();
                             _bitmapBuffer = new Bitmap(bmpOutput);
                             if (!isWindowMinimized)
                             {
                                 if (!string.IsNullOrEmpty(_text))
                                 {
-                                    Brush brush = new SolidBrush(_color);
-                                    g.DrawString(_text, new Font("Microsoft JhengHei UI", 11.25f), brush,
+                                    using Brush brush = new SolidBrush(_color);
+                                    using var font = new Font("Microsoft JhengHei UI", 11.25f);
+                                    g.DrawString(_text, font, brush,
                                         new PointF(0f, 0f));
                                 }
 
                                 // Draws straight to the control from a non-UI thread instead of
                                 // invalidating, so the frame is lost on the next system repaint.
-                                _ctrl.CreateGraphics().DrawImage(bmpOutput, 0, 0);
+                                using Graphics ctrlGraphics = _ctrl.CreateGraphics();
+                                ctrlGraphics.DrawImage(bmpOutput, 0, 0);
                             }
-
-                            bmpOutput.Dispose();
-                            bmpSource.Dispose();
                         }
                     }
                 }
@@ -157,16 +157,18 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
         {
             lock (_lock)
             {
-                Bitmap bmp = new Bitmap(_bitmapBuffer);
-                Graphics g = Graphics.FromImage(bmp);
+                using Bitmap bmp = new Bitmap(_bitmapBuffer);
+                using Graphics g = Graphics.FromImage(bmp);
                 if (!string.IsNullOrEmpty(_text))
                 {
-                    Brush brush = new SolidBrush(_color);
-                    g.DrawString(_text, new Font("Microsoft JhengHei UI", 11.25f),
+                    using Brush brush = new SolidBrush(_color);
+                    using var font = new Font("Microsoft JhengHei UI", 11.25f);
+                    g.DrawString(_text, font,
                         brush, new PointF(0f, 0f));
                 }
 
-                _ctrl.CreateGraphics().DrawImage(bmp, 0, 0);
+                using Graphics ctrlGraphics = _ctrl.CreateGraphics();
+                ctrlGraphics.DrawImage(bmp, 0, 0);
             }
         }
 

@@ -133,15 +133,22 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
 
         /// <summary>
         /// Stopping also reports live mode as true, so the metadata clear timer returns to live
-        /// behaviour while video is idle. Errors are ignored so that teardown can continue.
+        /// behaviour while video is idle. Errors are ignored so that teardown can continue, and
+        /// playback is closed and the mode reported even when stopping live throws.
         /// </summary>
         public void StopVideo()
         {
             try
             {
-                _liveSource.StopVideoLive();
-                _playbackSource.CloseVideoPlayback();
-                LiveModeChangedEvent?.Invoke(true);
+                try
+                {
+                    _liveSource.StopVideoLive();
+                }
+                finally
+                {
+                    _playbackSource.CloseVideoPlayback();
+                    LiveModeChangedEvent?.Invoke(true);
+                }
             }
             catch (Exception)
             {

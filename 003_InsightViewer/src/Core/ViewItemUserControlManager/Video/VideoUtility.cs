@@ -63,10 +63,12 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
             protected override void OnPaint(PaintEventArgs e)
             {
                 base.OnPaint(e);
-                // Draws on the clip rectangle, not the client rectangle, so a partial repaint
-                // outlines only the invalidated area. The 4-pixel pen is centred on that edge, so
-                // about half of it lies outside the rectangle.
-                e.Graphics.DrawRectangle(new Pen(new SolidBrush(m_colorBorder), 4), e.ClipRectangle);
+                // Draws on the client rectangle, so a partial repaint keeps the border at the panel
+                // edge. The 4-pixel pen is centred on that edge, so about half of it lies outside
+                // the rectangle.
+                using var brush = new SolidBrush(m_colorBorder);
+                using var pen = new Pen(brush, 4);
+                e.Graphics.DrawRectangle(pen, ClientRectangle);
             }
 
             public Color BorderColor

@@ -175,10 +175,15 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
             if (inputWidth != _rrOption.InVPicture.Width || inputHeight != _rrOption.InVPicture.Height)
             {
                 // Order matters: the header sets the stride and height the allocation is sized
-                // from, and the new pointer must be pushed before FOV and PTZ are recomputed.
-                SetInVPictureHeader(inputWidth, inputHeight, inputStride);
-                AllocateInternalBuffers();
-                SetInVPictureBuffer(_yuvBuffer);
+                // from, and the new pointer must be pushed before FOV and PTZ are recomputed. The
+                // three steps hold the lock together, so no render sees the new size with the old
+                // buffer.
+                lock (_lock)
+                {
+                    SetInVPictureHeader(inputWidth, inputHeight, inputStride);
+                    AllocateInternalBuffers();
+                    SetInVPictureBuffer(_yuvBuffer);
+                }
                 UpdateFisheyeFOV();
                 SetPTZParametersInternal();
             }

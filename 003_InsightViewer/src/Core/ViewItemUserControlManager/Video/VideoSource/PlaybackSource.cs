@@ -161,10 +161,11 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource
                 _selectedCamera = camera;
                 if (_selectedCamera != null)
                 {
-                    // The pending source is created under the lock. The loop adopts it on its next
-                    // pass and closes any earlier one.
+                    // The pending source is created under the lock, closing one still pending. The
+                    // loop adopts it on its next pass and closes the active one.
                     lock (_bitmapVideoSourceNextLock)
                     {
+                        _bitmapVideoSourceNext?.Close();
                         _bitmapVideoSourceNext = new BitmapVideoSource(_selectedCamera);
                         _bitmapVideoSourceNext.SetKeepAspectRatio(true, true);
                     }
@@ -174,9 +175,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource
                 // time when the source is adopted.
                 _videoPlaybackFetchTime = DateTime.UtcNow;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Ignore
+                EnvironmentManager.Instance.ExceptionHandler("PlaybackSource.OpenVideoPlayback Exception", ex);
             }
         }
 
@@ -325,14 +326,17 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource
         /// <param name="errorRecovery">是否進行recovery嘗試</param>
         private void ProcessVideoSourceCommand(ref bool isFrameUpdated, ref bool errorRecovery)
         {
-            // Commands run only while this view item is selected. The command is cleared after
-            // each attempt, even when it fails, so it is never retried.
+            // Commands run only while this view item is selected. The command is taken and
+            // cleared before each attempt, so a failed one is never retried and one that arrives
+            // during the fetch is kept for the next pass.
             if (_isSelected && _nextCommand != PlaybackCommand.None && _bitmapVideoSource != null)
             {
+                var command = _nextCommand;
+                _nextCommand = PlaybackCommand.None;
                 try
                 {
                     BitmapData bitmapData = null;
-                    switch (_nextCommand)
+                    switch (command)
                     {
                         case PlaybackCommand.Start:
                             bitmapData = _bitmapVideoSource.GetBegin();
@@ -375,8 +379,6 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource
                 {
                     PlayBackVideoSourceError(ex, out errorRecovery);
                 }
-
-                _nextCommand = PlaybackCommand.None;
             }
         }
 
