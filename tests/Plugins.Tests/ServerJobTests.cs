@@ -3,10 +3,16 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DeepSearchServer.Background.SearchMessage;
+using MELTALIX.Search.Query;
 using MELTALIX.Search.QueryMessage;
 using MELTALIX.Search.WPF.Models;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using VideoOS.Platform;
+using VideoOS.Platform.Messaging;
+using VideoOS.Platform.StandIn;
 using Xunit;
 using static Plugins.Tests.ServerFixture;
 
@@ -35,6 +41,33 @@ namespace Plugins.Tests
             Assert.All(served.Keys, id => Assert.StartsWith("LINESTRING Z(", stored[id]));
             // B does not record object metadata, C has no deep search feature, D is no MELTALIX camera.
             Assert.All(new[] { CameraB, CameraC, CameraD }, id => Assert.False(Directory.Exists(Path.Combine(_server.DatabaseFolder, id))));
+        }
+
+        [Fact]
+        public void MetadataCollection_EachPassAsksFromWhereTheLastOneEnded()
+        {
+            _server.EnsureCollected();
+            var asked = new BlockingCollection<DriverCommandData>();
+            Func<JObject, DriverCommandData, string> answer = CameraStandIn.Commands["GetVCAObjectMeta"];
+            CameraStandIn.Commands["GetVCAObjectMeta"] = (camera, command) =>
+            {
+                if ((string)camera["Id"] == CameraA)
+                {
+                    asked.Add(command);
+                }
+                return answer(camera, command);
+            };
+            try
+            {
+                // Two of the plug-in's own passes; each lasts sixty one-second sleeps plus its work.
+                DriverCommandData first, second = null;
+                Assert.True(asked.TryTake(out first, TimeSpan.FromSeconds(90)) && asked.TryTake(out second, TimeSpan.FromSeconds(90)));
+                Assert.Equal(first.Parameters["EndTime"], second.Parameters["StartTime"]);
+            }
+            finally
+            {
+                CameraStandIn.Commands["GetVCAObjectMeta"] = answer;
+            }
         }
 
         [Fact]
@@ -83,6 +116,16 @@ namespace Plugins.Tests
         }
 
         [Fact]
+        public void FeaturesResponse_OfACameraNoLongerCached_IsSkipped()
+        {
+            _server.EnsureCollected();
+            // Camera D is never cached, as a camera that a refresh dropped after its features were asked for.
+            Call(_server.Agent, "DriverCommander_OnVCAPackageFeaturesResponse", Configuration.Instance.GetItem(new Guid(CameraD), Kind.Camera), "DeepSearch");
+
+            Assert.Equal("Invalid", (string)Call(_server.Agent, "GetCachedFeaturesByCameraId", CameraD));
+        }
+
+        [Fact]
         public void StartSearch_StreamsTheMatchingStoredObjects_ThenCompletes()
         {
             Dictionary<string, string> served = _server.EnsureCollected();
@@ -98,6 +141,27 @@ namespace Plugins.Tests
             Assert.Subset(new HashSet<string>(results.Select(r => r.ObjectID)), new HashSet<string>(served.Where(o => o.Value == "Human").Select(o => o.Key)));
             Assert.Equal(SearchCompletedResponseData.Completed, completed.Status);
             Assert.Equal(results.Count, completed.ResultCount);
+        }
+
+        [Fact]
+        public void StartSearch_WhileAQueryRequestIsHandled_LeavesThatRequestsCallback()
+        {
+            _server.EnsureCollected();
+            object communication = Get(_server.Agent, "_messageCommunication");
+            var handler = (DBQueryRequestHandler)Get(_server.Agent, "_dbQueryRequestHandler");
+            var message = new Message(QueryMessageId.StartSearchRequest, JsonConvert.SerializeObject(Request(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow)));
+            var sender = new FQID(EnvironmentManager.Instance.MasterSite.ServerId, Guid.Empty, Guid.NewGuid(), FolderType.No, Kind.Server);
+            Action<string> queryCallback = json => { };
+            var start = new Thread(() => Call(communication, "OnStartSearchRequest", message, null, sender));
+            lock (Get(communication, "_lockDBQuery"))
+            {
+                // A query request from another end point is being handled: its callback is set.
+                handler.FireResultCallback = queryCallback;
+                start.Start();
+                start.Join(1000);
+                Assert.Same(queryCallback, handler.FireResultCallback);
+            }
+            start.Join();
         }
 
         [Fact]

@@ -91,6 +91,7 @@ namespace DeepSearchServer.Background
 
             int counter = 0;
             int pollingCycle = 60; // seconds
+            DateTimeOffset? lastEndTime = null;
 
             while (!_stop)
             {
@@ -99,20 +100,20 @@ namespace DeepSearchServer.Background
                 if (counter % pollingCycle == 0)
                 {
                     var hasCreate = _agent.CreateTodayDatabase();
-                    // If today's database cannot be created, this thread exits for good and
-                    // metadata is not collected again until the plugin is restarted; the other two
-                    // threads keep running.
-                    if (!hasCreate)
-                        return;
+                    // If today's database cannot be created, this cycle asks for nothing and the
+                    // next one tries again; its time range then also covers this cycle's.
+                    if (hasCreate)
+                    {
+                        var now = DateTimeOffset.UtcNow;
+                        // The first cycle asks for the last minute, e.g. at 12:05:00 UTC it covers
+                        // 12:04:00 to 12:05:00; each later one starts where the last one ended, so a
+                        // cycle longer than 60 seconds leaves no gap.
+                        var startTime = lastEndTime ?? new DateTimeOffset(now.UtcDateTime.AddMinutes(-1));
+                        lastEndTime = now;
 
-                    var now = DateTimeOffset.UtcNow;
-                    // Asks for the last minute, which matches the 60-second cycle, e.g. at
-                    // 12:05:00 UTC it covers 12:04:00 to 12:05:00. A late or slow cycle can leave
-                    // gaps or overlaps.
-                    var startTime = new DateTimeOffset(now.UtcDateTime.AddMinutes(-1));
-
-                    EnvironmentManager.Instance.Log(false, DeepSearchServerDefinition.LOGTAG, $"Background thread: Get object meta from {startTime} to {now}");
-                    _agent.GetObjectMetaFromCamera(startTime, now);
+                        EnvironmentManager.Instance.Log(false, DeepSearchServerDefinition.LOGTAG, $"Background thread: Get object meta from {startTime} to {now}");
+                        _agent.GetObjectMetaFromCamera(startTime, now);
+                    }
 
                     counter = 0;
                 }

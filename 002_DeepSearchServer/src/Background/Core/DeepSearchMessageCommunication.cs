@@ -222,34 +222,37 @@ namespace DeepSearchServer.Background.Core
         }
 
         /// <summary>
-        /// This path does not take the query lock, yet it sets the same handler's folder and
-        /// callback as database query requests do.
+        /// This path takes the query lock too, because it sets the same handler's folder and
+        /// callback as database query requests do; StartSearch copies them and returns at once.
         /// </summary>
         private object OnStartSearchRequest(Message message, FQID destination, FQID sender)
         {
             string searchRequestId = message.Data as string;
             if (string.IsNullOrEmpty(searchRequestId)) return null;
 
-            if (_dbQueryManager != null)
+            lock (_lockDBQuery)
             {
-                var databaseFolder = DeepSearchSrvGlobals.GetDatabaseFolder();
-                // Assumes SetDBQueryRequestHandler was called whenever a query manager is set;
-                // only the manager is null-checked here.
-                _dbQueryRequestHandler.DatabaseFolder = databaseFolder;
-                _dbQueryRequestHandler.FireResultCallback = (jsonResponse) =>
+                if (_dbQueryManager != null)
                 {
-                    SendQueryResponse(sender, jsonResponse);
-                };
+                    var databaseFolder = DeepSearchSrvGlobals.GetDatabaseFolder();
+                    // Assumes SetDBQueryRequestHandler was called whenever a query manager is set;
+                    // only the manager is null-checked here.
+                    _dbQueryRequestHandler.DatabaseFolder = databaseFolder;
+                    _dbQueryRequestHandler.FireResultCallback = (jsonResponse) =>
+                    {
+                        SendQueryResponse(sender, jsonResponse);
+                    };
 
-                _dbQueryManager.DBQueryRequestHandler = _dbQueryRequestHandler;
-                _dbQueryManager.SearchCompleted = (jsonResponse) =>
-                {
-                    SendSearchCompletedResponse(sender, jsonResponse);
-                };
+                    _dbQueryManager.DBQueryRequestHandler = _dbQueryRequestHandler;
+                    _dbQueryManager.SearchCompleted = (jsonResponse) =>
+                    {
+                        SendSearchCompletedResponse(sender, jsonResponse);
+                    };
 
-                // Searches are keyed by the sender's ObjectId together with the request id, and
-                // the stop request uses the same pair.
-                _dbQueryManager.StartSearch(sender.ObjectId.ToString(), searchRequestId);
+                    // Searches are keyed by the sender's ObjectId together with the request id, and
+                    // the stop request uses the same pair.
+                    _dbQueryManager.StartSearch(sender.ObjectId.ToString(), searchRequestId);
+                }
             }
 
             return null;

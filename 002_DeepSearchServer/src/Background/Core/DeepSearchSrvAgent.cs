@@ -115,9 +115,10 @@ namespace DeepSearchServer.Background.Core
 
             lock (_lock2)
             {
-                // remove the deleted item
+                // remove the deleted item; an empty camera list is taken as a failed lookup, as in
+                // the database folder clean-up, so no record is deleted then
                 _vcaCapsFileHandler.VCACapabilities
-                    .Where(vcaCap => !cameraIds.Exists(x => x.Equals(vcaCap.CameraId, StringComparison.CurrentCultureIgnoreCase)))
+                    .Where(vcaCap => cameraIds.Count > 0 && !cameraIds.Exists(x => x.Equals(vcaCap.CameraId, StringComparison.CurrentCultureIgnoreCase)))
                     .Select(vcaCap => vcaCap.CameraId)
                     .ToList()
                     ?.ForEach(key =>
@@ -160,12 +161,13 @@ namespace DeepSearchServer.Background.Core
                 return;
             lock (_lock2)
             {
-                // The indexer throws KeyNotFoundException if the camera was dropped from the cache
-                // by CollectMetadataSources after its request was posted. Only a changed feature
-                // string is written through to the capability file.
-                if (_cameraRelatedMetadatas[cameraItem.FQID].Features != features)
+                // A camera dropped from the cache by CollectMetadataSources after its request was
+                // posted is skipped. Only a changed feature string is written through to the
+                // capability file.
+                CameraItemInfo cameraInfo;
+                if (_cameraRelatedMetadatas.TryGetValue(cameraItem.FQID, out cameraInfo) && cameraInfo.Features != features)
                 {
-                    _cameraRelatedMetadatas[cameraItem.FQID].Features = features;
+                    cameraInfo.Features = features;
                     var vcaCapability = new VCACaps()
                     {
                         CameraId = cameraItem.FQID.ObjectId.ToString(),
