@@ -80,6 +80,7 @@ namespace Plugins.Tests
 
             // "Next frame" on the selected view item moves the client's time, and the metadata follows.
             _fixture.Ui(() => _fixture.View.Select(0));
+            WaitFor(() => (bool)Get(playback, "_isSelected"));
             _fixture.Ui(() => _fixture.ClientWindow.Playback.Command("Next"));
             WaitFor(() => _fixture.ClientWindow.Playback.Time > time && metadataTime() == _fixture.ClientWindow.Playback.Time);
 
