@@ -63,6 +63,13 @@ namespace Plugins.Tests
                     return picture.R > 60 && picture.R == picture.G && gateLine && frame.GetPixel(2, size.Height / 2).R == 0;
                 }
             });
+
+            // Properties loaded after the control is made but before the host's Init wait for Init.
+            var manager = new InsightViewer.Client.InsightViewerViewItemManager(null);
+            manager.SetProperty(ClientControl.EmbeddedCameraFQIDProperty, Configuration.Instance.GetItem(new Guid(ParkingCamera), Kind.Camera).FQID.ToXmlNode().OuterXml);
+            manager.GenerateViewItemUserControl();
+            manager.PropertiesLoaded();
+            Assert.True(manager.IsPropertiesLoaded);
         }
 
         [Fact]
@@ -163,6 +170,21 @@ namespace Plugins.Tests
             WaitFor(() => renderer.Option.FisheyeOption.PresentType == 0);
             _fixture.Ui(() => ((RadioButton)Get(Get(tab, "_dewarpingControl"), "mountTypeFloor")).Checked = true);
             WaitFor(() => renderer.Option.FisheyeOption.MountType == 2 && renderer.Option.FisheyeOption.PresentType == 6);
+
+            // A view-item plug-in's indication filter stays when another one unregisters its own.
+            var first = new InsightViewer.Client.InsightViewerViewItemCommunication();
+            var second = new InsightViewer.Client.InsightViewerViewItemCommunication();
+            int received = 0;
+            second.FisheyeInfoChangedEvent = m => received++;
+            first.Connect();
+            second.Connect();
+            first.Register();
+            second.Register();
+            first.UnRegister();
+            Item yard = Configuration.Instance.GetItem(new Guid("c0000000-0000-4000-8000-00000000000d"), Kind.Camera);
+            MessageCommunicationManager.Get(EnvironmentManager.Instance.MasterSite.ServerId).TransmitMessage(new Message(InsightViewerMessageId.FisheyeInfoChangedIndication, yard.FQID), null, null, null);
+            WaitFor(() => received > 0);
+            second.UnRegister();
         }
 
         [Fact]
@@ -186,6 +208,12 @@ namespace Plugins.Tests
             string before = LensPositions();
             EnvironmentManager.Instance.PostMessage(new Message(InsightViewerMessageId.RemoteFocusMotorChanged, Instance.FQID) { Data = "ZoomIn" });
             WaitFor(() => Zoom(LensPositions()) == Zoom(before) + 70);
+
+            // A dewarp-type broadcast, naming no view item, reaches the VCA toolbar as well.
+            EnvironmentManager.Instance.PostMessage(new Message(InsightViewerMessageId.UpdateVCADewarpType) { Data = new InsightViewerCommon.VCADewarpTypeMessageData { DewarpType = DewarpTypeStr.DewarpTypeRegion } });
+            WaitFor(() => !Toolbar("VCA").Visible);
+            EnvironmentManager.Instance.PostMessage(new Message(InsightViewerMessageId.UpdateVCADewarpType) { Data = new InsightViewerCommon.VCADewarpTypeMessageData { DewarpType = DewarpTypeStr.DewarpTypeOriginal } });
+            WaitFor(() => Toolbar("VCA").Visible);
         }
 
         [Fact]

@@ -73,10 +73,11 @@ namespace InsightViewer.Admin
 
         private void MessageCommunication_ConnectionStateChangedEvent(object sender, EventArgs e)
         {
-            // These two log lines read _messageCommunication before the null check below.
-            Trace.WriteLine(string.Format("ConnectionState={0}", _messageCommunication.IsConnected));
-            VideoOS.Platform.EnvironmentManager.Instance.Log(false, InsightViewerTabPlugin.LOGTAG, string.Format("MessageCommunication: ConnectionState={0}", _messageCommunication.IsConnected));
-            if (_messageCommunication != null && _messageCommunication.IsConnected)
+            // One read of the field, since Disconnect may clear it on another thread.
+            var messageCommunication = _messageCommunication;
+            Trace.WriteLine(string.Format("ConnectionState={0}", messageCommunication?.IsConnected));
+            VideoOS.Platform.EnvironmentManager.Instance.Log(false, InsightViewerTabPlugin.LOGTAG, string.Format("MessageCommunication: ConnectionState={0}", messageCommunication?.IsConnected));
+            if (messageCommunication != null && messageCommunication.IsConnected)
             {
                 SendFisheyeInfoChangedIndicationMessage();
             }

@@ -88,7 +88,7 @@ namespace InsightViewer.Background
             }
             catch (Exception)
             {
-
+                playbackSource = null;
             }
 
             return playbackSource;
@@ -159,10 +159,15 @@ namespace InsightViewer.Background
                 lock (_metadataStores)
                 {
                     // A viewer that is already present keeps its first store; the new store has
-                    // already been started and is not added.
+                    // already been started, so it is stopped and its source closed.
                     if (_metadataStores.ContainsKey(addon) == false)
                     {
                         _metadataStores.Add(addon, store);
+                    }
+                    else
+                    {
+                        source?.Close();
+                        store.Stop();
                     }
                 }
             }

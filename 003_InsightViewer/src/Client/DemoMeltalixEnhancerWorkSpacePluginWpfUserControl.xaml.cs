@@ -52,6 +52,7 @@ namespace InsightViewer.Client
                     SelectCameraButton.Content = _viewItemManager.SelectedCamera.Name;
                 }
             }
+            f.Dispose();
         }
     }
 }

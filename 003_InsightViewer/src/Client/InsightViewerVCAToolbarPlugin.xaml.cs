@@ -34,7 +34,7 @@ namespace InsightViewer.Client
             _window = window;
             _checkBoxesSettings = checkBoxesSettings;
             InitializeComponent();
-            // Checkboxes are built on Loaded, so each load appends another full set to the panel.
+            // Checkboxes are built on Loaded; each load replaces the panel's set with a new one.
             this.Loaded += UpdateVCAStackPanel;
         }
 
@@ -45,6 +45,7 @@ namespace InsightViewer.Client
         {
             // One checkbox per entry of CheckBoxesNameTextMap; its key becomes the checkbox Name
             // used to look up settings.
+            VCACheckBoxStackPanel.Children.Clear();
             foreach (var pair in CheckBoxesNameTextMap)
             {
                 AddCheckBox(pair.Key, pair.Value);

@@ -19,10 +19,9 @@ namespace InsightViewer.Client
 
         private MessageCommunication _messageCommunication;
         /// <summary>
-        /// Static, so all instances share one registration handle; a later Register overwrites an
-        /// earlier one.
+        /// Each instance keeps its own registration handle, so UnRegister removes only its own filter.
         /// </summary>
-        private static object _objMsgCommuntcation;
+        private object _objMsgCommuntcation;
 
         public Action<Message> FisheyeInfoChangedEvent;
 
@@ -91,8 +90,10 @@ namespace InsightViewer.Client
 
         private void MessageCommunication_ConnectionStateChangedEvent(object sender, EventArgs e)
         {
-            Trace.WriteLine(string.Format("ConnectionState={0}", _messageCommunication.IsConnected));
-            EnvironmentManager.Instance.Log(false, "ViewItemCommunication", string.Format("MessageCommunication: ConnectionState={0}", _messageCommunication.IsConnected));
+            // One read of the field, since Disconnect may clear it on another thread.
+            var messageCommunication = _messageCommunication;
+            Trace.WriteLine(string.Format("ConnectionState={0}", messageCommunication?.IsConnected));
+            EnvironmentManager.Instance.Log(false, "ViewItemCommunication", string.Format("MessageCommunication: ConnectionState={0}", messageCommunication?.IsConnected));
         }
 
         public object RegisterCommunicationFilter(VideoOS.Platform.MessageReceiver obj, CommunicationIdFilter communicationIdFilter)

@@ -452,6 +452,11 @@ namespace InsightViewer.Client
 
         private void OnPropertiesLoadedEvent()
         {
+            // Before Init there is no control manager yet; Init then loads the parameters itself.
+            if (_viewItemUserControlManager == null)
+            {
+                return;
+            }
             LoadViewItemMgrParameters();
             if (_viewItemManager.SelectedCamera != null)
             {

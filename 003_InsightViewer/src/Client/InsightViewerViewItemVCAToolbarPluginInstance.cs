@@ -134,10 +134,9 @@ namespace InsightViewer.Client
             if (message.Data is InsightViewerCommon.VCADewarpTypeMessageData data)
             {
                 bool isMatchViewItemInstance = (data.ViewItemInstanceFQID == null) || ((_viewItemInstance != null) && data.ViewItemInstanceFQID.Equals(_viewItemInstance.FQID));
-                // When the FQID is null the first test passes, but the next line then dereferences
-                // it, so a broadcast never reaches UpdateVCAPanelVisible.
+                // A null FQID is a broadcast and passes both tests without being dereferenced.
                 if (isMatchViewItemInstance)
-                    if (data.ViewItemInstanceFQID.ObjectId == _viewItemInstance.FQID.ObjectId)
+                    if (data.ViewItemInstanceFQID == null || data.ViewItemInstanceFQID.ObjectId == _viewItemInstance.FQID.ObjectId)
                     {
                         UpdateVCAPanelVisible(data.DewarpType);
                     }

@@ -51,12 +51,12 @@ namespace InsightViewer.Core.Background
         private DateTime m_playbackImageDateTime;
 
         /// <summary>
-        /// Finalizer cleanup: it stops drawing, drops queued samples and releases the libvca
-        /// wrapper, so it depends on AddOn still being set when it runs.
+        /// Finalizer cleanup: it cancels the worker, drops queued samples and releases the libvca
+        /// wrapper; it calls neither the UI nor AddOn, whose overlays Stop removed at close.
         /// </summary>
         ~MetadataStore()
         {
-            Stop();
+            _cancellationTokenSource.Cancel();
             lock (_lock)
             {
                 _matadatas.Clear();
@@ -197,11 +197,11 @@ namespace InsightViewer.Core.Background
                     // the lock block both assume ownership at the top.
                     Monitor.Exit(_lock);
 
-                    string xml = sample.GetMetadataString();
                     try
                     {
-                        // Bad XML or an invalid parse drops only this sample; the loop moves on to
-                        // the next one.
+                        // An unreadable sample, bad XML or an invalid parse drops only this sample;
+                        // the loop moves on to the next one.
+                        string xml = sample.GetMetadataString();
                         Hagrid metadata = new Hagrid(xml);
                         if (!metadata.IsValid())
                         {
@@ -215,9 +215,17 @@ namespace InsightViewer.Core.Background
                     }
 
                     // These run after each sample even when parsing failed, so drift clearing and
-                    // the criteria overlay still refresh.
-                    ClearMetadataOnPlaybackMode();
-                    DrawSearchCriteria();
+                    // the criteria overlay still refresh; a failure there, too, drops only this
+                    // sample, so the lock is always taken back.
+                    try
+                    {
+                        ClearMetadataOnPlaybackMode();
+                        DrawSearchCriteria();
+                    }
+                    catch (Exception)
+                    {
+
+                    }
                     Monitor.Enter(_lock);
                 }
             }

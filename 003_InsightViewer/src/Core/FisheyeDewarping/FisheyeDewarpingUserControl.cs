@@ -127,9 +127,12 @@ namespace InsightViewer.Core.FisheyeDewarping
             }
 
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            SolidBrush fillBrush = new SolidBrush(FOVUtility.CircleFillColor);
-            e.Graphics.FillEllipse(fillBrush, this._fovController.GetCircleRect());
-            e.Graphics.DrawEllipse(new Pen(this._fovController.CircleBorderColor, FOVUtility.CircleBorderSize), this._fovController.GetCircleBorderRect());
+            using (SolidBrush fillBrush = new SolidBrush(FOVUtility.CircleFillColor))
+            using (Pen borderPen = new Pen(this._fovController.CircleBorderColor, FOVUtility.CircleBorderSize))
+            {
+                e.Graphics.FillEllipse(fillBrush, this._fovController.GetCircleRect());
+                e.Graphics.DrawEllipse(borderPen, this._fovController.GetCircleBorderRect());
+            }
         }
 
         /// <summary>
