@@ -66,8 +66,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
                 // Draws on the client rectangle, so a partial repaint keeps the border at the panel
                 // edge. The 4-pixel pen is centred on that edge, so about half of it lies outside
                 // the rectangle.
-                using var brush = new SolidBrush(m_colorBorder);
-                using var pen = new Pen(brush, 4);
+                using var pen = new Pen(m_colorBorder, 4);
                 e.Graphics.DrawRectangle(pen, ClientRectangle);
             }
 
