@@ -36,7 +36,7 @@ namespace DeepSearchClient
         private static Image _treeNodeImage;
         private static Image _topTreeNodeImage;
 
-        private UserControl _treeNodeInofUserControl;
+        private UserControl _treeNodeInfoUserControl;
 
         private readonly List<SearchAgentPlugin> _searchAgentPlugins = new List<SearchAgentPlugin>();
         private readonly List<SearchUserControlsPlugin> _searchUserControlsPlugins = new List<SearchUserControlsPlugin>();
@@ -152,8 +152,8 @@ namespace DeepSearchClient
         /// </summary>
         public override UserControl GenerateUserControl()
         {
-            _treeNodeInofUserControl = new DeepSearchHelpPage();
-            return _treeNodeInofUserControl;
+            _treeNodeInfoUserControl = new DeepSearchHelpPage();
+            return _treeNodeInfoUserControl;
         }
 
         public override bool UserControlFillEntirePanel
