@@ -32,7 +32,7 @@ namespace DeepSearchClient.SearchAgent
             Icon categoryIcon = Resource.MeltalixDeepSearch;
             List<SearchFilter> DeepSearchFilter_list = new List<SearchFilter>() { DeepSearchClientSearchDefinition.DeepSearchFilter };
             this.SearchFilterCategory = new OtherSearchFilterCategory("VIVOTEK Deep Search", categoryIcon, DeepSearchFilter_list);
-            ReadSettingPluginConfigutaion();
+            ReadSettingPluginConfiguration();
         }
 
         public override void Close()
@@ -44,7 +44,7 @@ namespace DeepSearchClient.SearchAgent
         /// "value" attribute or a value that is not an integer, is swallowed and the limit keeps
         /// its prior value.
         /// </summary>
-        private static void ReadSettingPluginConfigutaion()
+        private static void ReadSettingPluginConfiguration()
         {
             try {
                 // This id differs from PluginId, so options are read from the configuration stored
