@@ -30,8 +30,8 @@ namespace DeepSearchClient.SearchAgent
         public override void Init()
         {
             Icon categoryIcon = Resource.MeltalixDeepSearch;
-            List<SearchFilter> DeepSearchFilter_list = new List<SearchFilter>() { DeepSearchClientSearchDefinition.DeepSearchFilter };
-            this.SearchFilterCategory = new OtherSearchFilterCategory("VIVOTEK Deep Search", categoryIcon, DeepSearchFilter_list);
+            List<SearchFilter> searchFilters = new List<SearchFilter>() { DeepSearchClientSearchDefinition.DeepSearchFilter };
+            this.SearchFilterCategory = new OtherSearchFilterCategory("VIVOTEK Deep Search", categoryIcon, searchFilters);
             ReadSettingPluginConfiguration();
         }
 
@@ -50,9 +50,9 @@ namespace DeepSearchClient.SearchAgent
                 // This id differs from PluginId, so options are read from the configuration stored
                 // under this other id.
                 Guid pluginId = new Guid("74e0a44e-1bf0-43e2-81e9-31250c3bfe4b");
-                XmlNode Node = Configuration.Instance.GetOptionsConfiguration(pluginId, true);
-                if (Node != null) {
-                    foreach (XmlNode n in Node.ChildNodes) {
+                XmlNode optionsNode = Configuration.Instance.GetOptionsConfiguration(pluginId, true);
+                if (optionsNode != null) {
+                    foreach (XmlNode n in optionsNode.ChildNodes) {
                         if ((n.Attributes["name"].Value == "DeepSearchResultLimit")) {
                             Int32 val = Int32.Parse(n.Attributes["value"].Value);
                             // Clamps to 100..50000, so 20 becomes 100 and 90000 becomes 50000;
