@@ -108,7 +108,7 @@ namespace DeepSearchClient.SearchAgent
                 Collection<Point> path = new Collection<Point>();
                 WKTReader wkt = new WKTReader();
                 foreach (Coordinate d in wkt.Read(this.ObjectTrace).Coordinates) {
-                    path.Add(new Point((double)d.X / 10000.0, (double)d.Y / 10000.0));
+                    path.Add(new Point(d.X / 10000.0, d.Y / 10000.0));
                 }
                 // Appends the points in reverse so the polygon retraces the line and closes
                 // without an area: A,B,C becomes A,B,C,C,B,A.
@@ -135,10 +135,10 @@ namespace DeepSearchClient.SearchAgent
                 // Arrow maths stays in the 0..10000 scale and is divided only when the points are
                 // added.
                 Collection<Point> path2 = new Collection<Point>();
-                Point new_point = new Point((double)wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].X, (double)wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].Y);
+                Point new_point = new Point(wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].X, wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].Y);
                 // Heading of the final segment, in degrees, from the second-to-last point to the
                 // last point.
-                double angle = Math.Atan2(new_point.Y - (double)wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 2].Y, new_point.X - (double)wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 2].X) * 180.0 / Math.PI;
+                double angle = Math.Atan2(new_point.Y - wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 2].Y, new_point.X - wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 2].X) * 180.0 / Math.PI;
 
                 double length = 250.0;
 
@@ -150,11 +150,11 @@ namespace DeepSearchClient.SearchAgent
 
                 // The outline starts and ends at the last trail point, so the filled arrow is
                 // closed.
-                path2.Add(new Point(((double)new_point.X) / 10000.0, ((double)new_point.Y) / 10000.0));
-                path2.Add(new Point(((double)new_point_left.X) / 10000.0, ((double)new_point_left.Y) / 10000.0));
-                path2.Add(new Point(((double)new_point_middle.X) / 10000.0, ((double)new_point_middle.Y) / 10000.0));
-                path2.Add(new Point(((double)new_point_right.X) / 10000.0, ((double)new_point_right.Y) / 10000.0));
-                path2.Add(new Point(((double)new_point.X) / 10000.0, ((double)new_point.Y) / 10000.0));
+                path2.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
+                path2.Add(new Point(new_point_left.X / 10000.0, new_point_left.Y / 10000.0));
+                path2.Add(new Point(new_point_middle.X / 10000.0, new_point_middle.Y / 10000.0));
+                path2.Add(new Point(new_point_right.X / 10000.0, new_point_right.Y / 10000.0));
+                path2.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
 
 
                 var shape_arro = new PolygonBoundingShape(path2)
