@@ -134,7 +134,7 @@ namespace DeepSearchClient.SearchAgent
 
                 // Arrow maths stays in the 0..10000 scale and is divided only when the points are
                 // added.
-                Collection<Point> path2 = new Collection<Point>();
+                Collection<Point> arrow_path = new Collection<Point>();
                 Point new_point = new Point(wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].X, wkt.Read(this.ObjectTrace).Coordinates[wkt.Read(this.ObjectTrace).Coordinates.Length - 1].Y);
                 // Heading of the final segment, in degrees, from the second-to-last point to the
                 // last point.
@@ -150,14 +150,14 @@ namespace DeepSearchClient.SearchAgent
 
                 // The outline starts and ends at the last trail point, so the filled arrow is
                 // closed.
-                path2.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
-                path2.Add(new Point(new_point_left.X / 10000.0, new_point_left.Y / 10000.0));
-                path2.Add(new Point(new_point_middle.X / 10000.0, new_point_middle.Y / 10000.0));
-                path2.Add(new Point(new_point_right.X / 10000.0, new_point_right.Y / 10000.0));
-                path2.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
+                arrow_path.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
+                arrow_path.Add(new Point(new_point_left.X / 10000.0, new_point_left.Y / 10000.0));
+                arrow_path.Add(new Point(new_point_middle.X / 10000.0, new_point_middle.Y / 10000.0));
+                arrow_path.Add(new Point(new_point_right.X / 10000.0, new_point_right.Y / 10000.0));
+                arrow_path.Add(new Point(new_point.X / 10000.0, new_point.Y / 10000.0));
 
 
-                var shape_arro = new PolygonBoundingShape(path2)
+                var shape_arrow = new PolygonBoundingShape(arrow_path)
                 {
                     LineColor = Color.FromRgb(32, 244, 212),
                     FillColor = Color.FromRgb(32, 244, 212)
@@ -165,7 +165,7 @@ namespace DeepSearchClient.SearchAgent
 
                 shapes.Add(shape_path);
                 shapes.Add(shape_ellipse);
-                shapes.Add(shape_arro);
+                shapes.Add(shape_arrow);
 
             }
             catch (Exception)
