@@ -125,8 +125,8 @@ namespace DeepSearchClient.Background.Core
             foreach (var result in data.Results)
             {
                 // Each result must carry CameraId and Features entries.
-                string cameraId = (string)result["CameraId"];
-                string features = (string)result["Features"];
+                string cameraId = result["CameraId"];
+                string features = result["Features"];
                 OnFeaturesResponse?.Invoke(cameraId, features);
             }
             return null;
