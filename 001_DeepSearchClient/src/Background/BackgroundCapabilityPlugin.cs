@@ -108,11 +108,11 @@ namespace DeepSearchClient.Background
                 EnvironmentManager.Instance.Log(false, DeepSearchClientPluginDefinition.LOGTAG, "Communicate to VCA capability srv timeout");
                 return;
             }
-            List<string> iDs = FindMELTALIXCameras().Select(camera =>
+            List<string> cameraIds = FindMELTALIXCameras().Select(camera =>
             {
                 return camera.FQID.ObjectId.ToString();
             }).ToList();
-            if (!_vcaCapsCommunicationClient.GetVCACaps(iDs))
+            if (!_vcaCapsCommunicationClient.GetVCACaps(cameraIds))
             {
                 EnvironmentManager.Instance.Log(false, DeepSearchClientPluginDefinition.LOGTAG, "Request to VCA capability srv failed");
             }
