@@ -54,17 +54,17 @@ namespace DeepSearchClient.SearchAgent.Core
             }
         }
 
-        private void ReadBitmapVideoSource(Item cameraId, DateTime from, DateTime to, CancellationTokenSource cts)
+        private void ReadBitmapVideoSource(Item cameraItem, DateTime from, DateTime to, CancellationTokenSource cts)
         {
             BitmapVideoSourceWrapper videoSource = null;
             try
             {
-                videoSource = new BitmapVideoSourceWrapper(cameraId);
+                videoSource = new BitmapVideoSourceWrapper(cameraItem);
                 videoSource.Init();
 
-                if (!SnapshotDict.ContainsKey(cameraId.FQID))
+                if (!SnapshotDict.ContainsKey(cameraItem.FQID))
                 {
-                    SnapshotDict.TryAdd(cameraId.FQID, new Dictionary<DateTime, ImageSource>());
+                    SnapshotDict.TryAdd(cameraItem.FQID, new Dictionary<DateTime, ImageSource>());
                 }
 
                 // Hour keys use local time, so the same instant always maps to the same key.
@@ -80,7 +80,7 @@ namespace DeepSearchClient.SearchAgent.Core
                         break;
                     }
 
-                    if (!SnapshotDict[cameraId.FQID].ContainsKey(now))
+                    if (!SnapshotDict[cameraItem.FQID].ContainsKey(now))
                     {
                         BitmapSource bitmapSource = videoSource.Get(now);
                         if (bitmapSource == null)
@@ -90,7 +90,7 @@ namespace DeepSearchClient.SearchAgent.Core
                             bitmapSource = videoSource.GetNearest(now);
                         }
                         
-                        SnapshotDict[cameraId.FQID].Add(now, bitmapSource);
+                        SnapshotDict[cameraItem.FQID].Add(now, bitmapSource);
                     }
                     now = now.AddMinutes(60);
                 }
