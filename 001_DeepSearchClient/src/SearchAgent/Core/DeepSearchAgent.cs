@@ -238,9 +238,9 @@ namespace DeepSearchClient.SearchAgent.Core
             TimeSpan timespan = stopwatch.Elapsed;
 
             //打印时间
-            string RunTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", timespan.Hours, timespan.Minutes, timespan.Seconds, timespan.Milliseconds / 10);
+            string runTime = string.Format("{0:00}:{1:00}:{2:00}.{3:00}", timespan.Hours, timespan.Minutes, timespan.Seconds, timespan.Milliseconds / 10);
 
-            Trace.WriteLine("RunTime " + RunTime);
+            Trace.WriteLine("RunTime " + runTime);
         }
 
         #endregion
