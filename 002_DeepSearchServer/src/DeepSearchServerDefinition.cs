@@ -42,7 +42,7 @@ namespace DeepSearchServer
         /// </summary>
         private static System.Drawing.Image _treeNodeImage = Properties.Resources.DummyItem;
         private static System.Drawing.Image _topTreeNodeImage = Properties.Resources.Server;
-        private UserControl _treeNodeInofUserControl;
+        private UserControl _treeNodeInfoUserControl;
 
         /// <summary>
         /// Filled in Init and emptied in Close; the platform reads this list through
@@ -177,8 +177,8 @@ namespace DeepSearchServer
         {
             // A new HelpPage is created on every call and replaces the previous reference; the
             // earlier control is not disposed here.
-            _treeNodeInofUserControl = new HelpPage();
-            return _treeNodeInofUserControl;
+            _treeNodeInfoUserControl = new HelpPage();
+            return _treeNodeInfoUserControl;
         }
 
         /// <summary>
