@@ -81,7 +81,7 @@ namespace DeepSearchServer.Background.Core
                 var relation_metas = config.FindRelatedMetadata(camera);
                 var isResponding = _currentStateResponseHandler.GetRespondingState(camera.FQID.ObjectId.ToString());
                 var isObjectMetadataRecording = recordingCameraIds.Contains<string>(camera.FQID.ObjectId.ToString());
-                lock (_lock2)
+                lock (_camerasLock)
                 {
                     // An existing entry keeps its Features; only OnVCAPackageFeaturesResponse
                     // changes them, so a refresh does not overwrite features learned from the
@@ -113,7 +113,7 @@ namespace DeepSearchServer.Background.Core
                 }
             });
 
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 // remove the deleted item; an empty camera list is taken as a failed lookup, as in
                 // the database folder clean-up, so no record is deleted then
@@ -143,14 +143,14 @@ namespace DeepSearchServer.Background.Core
 
         public void GetCameraVCACapabilityFromCamera()
         {
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 var respondingCameras = _cameraRelatedMetadatas
                     .Where(pair => pair.Value.IsResponding)
                     .Select(pair => pair.Value.Camera)
                     .ToList();
                 // Feature checks are asynchronous; each result comes back through
-                // OnVCAPackageFeaturesResponse, which takes _lock2 again.
+                // OnVCAPackageFeaturesResponse, which takes _camerasLock again.
                 _driverCommander.ValidateCameraFeaturesAsync(respondingCameras);
             }
         }
@@ -159,7 +159,7 @@ namespace DeepSearchServer.Background.Core
         {
             if (cameraItem == null)
                 return;
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 // A camera dropped from the cache by CollectMetadataSources after its request was
                 // posted is skipped. Only a changed feature string is written through to the
@@ -180,7 +180,7 @@ namespace DeepSearchServer.Background.Core
 
         private string GetCachedFeaturesByCameraId(string cameraId)
         {
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 // Lookup is by the ObjectId string with an ordinal, case-sensitive comparison; an
                 // unknown camera or empty features gives "Invalid", the same marker used when the
@@ -197,7 +197,7 @@ namespace DeepSearchServer.Background.Core
         // Get camera vca meta
         public void GetObjectMetaFromCamera(DateTimeOffset startTime, DateTimeOffset endTime)
         {
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 foreach (var item in _cameraRelatedMetadatas)
                 {
@@ -218,8 +218,8 @@ namespace DeepSearchServer.Background.Core
             EnvironmentManager.Instance.Log(false, DeepSearchServerDefinition.LOGTAG, $"[DB] Database path: {databasePath}");
             var cameraItems = new List<Item>();
             // Only the selection is made under the lock; databases are created outside it, so slow
-            // file work does not block the driver callbacks that take _lock2.
-            lock (_lock2)
+            // file work does not block the driver callbacks that take _camerasLock.
+            lock (_camerasLock)
             {
                 foreach (var item in _cameraRelatedMetadatas)
                 {
@@ -251,7 +251,7 @@ namespace DeepSearchServer.Background.Core
             // get all cameras in recording server
             var cameraIds = config.FindMELTALIXCamerasInRecordingServer();
             var cameraItems = new List<Item>();
-            lock (_lock2)
+            lock (_camerasLock)
             {
                 foreach (var item in _cameraRelatedMetadatas)
                 {
@@ -482,7 +482,7 @@ namespace DeepSearchServer.Background.Core
 
         private readonly ConcurrentDictionary<FQID, ObjectMetaDBHandler> _dbHandlers = new ConcurrentDictionary<FQID, ObjectMetaDBHandler>();
 
-        private object _lock2 = new object();
+        private object _camerasLock = new object();
         private class CameraItemInfo
         {
             public Item Camera { get; set; }
