@@ -31,7 +31,7 @@ namespace DeepSearchServer.Background.Core
 
         private CurrentStateResponseHandler _currentStateMessageHandler;
 
-        private readonly List<object> _objs = new List<object>();
+        private readonly List<object> _filterRegistrations = new List<object>();
 
         #region VCA Capabilities Request-Response Handler
         /// <summary>
@@ -57,13 +57,13 @@ namespace DeepSearchServer.Background.Core
 
                     // The returned registration objects are kept so that Close can unregister
                     // exactly these filters.
-                    _objs.Add(_messageCommunication.RegisterCommunicationFilter(OnVCACapabilityRequest, FilterVCACapabilityRequest));
-                    _objs.Add(_messageCommunication.RegisterCommunicationFilter(OnDatabaseQueryRequest, FilterDatabaseQueryRequest));
+                    _filterRegistrations.Add(_messageCommunication.RegisterCommunicationFilter(OnVCACapabilityRequest, FilterVCACapabilityRequest));
+                    _filterRegistrations.Add(_messageCommunication.RegisterCommunicationFilter(OnDatabaseQueryRequest, FilterDatabaseQueryRequest));
 
-                    _objs.Add(_messageCommunication.RegisterCommunicationFilter(OnStartSearchRequest, FilterStartSearchRequest));
-                    _objs.Add(_messageCommunication.RegisterCommunicationFilter(OnStopSearchRequest, FilterStopSearchRequest));
+                    _filterRegistrations.Add(_messageCommunication.RegisterCommunicationFilter(OnStartSearchRequest, FilterStartSearchRequest));
+                    _filterRegistrations.Add(_messageCommunication.RegisterCommunicationFilter(OnStopSearchRequest, FilterStopSearchRequest));
 
-                    _objs.Add(_messageCommunication.RegisterCommunicationFilter(OnProvideCurrentStateResponse, FilterProvideCurrentStateResponse));
+                    _filterRegistrations.Add(_messageCommunication.RegisterCommunicationFilter(OnProvideCurrentStateResponse, FilterProvideCurrentStateResponse));
                 }
             }
             catch (Exception ex)
@@ -76,11 +76,11 @@ namespace DeepSearchServer.Background.Core
         {
             if (_messageCommunication != null)
             {
-                foreach (var obj in _objs)
+                foreach (var registration in _filterRegistrations)
                 {
-                    _messageCommunication.UnRegisterCommunicationFilter(obj);
+                    _messageCommunication.UnRegisterCommunicationFilter(registration);
                 }
-                _objs.Clear();
+                _filterRegistrations.Clear();
 
                 // Detaching the handler stops connection events from using the field after it is
                 // set to null.
