@@ -78,7 +78,7 @@ namespace DeepSearchServer.Background.Core
             cameras?.ForEach(camera =>
             {
                 // update related metadata and features
-                var relation_metas = config.FindRelatedMetadata(camera);
+                var relatedMetadata = config.FindRelatedMetadata(camera);
                 var isResponding = _currentStateResponseHandler.GetRespondingState(camera.FQID.ObjectId.ToString());
                 var isObjectMetadataRecording = recordingCameraIds.Contains<string>(camera.FQID.ObjectId.ToString());
                 lock (_camerasLock)
@@ -88,7 +88,7 @@ namespace DeepSearchServer.Background.Core
                     // camera.
                     if (_cameraRelatedMetadatas.ContainsKey(camera.FQID))
                     {
-                        _cameraRelatedMetadatas[camera.FQID].Metadata = relation_metas;
+                        _cameraRelatedMetadatas[camera.FQID].Metadata = relatedMetadata;
                         _cameraRelatedMetadatas[camera.FQID].IsResponding = isResponding;
                         _cameraRelatedMetadatas[camera.FQID].IsMetadataRecording = isObjectMetadataRecording;
                     }
@@ -104,7 +104,7 @@ namespace DeepSearchServer.Background.Core
                         _cameraRelatedMetadatas.Add(camera.FQID, new CameraItemInfo()
                         {
                             Camera = camera,
-                            Metadata = relation_metas,
+                            Metadata = relatedMetadata,
                             Features = features,
                             IsResponding = isResponding,
                             IsMetadataRecording = isObjectMetadataRecording
