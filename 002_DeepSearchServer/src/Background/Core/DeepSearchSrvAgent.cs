@@ -80,7 +80,7 @@ namespace DeepSearchServer.Background.Core
                 // update related metadata and features
                 var relatedMetadata = config.FindRelatedMetadata(camera);
                 var isResponding = _currentStateResponseHandler.GetRespondingState(camera.FQID.ObjectId.ToString());
-                var isObjectMetadataRecording = recordingCameraIds.Contains<string>(camera.FQID.ObjectId.ToString());
+                var isObjectMetadataRecording = recordingCameraIds.Contains(camera.FQID.ObjectId.ToString());
                 lock (_camerasLock)
                 {
                     // An existing entry keeps its Features; only OnVCAPackageFeaturesResponse
