@@ -265,7 +265,7 @@ namespace DeepSearchServer.Background.Core
             // delete unknown folder under database folder
             DeleteUnknownCameraDatabaseFolder(cameraIds);
 
-            // delete old database by retenion minutes setting
+            // delete old database by retention minutes setting
             DeleteOldDatabasesByRetentionTime(cameraItems);
 
             // if free space not enough, delete old databases to free up space until satisfied
@@ -386,7 +386,7 @@ namespace DeepSearchServer.Background.Core
             if (cameraIds.Count == 0)
                 return;
 
-            // search database folder all direcotry
+            // search database folder all directories
             try
             {
                 string[] folders = Directory.GetDirectories(DeepSearchSrvGlobals.GetDatabaseFolder());
