@@ -99,10 +99,10 @@ namespace DeepSearchServer.Background
                 // one-second ticks.
                 if (counter % pollingCycle == 0)
                 {
-                    var hasCreate = _agent.CreateTodayDatabase();
+                    var hasCreated = _agent.CreateTodayDatabase();
                     // If today's database cannot be created, this cycle asks for nothing and the
                     // next one tries again; its time range then also covers this cycle's.
-                    if (hasCreate)
+                    if (hasCreated)
                     {
                         var now = DateTimeOffset.UtcNow;
                         // The first cycle asks for the last minute, e.g. at 12:05:00 UTC it covers

@@ -476,8 +476,8 @@ namespace DeepSearchServer.Background.Core
                 return true;
             };
 
-            var keepfreePercentage = DeepSearchSrvGlobals.GetKeepFreeSpacePercentage();
-            DatabaseUtils.DeleteOldDatabasesToFreeUpSpace(DeepSearchSrvGlobals.GetDatabaseFolder(), keepfreePercentage, deleteCondition);
+            var keepFreePercentage = DeepSearchSrvGlobals.GetKeepFreeSpacePercentage();
+            DatabaseUtils.DeleteOldDatabasesToFreeUpSpace(DeepSearchSrvGlobals.GetDatabaseFolder(), keepFreePercentage, deleteCondition);
         }
 
         private readonly ConcurrentDictionary<FQID, ObjectMetaDBHandler> _dbHandlers = new ConcurrentDictionary<FQID, ObjectMetaDBHandler>();
