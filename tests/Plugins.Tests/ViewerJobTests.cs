@@ -81,7 +81,7 @@ namespace Plugins.Tests
             object manager = _fixture.Manager(0);
             object playback = Get(Get(manager, "_videoSourceController"), "_playbackSource");
             WaitFor(() => (DateTime)Get(playback, "_currentShownTime") == time);
-            Func<DateTime> metadataTime = () => ((InsightViewer.Core.ViewItemUserControlManager.Metadata.Maxime)Get(Get(manager, "_vcaMetadata"), "_maxime")).MetaDataTime;
+            Func<DateTime> metadataTime = () => ((InsightViewer.Core.ViewItemUserControlManager.Metadata.VCAShape)Get(Get(manager, "_vcaMetadata"), "_vcaShape")).MetaDataTime;
             WaitFor(() => metadataTime() == time);
             Assert.Null(Get(_fixture.Renderer(0), "_statusText"));
 

@@ -49,7 +49,7 @@ namespace Plugins.Tests
         {
             var metadata = new VCAMetadata();
             metadata.Init();
-            Maxime shapes = null;
+            VCAShape shapes = null;
             metadata.UpdateVCAShapesEvent += (m, repaint) => shapes = m;
             metadata.ModeChanged(Mode.ClientPlayback);
             metadata.ProcessMetadataString(Document);

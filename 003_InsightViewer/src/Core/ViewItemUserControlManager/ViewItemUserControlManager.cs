@@ -342,7 +342,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         /// Pushes every shape group, not just the option, because changing display options can
         /// change which shapes are drawn. Nothing happens if the option flag has not changed.
         /// </summary>
-        private void OnUpdateVCAOptionEvent(Maxime vcaShape)
+        private void OnUpdateVCAOptionEvent(VCAShape vcaShape)
         {
             if (vcaShape.VCAOptionChanged)
             {
@@ -364,7 +364,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         /// metadata packet is complete, so partially parsed frames are never drawn. The bitmap is
         /// rebuilt once for both, and a repaint happens only when the caller asks for one.
         /// </summary>
-        private void OnUpdateVCAShapesEvent(Maxime vcaShape, bool repaint)
+        private void OnUpdateVCAShapesEvent(VCAShape vcaShape, bool repaint)
         {
             var hasChanged = vcaShape.RuleChanged || vcaShape.MetaDataChanged;
             if (vcaShape.RuleChanged)
@@ -396,7 +396,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         /// On timeout only the line and field rules are re-sent. Object shapes are not pushed again
         /// here.
         /// </summary>
-        private void OnRepaintVCATimeoutEvent(Maxime vcaShape)
+        private void OnRepaintVCATimeoutEvent(VCAShape vcaShape)
         {
             _renderer.RendererSetVCALineDetectionSafe(vcaShape.LineDetectionShapes);
             _renderer.RendererSetVCAFieldDetectionSafe(vcaShape.FieldDetectionShapes);

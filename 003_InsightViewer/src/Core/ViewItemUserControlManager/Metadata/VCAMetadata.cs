@@ -17,7 +17,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
     /// rules (lines, fields, exclusive areas), the objects of the latest metadata frame and the
     /// display options.
     /// </summary>
-    public class Maxime
+    public class VCAShape
     {
         public bool VCAOptionChanged { get; set; }
 
@@ -64,23 +64,23 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
         private const string DisplayShort = "Short";
         private const string DisplayFull = "Full";
         private readonly object _sync = new object();
-        private readonly Maxime _maxime = new Maxime();
+        private readonly VCAShape _vcaShape = new VCAShape();
         private readonly Dictionary<string, bool> _displayDict = DefaultDisplay();
         private readonly System.Timers.Timer _liveClearTimer = new System.Timers.Timer(1500) { AutoReset = false };
         private string _ruleXml;
         private string _projectXml;
         private Mode _mode = Mode.ClientLive;
 
-        public Action<Maxime> UpdateVCAOptionEvent;
+        public Action<VCAShape> UpdateVCAOptionEvent;
 
-        public Action<Maxime, bool> UpdateVCAShapesEvent;
+        public Action<VCAShape, bool> UpdateVCAShapesEvent;
 
-        public Action<Maxime> RepaintVCATimeoutEvent;
+        public Action<VCAShape> RepaintVCATimeoutEvent;
 
         public void Init()
         {
             _liveClearTimer.Elapsed += OnLiveClearTimeout;
-            _maxime.VCAOption = BuildOption(_displayDict);
+            _vcaShape.VCAOption = BuildOption(_displayDict);
         }
 
         public void Close()
@@ -102,7 +102,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
         /// </summary>
         public void ProcessMetadataString(string xml)
         {
-            Maxime raised;
+            VCAShape raised;
             lock (_sync)
             {
                 if (string.IsNullOrEmpty(xml))
@@ -128,7 +128,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
                         }
                     }
                 }
-                raised = _maxime;
+                raised = _vcaShape;
             }
             if (raised.RuleChanged || raised.MetaDataChanged)
             {
@@ -149,11 +149,11 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             bool cleared = false;
             lock (_sync)
             {
-                if (frame == null || _maxime.MetaDataTime == DateTime.MinValue)
+                if (frame == null || _vcaShape.MetaDataTime == DateTime.MinValue)
                 {
                     return;
                 }
-                TimeSpan gap = frame.DateTime - _maxime.MetaDataTime;
+                TimeSpan gap = frame.DateTime - _vcaShape.MetaDataTime;
                 if (gap >= MaxPlaybackGap || gap <= -MaxPlaybackGap)
                 {
                     SetObjects(new List<MetaDataObject>(), null, DateTime.MinValue);
@@ -162,7 +162,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             }
             if (cleared)
             {
-                Raise(() => UpdateVCAShapesEvent?.Invoke(_maxime, false));
+                Raise(() => UpdateVCAShapesEvent?.Invoke(_vcaShape, false));
             }
         }
 
@@ -192,8 +192,8 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
                         bool shortDisplay = key != "ShowObjectSpeed" && key != "ShowObjectDuration" && key != "ShowCellMotion";
                         _displayDict[key] = vcaProperty.DisplayOption == DisplayFull || (vcaProperty.DisplayOption == DisplayShort && shortDisplay);
                     }
-                    _maxime.VCAOption = BuildOption(_displayDict);
-                    _maxime.VCAOptionChanged = true;
+                    _vcaShape.VCAOption = BuildOption(_displayDict);
+                    _vcaShape.VCAOptionChanged = true;
                 }
             }
         }
@@ -243,8 +243,8 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
                         _displayDict[pair.Key] = pair.Value;
                     }
                 }
-                _maxime.VCAOption = BuildOption(_displayDict);
-                _maxime.VCAOptionChanged = true;
+                _vcaShape.VCAOption = BuildOption(_displayDict);
+                _vcaShape.VCAOptionChanged = true;
             }
         }
 
@@ -260,20 +260,20 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
         {
             lock (_sync)
             {
-                _maxime.VCAOptionChanged = true;
+                _vcaShape.VCAOptionChanged = true;
             }
-            Raise(() => UpdateVCAOptionEvent?.Invoke(_maxime));
+            Raise(() => UpdateVCAOptionEvent?.Invoke(_vcaShape));
         }
 
         public void UpdateShapesToRenderer(bool repaint)
         {
             lock (_sync)
             {
-                _maxime.RuleChanged = true;
-                _maxime.MetaDataChanged = true;
-                _maxime.IsMetaDataCompleted = true;
+                _vcaShape.RuleChanged = true;
+                _vcaShape.MetaDataChanged = true;
+                _vcaShape.IsMetaDataCompleted = true;
             }
-            Raise(() => UpdateVCAShapesEvent?.Invoke(_maxime, repaint));
+            Raise(() => UpdateVCAShapesEvent?.Invoke(_vcaShape, repaint));
         }
 
         /// <summary>
@@ -285,7 +285,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             {
                 _liveClearTimer.Stop();
                 SetObjects(new List<MetaDataObject>(), null, DateTime.MinValue);
-                _maxime.IsMetaDataCompleted = false;
+                _vcaShape.IsMetaDataCompleted = false;
             }
         }
 
@@ -298,7 +298,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             {
                 SetRules(null, null);
                 SetObjects(new List<MetaDataObject>(), null, DateTime.MinValue);
-                _maxime.IsMetaDataCompleted = false;
+                _vcaShape.IsMetaDataCompleted = false;
             }
         }
 
@@ -344,9 +344,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             raise();
             lock (_sync)
             {
-                _maxime.RuleChanged = false;
-                _maxime.MetaDataChanged = false;
-                _maxime.VCAOptionChanged = false;
+                _vcaShape.RuleChanged = false;
+                _vcaShape.MetaDataChanged = false;
+                _vcaShape.VCAOptionChanged = false;
             }
         }
 
@@ -359,26 +359,26 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
             _ruleXml = ruleXml;
             _projectXml = projectXml;
             List<VCARule> rules = Project.ParseRules(ruleXml);
-            _maxime.LineDetectionShapes = rules.Where(r => r.Type == "LineDetection").Select(r => new LineDetection { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
-            _maxime.FieldDetectionShapes = rules.Where(r => r.Type == "FieldDetection").Select(r => new FieldDetection { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
-            _maxime.ExclusiveAreaShapes = rules.Where(r => r.Type == "ExclusiveArea").Select(r => new Polygon { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
-            _maxime.RuleChanged = true;
+            _vcaShape.LineDetectionShapes = rules.Where(r => r.Type == "LineDetection").Select(r => new LineDetection { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
+            _vcaShape.FieldDetectionShapes = rules.Where(r => r.Type == "FieldDetection").Select(r => new FieldDetection { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
+            _vcaShape.ExclusiveAreaShapes = rules.Where(r => r.Type == "ExclusiveArea").Select(r => new Polygon { Name = r.Name, Points = ToPoints(r.Points) }).ToList();
+            _vcaShape.RuleChanged = true;
         }
 
         private void SetObjects(List<MetaDataObject> objects, MetaDataFrame frame, DateTime time)
         {
-            _maxime.HumanShapes = objects.Where(o => o.Type == MetaDataObjectType.Human).Select(o => Track(new Human(), o)).ToList();
-            _maxime.VehicleShapes = objects.Where(o => o.Type == MetaDataObjectType.Vehicle).Select(o => Track(new Vehicle(), o)).ToList();
-            _maxime.FaceShapes = objects.Where(o => o.Type == MetaDataObjectType.Face).Select(o => Track(new Face(), o)).ToList();
-            _maxime.CellMotionShapes = new CellMotion
+            _vcaShape.HumanShapes = objects.Where(o => o.Type == MetaDataObjectType.Human).Select(o => Track(new Human(), o)).ToList();
+            _vcaShape.VehicleShapes = objects.Where(o => o.Type == MetaDataObjectType.Vehicle).Select(o => Track(new Vehicle(), o)).ToList();
+            _vcaShape.FaceShapes = objects.Where(o => o.Type == MetaDataObjectType.Face).Select(o => Track(new Face(), o)).ToList();
+            _vcaShape.CellMotionShapes = new CellMotion
             {
                 Rows = frame?.CellRows ?? 0,
                 Columns = frame?.CellColumns ?? 0,
                 Cells = (frame?.Cells ?? string.Empty).Select(c => c == '1').ToList(),
             };
-            _maxime.MetaDataTime = time;
-            _maxime.MetaDataChanged = true;
-            _maxime.IsMetaDataCompleted = frame != null || _maxime.IsMetaDataCompleted;
+            _vcaShape.MetaDataTime = time;
+            _vcaShape.MetaDataChanged = true;
+            _vcaShape.IsMetaDataCompleted = frame != null || _vcaShape.IsMetaDataCompleted;
         }
 
         private static T Track<T>(T shape, MetaDataObject item) where T : TrackedObject
@@ -403,7 +403,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
 
         private void OnLiveClearTimeout(object sender, System.Timers.ElapsedEventArgs e)
         {
-            Maxime raised;
+            VCAShape raised;
             lock (_sync)
             {
                 if (_mode != Mode.ClientLive)
@@ -411,7 +411,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Metadata
                     return;
                 }
                 SetObjects(new List<MetaDataObject>(), null, DateTime.MinValue);
-                raised = _maxime;
+                raised = _vcaShape;
             }
             Raise(() =>
             {
