@@ -126,11 +126,11 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         /// Shows the panel only in PIP present type and only when the host control is at least
         /// 120x120. Otherwise it is always hidden.
         /// </summary>
-        public void SetVisible(bool bVisable)
+        public void SetVisible(bool bVisible)
         {
             if (_rrOption.FisheyeOption.PresentType == PIP_PRESENT_TYPE)
             {
-                if (bVisable && (_ctrl.Width >= PANEL_PIP_WIDTH && _ctrl.Height >= PANEL_PIP_HEIGHT))
+                if (bVisible && (_ctrl.Width >= PANEL_PIP_WIDTH && _ctrl.Height >= PANEL_PIP_HEIGHT))
                 {
                     _borderPanel.Visible = true;
                     Refresh();
@@ -263,10 +263,10 @@ namespace InsightViewer.Core.ViewItemUserControlManager
             // left-to-right, right top-to-bottom, bottom right-to-left, left bottom-to-top.
             Point[] pointsPIP = new Point[32];
             int count = 8;
-            int startX = (int)(_rrOption.OutRoi.Right - _rrOption.OutRoi.Left);
-            int startY = (int)(_rrOption.OutRoi.Bottom - _rrOption.OutRoi.Top);
-            int stepX = startX / count;
-            int stepY = startY / count;
+            int roiWidth = (int)(_rrOption.OutRoi.Right - _rrOption.OutRoi.Left);
+            int roiHeight = (int)(_rrOption.OutRoi.Bottom - _rrOption.OutRoi.Top);
+            int stepX = roiWidth / count;
+            int stepY = roiHeight / count;
             Point point;
             for (int i = 0; i < count; i++)
             {
@@ -278,20 +278,20 @@ namespace InsightViewer.Core.ViewItemUserControlManager
             for (int i = 0; i < count; i++)
             {
                 int y = i * stepY;
-                point = _renderer.UpdatePolygon(startX, y);
+                point = _renderer.UpdatePolygon(roiWidth, y);
                 pointsPIP[i + count] = new Point(point.X, point.Y);
             }
 
             for (int i = 0; i < count; i++)
             {
-                int x = startX - i * stepX;
-                point = _renderer.UpdatePolygon(x, startY);
+                int x = roiWidth - i * stepX;
+                point = _renderer.UpdatePolygon(x, roiHeight);
                 pointsPIP[i + count * 2] = new Point(point.X, point.Y);
             }
 
             for (int i = 0; i < count; i++)
             {
-                int y = startY - i * stepY;
+                int y = roiHeight - i * stepY;
                 point = _renderer.UpdatePolygon(0, y);
                 pointsPIP[i + count * 3] = new Point(point.X, point.Y);
             }
@@ -303,14 +303,14 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                 pointsPIP[i].X = pointsPIP[i].X * _borderPanel.Size.Width / (int)_rrOption.InVPicture.Width;
                 pointsPIP[i].Y = pointsPIP[i].Y * _borderPanel.Size.Height / (int)_rrOption.InVPicture.Height;
             }
-            SolidBrush sd2 = new SolidBrush(Color.FromArgb(120, 255, 255, 255));
-            g.FillPolygon(sd2, pointsPIP);
+            SolidBrush fillBrush = new SolidBrush(Color.FromArgb(120, 255, 255, 255));
+            g.FillPolygon(fillBrush, pointsPIP);
 
             Pen pen = new Pen(Color.FromArgb(220, 60, 159, 230), 2);
             g.DrawPolygon(pen, pointsPIP);
 
             pen.Dispose();
-            sd2.Dispose();
+            fillBrush.Dispose();
         }
 
         private static int Clamp(int value, int min, int max)
@@ -346,8 +346,8 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                         // Each chroma row is half the luma stride.
                         int strideHalf = stride / 2;
                         // The planes follow one another at the stride, as the renderer copies them.
-                        int byY = height * stride;
-                        int byV = height * stride * 5 / 4;
+                        int offsetU = height * stride;
+                        int offsetV = height * stride * 5 / 4;
 
                         // Letterbox height at panel width. Example: 1920x1080 into 120 wide gives
                         // 67 rows and topGap (120-67)/2 = 26. A square fisheye picture gives 120
@@ -358,26 +358,26 @@ namespace InsightViewer.Core.ViewItemUserControlManager
 
                         unsafe
                         {
-                            fixed (byte* pSetOSD_RGBData = _pipRGBData)
+                            fixed (byte* pRGBData = _pipRGBData)
                             {
                                 byte* buffer = (byte*)_rrOption.InVPicture.Buffer;
 
                                 for (int y = 0; y < iDstH; y++)
                                 {
-                                    int yyyy = (y - topGap) * height / heightYuv420;
-                                    int srcLineY = yyyy * stride;
+                                    int srcY = (y - topGap) * height / heightYuv420;
+                                    int srcLineY = srcY * stride;
                                     for (int x = 0; x < iDstW; x++)
                                     {
-                                        int xxxx = x * width / iDstW;
+                                        int srcX = x * width / iDstW;
                                         // Panel rows above or below the scaled picture map outside
                                         // the source and are skipped.
-                                        if (xxxx < 0 || yyyy < 0 || xxxx >= width || yyyy >= height)
+                                        if (srcX < 0 || srcY < 0 || srcX >= width || srcY >= height)
                                         {
                                             continue;
                                         }
-                                        int Y = buffer[srcLineY + xxxx];
-                                        int U = buffer[byY + (yyyy / 2) * strideHalf + xxxx / 2];
-                                        int V = buffer[byV + (yyyy / 2) * strideHalf + xxxx / 2];
+                                        int Y = buffer[srcLineY + srcX];
+                                        int U = buffer[offsetU + (srcY / 2) * strideHalf + srcX / 2];
+                                        int V = buffer[offsetV + (srcY / 2) * strideHalf + srcX / 2];
                                         int C = Y - 16;
                                         int D = U - 128;
                                         int E = V - 128;
@@ -394,9 +394,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager
                                         B = Clamp(B, 0, 255);
                                         int index = y * strideRGB + x * iBytePerPixel_RGB;
                                         // Format24bppRgb stores bytes in blue, green, red order.
-                                        pSetOSD_RGBData[index] = (byte)(B);
-                                        pSetOSD_RGBData[index + 1] = (byte)(G);
-                                        pSetOSD_RGBData[index + 2] = (byte)(R);
+                                        pRGBData[index] = (byte)(B);
+                                        pRGBData[index + 1] = (byte)(G);
+                                        pRGBData[index + 2] = (byte)(R);
                                     }
                                 }
                             }
