@@ -558,8 +558,8 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
 
                     SetOptionSafe();
 
-                    Size edataSou = new Size(width, height);
-                    _renderer.VcaSetOutputSize(edataSou);
+                    Size outputSize = new Size(width, height);
+                    _renderer.VcaSetOutputSize(outputSize);
                 }
             }
         }
