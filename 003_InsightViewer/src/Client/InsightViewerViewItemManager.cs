@@ -250,7 +250,7 @@ namespace InsightViewer.Client
             // has changed, since they are no longer valid for the new mount.
             if (DewarpType == null || (FisheyeInfo != null && fisheyeInfo != null && fisheyeInfo.MountType != FisheyeInfo.MountType))
             {
-                DewarpType = "Original";
+                DewarpType = DewarpTypeStr.DewarpTypeOriginal;
                 FisheyePTZProperty = null;
             }
             // The configuration copy always replaces the stored one, even when it is null.

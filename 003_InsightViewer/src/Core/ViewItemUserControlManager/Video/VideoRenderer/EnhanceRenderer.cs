@@ -588,11 +588,11 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoRenderer
         {
             switch (dewarpType)
             {
-                case "Original":
+                case DewarpTypeStr.DewarpTypeOriginal:
                     return 6u;
-                case "Region":
+                case DewarpTypeStr.DewarpTypeRegion:
                     return 0u;
-                case "Panorama":
+                case DewarpTypeStr.DewarpTypePanorama:
                     return 1u;
                 case DewarpTypeStr.DewarpTypeDualPanorama:
                     return 2u;
