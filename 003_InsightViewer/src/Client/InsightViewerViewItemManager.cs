@@ -7,6 +7,8 @@ using VideoOS.Platform.Data.Notification;
 
 using MELTALIX.Enhancer.Fisheye;
 
+using InsightViewer.Core;
+
 using static InsightViewer.Core.ViewItemUserControlManager.Video.VideoUtility;
 
 using Newtonsoft.Json;
@@ -66,7 +68,7 @@ namespace InsightViewer.Client
                 _fisheyeInfo = value;
                 if (_fisheyeInfo != null)
                 {
-                    TrySetProperty("Fisheye.FisheyeInfo", _fisheyeInfo);
+                    TrySetProperty(InsightViewerCommon.FisheyeInfoProperty, _fisheyeInfo);
                 }
             }
         }
@@ -79,7 +81,7 @@ namespace InsightViewer.Client
                 _dewarpType = value;
                 if (_dewarpType != null)
                 {
-                    TrySetProperty("Fisheye.DewarpType", _dewarpType);
+                    TrySetProperty(InsightViewerCommon.FisheyeDewarpTypeProperty, _dewarpType);
                 }
             }
         }
@@ -92,7 +94,7 @@ namespace InsightViewer.Client
                 _vcaProperty = value;
                 if(_vcaProperty != null)
                 {
-                    TrySetProperty("Metadata.VCAProperty", _vcaProperty);
+                    TrySetProperty(InsightViewerCommon.MetadataVCAProperty, _vcaProperty);
                 }
             }
         }
@@ -107,7 +109,7 @@ namespace InsightViewer.Client
                 _fisheyePTZproperty = value;
                 if (_fisheyePTZproperty != null)
                 {
-                    TrySetProperty("Fisheye.PTZProperty", _fisheyePTZproperty);
+                    TrySetProperty(InsightViewerCommon.FisheyePTZProperty, _fisheyePTZproperty);
                 }
             }
         }
@@ -185,7 +187,7 @@ namespace InsightViewer.Client
                 SelectedCamera = Configuration.Instance.GetItem(fqid);
             }
 
-            string fisheyeInfoStr = GetProperty("Fisheye.FisheyeInfo");
+            string fisheyeInfoStr = GetProperty(InsightViewerCommon.FisheyeInfoProperty);
             // A missing or broken stored value ends up as null rather than stopping the load.
             try
             {
@@ -196,12 +198,12 @@ namespace InsightViewer.Client
                 FisheyeInfo = null;
             }
 
-            DewarpType = GetProperty("Fisheye.DewarpType");
+            DewarpType = GetProperty(InsightViewerCommon.FisheyeDewarpTypeProperty);
             // This must run after the camera and the stored fisheye info are restored, because it
             // compares them with the camera's current configuration.
             UpdateProertyFromTabPlugin();
            
-            string vcaPropertyStr = GetProperty("Metadata.VCAProperty");
+            string vcaPropertyStr = GetProperty(InsightViewerCommon.MetadataVCAProperty);
             try
             {
                 VCAProperty = JsonConvert.DeserializeObject<VCAProperty>(vcaPropertyStr);
@@ -211,7 +213,7 @@ namespace InsightViewer.Client
                 VCAProperty = null;
             }
 
-            string fisheyePTZPropertyStr = GetProperty("Fisheye.PTZProperty");
+            string fisheyePTZPropertyStr = GetProperty(InsightViewerCommon.FisheyePTZProperty);
             try
             {
                 FisheyePTZProperty = JsonConvert.DeserializeObject<FisheyePTZ>(fisheyePTZPropertyStr);
@@ -276,11 +278,11 @@ namespace InsightViewer.Client
             }
 
             FisheyeInfo fisheyeInfo = null;
-            if (associatedProperties.Properties.ContainsKey("Fisheye.FisheyeInfo"))
+            if (associatedProperties.Properties.ContainsKey(InsightViewerCommon.FisheyeInfoProperty))
             {
                 try
                 {
-                    fisheyeInfo = JsonConvert.DeserializeObject<FisheyeInfo>(associatedProperties.Properties["Fisheye.FisheyeInfo"]);
+                    fisheyeInfo = JsonConvert.DeserializeObject<FisheyeInfo>(associatedProperties.Properties[InsightViewerCommon.FisheyeInfoProperty]);
 
                 }
                 catch (Exception) { }
