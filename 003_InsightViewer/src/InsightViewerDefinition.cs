@@ -93,8 +93,7 @@ namespace InsightViewer
 
         public override string VersionString
         {
-            // Kept equal to AssemblyInfo.Version.
-            get { return "1.0.0.8"; }
+            get { return AssemblyInfo.Version; }
         }
 
         public override Image Icon
