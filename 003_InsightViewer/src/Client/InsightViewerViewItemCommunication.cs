@@ -21,7 +21,7 @@ namespace InsightViewer.Client
         /// <summary>
         /// Each instance keeps its own registration handle, so UnRegister removes only its own filter.
         /// </summary>
-        private object _objMsgCommuntcation;
+        private object _objMsgCommunication;
 
         public Action<Message> FisheyeInfoChangedEvent;
 
@@ -67,7 +67,7 @@ namespace InsightViewer.Client
 
         public void Register()
         {
-            _objMsgCommuntcation = RegisterCommunicationFilter(
+            _objMsgCommunication = RegisterCommunicationFilter(
             new MessageReceiver(OnFisheyeInfoChangedIndication), _communicationIdFilterFisheyeInfoChangedIndication);
         }
 
@@ -75,8 +75,8 @@ namespace InsightViewer.Client
         {
             // Requires a prior successful Connect, because the filter is removed through
             // _messageCommunication.
-            UnRegisterCommunicationFilter(_objMsgCommuntcation);
-            _objMsgCommuntcation = null;
+            UnRegisterCommunicationFilter(_objMsgCommunication);
+            _objMsgCommunication = null;
         }
 
         /// <summary>

@@ -201,7 +201,7 @@ namespace InsightViewer.Client
             DewarpType = GetProperty(InsightViewerCommon.FisheyeDewarpTypeProperty);
             // This must run after the camera and the stored fisheye info are restored, because it
             // compares them with the camera's current configuration.
-            UpdateProertyFromTabPlugin();
+            UpdatePropertyFromTabPlugin();
            
             string vcaPropertyStr = GetProperty(InsightViewerCommon.MetadataVCAProperty);
             try
@@ -243,7 +243,7 @@ namespace InsightViewer.Client
             return new InsightViewerPropertiesWpfUserControl(this);
         }
 
-        public void UpdateProertyFromTabPlugin()
+        public void UpdatePropertyFromTabPlugin()
         {
             if (EnvironmentManager.Instance.SmartClientInOfflineMode) return;
 

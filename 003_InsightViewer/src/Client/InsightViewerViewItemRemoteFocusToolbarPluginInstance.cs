@@ -68,7 +68,7 @@ namespace InsightViewer.Client
             _remoteFocusToolbarViewModel = new RemoteFocusToolbarViewModel();
             _remoteFocusToolbarViewModel.ZoomSpeed = _zoomSpeed;
             _remoteFocusToolbarViewModel.FocusSpeed = _focusSpeed;
-            _remoteFocusToolbarViewModel.RemoteFocusChangedAction += NotifyRemoteFocusMoterChanged;
+            _remoteFocusToolbarViewModel.RemoteFocusChangedAction += NotifyRemoteFocusMotorChanged;
             _remoteFocusToolbarViewModel.PropertyChanged += OnRemoteFocusPropertyChanged;
             userControl.RemoteFocusToolbarView.DataContext = _remoteFocusToolbarViewModel;
             return userControl;
@@ -80,7 +80,7 @@ namespace InsightViewer.Client
             _objMsgReceiver = null;
             if (_remoteFocusToolbarViewModel != null)
             {
-                _remoteFocusToolbarViewModel.RemoteFocusChangedAction -= NotifyRemoteFocusMoterChanged;
+                _remoteFocusToolbarViewModel.RemoteFocusChangedAction -= NotifyRemoteFocusMotorChanged;
                 _remoteFocusToolbarViewModel.PropertyChanged -= OnRemoteFocusPropertyChanged;
                 _remoteFocusToolbarViewModel = null;
             }
@@ -101,7 +101,7 @@ namespace InsightViewer.Client
             }
         }
 
-        private void NotifyRemoteFocusMoterChanged(string remoteFocusType)
+        private void NotifyRemoteFocusMotorChanged(string remoteFocusType)
         {
             // Messages carry this view item's FQID so that only its own view item acts on them.
             Message RemoteFocusMotorChangedMessage = new Message(InsightViewerMessageId.RemoteFocusMotorChanged, _viewItemInstance.FQID)

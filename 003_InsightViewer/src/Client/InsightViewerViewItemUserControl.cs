@@ -365,7 +365,7 @@ namespace InsightViewer.Client
             // Tab plugin properties must be pulled first, because every following step reads from
             // them. The toolbars are notified last so they reflect the state that was just
             // applied.
-            _viewItemManager.UpdateProertyFromTabPlugin();
+            _viewItemManager.UpdatePropertyFromTabPlugin();
             _viewItemUserControlManager.SetVCAProperties(_viewItemManager.VCAProperty);
             _viewItemUserControlManager.SetPTZParameters(_viewItemManager.FisheyePTZProperty);
             SetRendererFisheyeDewarpType();
@@ -431,7 +431,7 @@ namespace InsightViewer.Client
             // Fisheye changes for other cameras are ignored. A null selection ignores all of them.
             if (_viewItemManager.SelectedCamera != null && _viewItemManager.SelectedCamera.FQID.EqualGuids(message.RelatedFQID))
             {
-                _viewItemManager.UpdateProertyFromTabPlugin();
+                _viewItemManager.UpdatePropertyFromTabPlugin();
                 SendToolbarInfoToFisheyeToolBar();
                 SetRendererFisheyeDewarpType();
                 SetRendererFisheyeInfo();
@@ -519,7 +519,7 @@ namespace InsightViewer.Client
             {
                 if (mode == Mode.ClientSetup || mode == Mode.Alert)
                 {
-                    _viewItemManager.UpdateProertyFromTabPlugin();
+                    _viewItemManager.UpdatePropertyFromTabPlugin();
                     SendToolbarInfoToFisheyeToolBar();
                     SetRendererFisheyeDewarpType();
                     SetRendererFisheyeInfo();

@@ -17,7 +17,7 @@ namespace InsightViewer.Client
         private InsightViewerViewItemManager _viewItemManager;
         private List<object> _objReceiverList = new List<object>();
         private MessageCommunication _messageCommunication;
-        private object _objMsgCommuntcation;
+        private object _objMsgCommunication;
 
         /// <summary>
         /// Kept as one field because the same filter object is used both to register and to wait
@@ -79,7 +79,7 @@ namespace InsightViewer.Client
             MessageCommunicationManager.Start(EnvironmentManager.Instance.MasterSite.ServerId);
             _messageCommunication = MessageCommunicationManager.Get(EnvironmentManager.Instance.MasterSite.ServerId);
 
-            _objMsgCommuntcation = _messageCommunication.RegisterCommunicationFilter(OnFisheyeInfoChangedIndication, _communicationIdFilterFisheyeInfoChangedIndication);
+            _objMsgCommunication = _messageCommunication.RegisterCommunicationFilter(OnFisheyeInfoChangedIndication, _communicationIdFilterFisheyeInfoChangedIndication);
 
             // The wait for filter registration can block up to 5 seconds, so it runs on its own
             // thread to keep Init off the UI path; any failure is ignored.
@@ -101,9 +101,9 @@ namespace InsightViewer.Client
         {
             if(_messageCommunication != null)
             {
-                _messageCommunication.UnRegisterCommunicationFilter(_objMsgCommuntcation);
+                _messageCommunication.UnRegisterCommunicationFilter(_objMsgCommunication);
                 _messageCommunication = null;
-                _objMsgCommuntcation = null;
+                _objMsgCommunication = null;
             }
         }
 
@@ -201,7 +201,7 @@ namespace InsightViewer.Client
                     // pushes them to the toolbar again.
                     if (mode == Mode.ClientPlayback || mode == Mode.ClientSetup)
                     {
-                        _viewItemManager.UpdateProertyFromTabPlugin();
+                        _viewItemManager.UpdatePropertyFromTabPlugin();
                         SendToolbarInfoToToolBar();
                     }
                 }
@@ -216,7 +216,7 @@ namespace InsightViewer.Client
                 // Only indications about the camera this tile shows are acted on.
                 if (_viewItemManager.SelectedCamera.FQID.EqualGuids(message.RelatedFQID))
                 {
-                    _viewItemManager.UpdateProertyFromTabPlugin();
+                    _viewItemManager.UpdatePropertyFromTabPlugin();
                     SendToolbarInfoToToolBar();
                     return null;
                 }

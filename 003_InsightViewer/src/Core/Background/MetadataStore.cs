@@ -27,7 +27,7 @@ namespace InsightViewer.Core.Background
     /// </summary>
     internal class MetadataStore
     {
-        private readonly Queue<MetadataContent> _matadatas = new Queue<MetadataContent>();
+        private readonly Queue<MetadataContent> _metadatas = new Queue<MetadataContent>();
         public object SearchCriteria { get; set; } = new object();
         private readonly object _lock = new object();
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
@@ -59,7 +59,7 @@ namespace InsightViewer.Core.Background
             _cancellationTokenSource.Cancel();
             lock (_lock)
             {
-                _matadatas.Clear();
+                _metadatas.Clear();
             }
             _libvca.Dispose();
             _libvca = null;
@@ -67,7 +67,7 @@ namespace InsightViewer.Core.Background
 
         public int Count
         {
-            get { return _matadatas.Count; }
+            get { return _metadatas.Count; }
         }
         public PlaybackTimeInformationData PlaybackMetadataTimeInfo { get; set; }
 
@@ -82,7 +82,7 @@ namespace InsightViewer.Core.Background
                 if (value != null)
                 {
                     var sample = value;
-                    _matadatas.Enqueue(sample);
+                    _metadatas.Enqueue(sample);
                 }
 
                 Monitor.Pulse(_lock);
@@ -173,7 +173,7 @@ namespace InsightViewer.Core.Background
             {
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    if (_matadatas.Count == 0)
+                    if (_metadatas.Count == 0)
                     {
                         // Wait can return with the queue still empty, so Dequeue may throw; that
                         // case just loops back to wait again.
@@ -186,7 +186,7 @@ namespace InsightViewer.Core.Background
                     MetadataContent sample;
                     try
                     {
-                        sample = _matadatas.Dequeue();
+                        sample = _metadatas.Dequeue();
                     }
                     catch (Exception)
                     {

@@ -122,23 +122,23 @@ namespace InsightViewer.Core.ViewItemUserControlManager
         /// clears the text. Recording takes priority over live, and live over stopped, when several
         /// flags are set at once. Flag sets that match no branch also clear the text.
         /// </summary>
-        private void OnLiveStatusEvent(TLiveStatusFlags liveStatueflag)
+        private void OnLiveStatusEvent(TLiveStatusFlags liveStatusFlags)
         {
             string statusMessage = null;
             Color statusColor = Color.White;
             if (EnvironmentManager.Instance.Mode == VideoOS.Platform.Mode.ClientLive)
             {
-                if (liveStatueflag.bLiveStatusRec)
+                if (liveStatusFlags.bLiveStatusRec)
                 {
                     statusMessage = "Recording";
                     statusColor = Color.Red;
                 }
-                else if (liveStatueflag.bLiveStatusLiveFeed || liveStatueflag.bLiveStatusNone)
+                else if (liveStatusFlags.bLiveStatusLiveFeed || liveStatusFlags.bLiveStatusNone)
                 {
                     statusMessage = "Live";
                     statusColor = Color.Green;
                 }
-                else if (liveStatueflag.bLiveStatusOffline || liveStatueflag.bLiveStatusClientLive)
+                else if (liveStatusFlags.bLiveStatusOffline || liveStatusFlags.bLiveStatusClientLive)
                 {
                     statusMessage = "Stopped";
                     statusColor = Color.Yellow;

@@ -76,7 +76,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
         {
             if (e is LiveStatusEventArgs e1)
             {
-                var liveStatueflag = new VideoUtility.TLiveStatusFlags
+                var liveStatusFlags = new VideoUtility.TLiveStatusFlags
                 {
                     bLiveStatusNone = e1.CurrentStatusFlags == StatusFlags.None,
                     bLiveStatusMotion = (e1.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion,
@@ -90,7 +90,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
                                         StatusFlags.DatabaseFail,
                     bLiveStatusDiskFull = (e1.CurrentStatusFlags & StatusFlags.DatabaseDiskFull) == StatusFlags.DatabaseDiskFull
                 };
-                LiveStatusEvent?.Invoke(liveStatueflag);
+                LiveStatusEvent?.Invoke(liveStatusFlags);
             }
         }
     }

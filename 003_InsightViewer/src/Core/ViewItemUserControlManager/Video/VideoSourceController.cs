@@ -57,9 +57,9 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
             _playbackSource.ChangeSelected(isSelected);
         }
 
-        private void OnLiveStatusEvent(VideoUtility.TLiveStatusFlags liveStatueflag)
+        private void OnLiveStatusEvent(VideoUtility.TLiveStatusFlags liveStatusFlags)
         {
-            LiveStatusEvent?.Invoke(liveStatueflag);
+            LiveStatusEvent?.Invoke(liveStatusFlags);
         }
 
         private void OnLiveContentEvent(LiveSourceBitmapContent liveSourceBitmapContent)
