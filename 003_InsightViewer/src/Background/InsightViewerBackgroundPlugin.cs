@@ -148,12 +148,12 @@ namespace InsightViewer.Background
                 addon.ShowMetadataOverlay = false;
 
                 MetadataPlaybackSource source = OpenMetadataPlayback(metadataItem);
-                object value = FindRelatedSearchCriteria(addon.CameraFQID);
+                object searchCriteria = FindRelatedSearchCriteria(addon.CameraFQID);
 
                 MetadataStore store = new MetadataStore();
                 store.AddOn = addon;
                 store.PlaybackSource = source;
-                store.SearchCriteria = value;
+                store.SearchCriteria = searchCriteria;
                 store.Start();
 
                 lock (_metadataStores)
@@ -246,11 +246,11 @@ namespace InsightViewer.Background
 
         private object OnCriteriaResponse(Message message, FQID dest, FQID sender)
         {
-            if (message.Data is Dictionary<FQID, object> dic)
+            if (message.Data is Dictionary<FQID, object> criteria)
             {
                 // The whole map is replaced, not merged; viewers opened earlier keep the criteria
                 // they were given.
-                _criteriaDictionary = dic;
+                _criteriaDictionary = criteria;
             }
 
             return null;

@@ -285,7 +285,7 @@ namespace InsightViewer.Client
             Item viewItemInstance = (WindowInformation.ViewAndLayoutItem as Item).GetChildren()[int.Parse(_viewItemManager.FQID.ObjectIdString)];
             Dictionary<string, bool> vcaDisplay = _viewItemUserControlManager.GetVCADisplayDict();
 
-            var message1 = new Message(InsightViewerMessageId.SetVCADisplaySettings)
+            var settingsMessage = new Message(InsightViewerMessageId.SetVCADisplaySettings)
             {
                 Data = new VCASettingsMessageData
                 {
@@ -294,9 +294,9 @@ namespace InsightViewer.Client
                     WindowFQID = WindowInformation.Window.FQID
                 }
             };
-            EnvironmentManager.Instance.PostMessage(message1);
+            EnvironmentManager.Instance.PostMessage(settingsMessage);
 
-            var message2 = new Message(InsightViewerMessageId.UpdateVCADewarpType)
+            var dewarpTypeMessage = new Message(InsightViewerMessageId.UpdateVCADewarpType)
             {
                 Data = new VCADewarpTypeMessageData
                 {
@@ -304,7 +304,7 @@ namespace InsightViewer.Client
                     ViewItemInstanceFQID = viewItemInstance.FQID
                 }
             };
-            EnvironmentManager.Instance.PostMessage(message2);
+            EnvironmentManager.Instance.PostMessage(dewarpTypeMessage);
         }
 
         #endregion
@@ -552,13 +552,13 @@ namespace InsightViewer.Client
 
         private object OnVCADisplaySettingsChanged(Message message, FQID destination, FQID source)
         {
-            Item viewItemInstanceFQID = (WindowInformation.ViewAndLayoutItem as Item).GetChildren()[int.Parse(_viewItemManager.FQID.ObjectIdString)];
+            Item viewItemInstance = (WindowInformation.ViewAndLayoutItem as Item).GetChildren()[int.Parse(_viewItemManager.FQID.ObjectIdString)];
             VCASettingsMessageData data = message.Data as VCASettingsMessageData;
             if (data != null)
             {
                 // A null view item or window FQID acts as a wildcard, so such a message updates
                 // every instance. A non-null one must match this instance exactly.
-                if (data.ViewItemInstanceFQID == null || data.ViewItemInstanceFQID.Equals(viewItemInstanceFQID.FQID))
+                if (data.ViewItemInstanceFQID == null || data.ViewItemInstanceFQID.Equals(viewItemInstance.FQID))
                 {
                     if (data.WindowFQID == null || data.WindowFQID.Equals(WindowInformation.Window.FQID))
                     {

@@ -83,7 +83,7 @@ namespace InsightViewer.Client
 
             // The wait for filter registration can block up to 5 seconds, so it runs on its own
             // thread to keep Init off the UI path; any failure is ignored.
-            Thread forceDataHarvestingThread = new Thread(
+            Thread filterRegistrationWaitThread = new Thread(
               delegate ()
               {
                   TimeSpan waitMax = new TimeSpan(0, 0, 5);
@@ -94,7 +94,7 @@ namespace InsightViewer.Client
                   catch (Exception)
                   { }
               });
-            forceDataHarvestingThread.Start();
+            filterRegistrationWaitThread.Start();
         }
 
         private void RemoveMessageCommunication()

@@ -36,7 +36,7 @@ namespace InsightViewer.Core.Background
             }
             
             // Scanning stops once the next record lies more than 100 ms after the requested time.
-            var nextDateTime = dateTime.AddMilliseconds(100); //加上 100 毫秒
+            var scanEndTime = dateTime.AddMilliseconds(100); //加上 100 毫秒
             do
             {
                 meta = playbacksource.GetNext();
@@ -55,7 +55,7 @@ namespace InsightViewer.Core.Background
                     break;
                 }
             }
-            while (!(meta.NextDateTime > nextDateTime));
+            while (!(meta.NextDateTime > scanEndTime));
             return null; // 没找到
         }
         

@@ -285,15 +285,15 @@ namespace InsightViewer.Core.Background
             {
                 if (criteria.TryGetValue("ruleType", out object ruleType))
                 {
-                    if (ruleType is SmartSearchRuleType ruleType1)
+                    if (ruleType is SmartSearchRuleType searchRuleType)
                     {
-                        if (ruleType1 == SmartSearchRuleType.Line_Detection)
+                        if (searchRuleType == SmartSearchRuleType.Line_Detection)
                         {
                             DrawSearchCriteriaLine(criteria);
                         }
-                        else if (ruleType1 == SmartSearchRuleType.Intrusion_Detection ||
-                            ruleType1 == SmartSearchRuleType.Loitering_Detection ||
-                            ruleType1 == SmartSearchRuleType.Unknown)
+                        else if (searchRuleType == SmartSearchRuleType.Intrusion_Detection ||
+                            searchRuleType == SmartSearchRuleType.Loitering_Detection ||
+                            searchRuleType == SmartSearchRuleType.Unknown)
                         {
                             DrawSearchCriteriaField(criteria);
                         }
@@ -312,10 +312,10 @@ namespace InsightViewer.Core.Background
 
             if (criteria.TryGetValue("ptPoints", out object ptPoints))
             {
-                if (ptPoints is LibvcaPoint2I[] ptPoints1)
+                if (ptPoints is LibvcaPoint2I[] points)
                 {
                     List<Point> line = new List<Point>();
-                    foreach (LibvcaPoint2I point in ptPoints1)
+                    foreach (LibvcaPoint2I point in points)
                     {
                         line.Add(new Point(point.x, point.y));
                     }
@@ -354,10 +354,10 @@ namespace InsightViewer.Core.Background
 
             if (criteria.TryGetValue("ptPoints", out object ptPoints))
             {
-                if (ptPoints is LibvcaPoint2I[] ptPoints1)
+                if (ptPoints is LibvcaPoint2I[] points)
                 {
                     List<Point> field = new List<Point>();
-                    foreach (LibvcaPoint2I point in ptPoints1)
+                    foreach (LibvcaPoint2I point in points)
                     {
                         field.Add(new Point(point.x, point.y));
                     }

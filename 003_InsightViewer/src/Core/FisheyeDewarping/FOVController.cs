@@ -17,7 +17,7 @@ namespace InsightViewer.Core.FisheyeDewarping
         public bool IsFisheye { get; set; }
         public PointF Center { get { return _center; } }
         public float Radius { get { return _radius; } }
-        private RectangleF _rect = new RectangleF(0, 0, 0, 0);
+        private RectangleF _originalImageRect = new RectangleF(0, 0, 0, 0);
 
         private float _originImageWidth;
         private float _originImageHeight;
@@ -46,9 +46,9 @@ namespace InsightViewer.Core.FisheyeDewarping
             // Screen-to-image scale; e.g. a 1920-wide image shown in a 400-wide rect gives ratio
             // 4.8, so an image center X of 960 lands 200 past the rect's left edge. Needs
             // SetOriginalImageRect to have run first, or the width is zero.
-            float ratio = _fisheyeInfo.ImageWidth / _rect.Width;
-            float centerX = _fisheyeInfo.FOVCenterX / ratio + _rect.X;
-            float centerY = _fisheyeInfo.FOVCenterY / ratio + _rect.Y;
+            float ratio = _fisheyeInfo.ImageWidth / _originalImageRect.Width;
+            float centerX = _fisheyeInfo.FOVCenterX / ratio + _originalImageRect.X;
+            float centerY = _fisheyeInfo.FOVCenterY / ratio + _originalImageRect.Y;
             _center = new PointF(centerX, centerY);
             _radius = _fisheyeInfo.FOVRadius / ratio;
         }
@@ -86,26 +86,26 @@ namespace InsightViewer.Core.FisheyeDewarping
 
         private void SetOriginalImageRect()
         {
-            _rect = new RectangleF();
+            _originalImageRect = new RectangleF();
             // Width over height; a zero height gives infinity or NaN here.
             var ratio = _originImageWidth / _originImageHeight;
             if (ratio > 1)   
             {
-                _rect.Width = _pictureBoxRect.Width / FOVUtility.CalibrationImageExpandRatio;
-                _rect.Height = _rect.Width / ratio;
+                _originalImageRect.Width = _pictureBoxRect.Width / FOVUtility.CalibrationImageExpandRatio;
+                _originalImageRect.Height = _originalImageRect.Width / ratio;
             }
             else
             {
                 // Portrait images also derive their height from the box width, which assumes a
                 // square box like the calibration canvas.
-                _rect.Height = _pictureBoxRect.Width / FOVUtility.CalibrationImageExpandRatio;
-                _rect.Width = _rect.Height * ratio;
+                _originalImageRect.Height = _pictureBoxRect.Width / FOVUtility.CalibrationImageExpandRatio;
+                _originalImageRect.Width = _originalImageRect.Height * ratio;
             }
 
             // Centers the shown image inside the picture box, matching where GetCalibrationBitmap
             // drew it.
-            _rect.X = _pictureBoxRect.X + (_pictureBoxRect.Width - _rect.Width) / 2;
-            _rect.Y = _pictureBoxRect.Y + (_pictureBoxRect.Height - _rect.Height) / 2;
+            _originalImageRect.X = _pictureBoxRect.X + (_pictureBoxRect.Width - _originalImageRect.Width) / 2;
+            _originalImageRect.Y = _pictureBoxRect.Y + (_pictureBoxRect.Height - _originalImageRect.Height) / 2;
         }
 
         public void SetFisheyeInfo(FisheyeInfo fisheyeInfo)
@@ -124,7 +124,7 @@ namespace InsightViewer.Core.FisheyeDewarping
         {
             // A zero-size rect makes GetFisheyeInfo return the stored values instead of
             // recomputing from the circle.
-            _rect = new RectangleF(0, 0, 0, 0);
+            _originalImageRect = new RectangleF(0, 0, 0, 0);
             _fisheyeInfo = null;
             _originImageWidth = 0;
             _originImageHeight = 0;
@@ -145,7 +145,7 @@ namespace InsightViewer.Core.FisheyeDewarping
 
             // With no image set up the circle has no scale, so stored values pass through
             // unchanged, or stay unset when there are none.
-            if (_rect.Width == 0 ||  _rect.Height == 0)
+            if (_originalImageRect.Width == 0 ||  _originalImageRect.Height == 0)
             {
                 if (_fisheyeInfo != null)
                 {
@@ -160,9 +160,9 @@ namespace InsightViewer.Core.FisheyeDewarping
 
             // Inverse of the scale in UpdateCircleInformation; e.g. circle center 250 with rect X
             // 50 and ratio 4.8 gives image X 960.
-            var ratio = _originImageWidth / _rect.Width;
-            fisheyeInfo.FOVCenterX = (int)Math.Round((_center.X - _rect.X) * ratio);
-            fisheyeInfo.FOVCenterY = (int)Math.Round((_center.Y - _rect.Y) * ratio);
+            var ratio = _originImageWidth / _originalImageRect.Width;
+            fisheyeInfo.FOVCenterX = (int)Math.Round((_center.X - _originalImageRect.X) * ratio);
+            fisheyeInfo.FOVCenterY = (int)Math.Round((_center.Y - _originalImageRect.Y) * ratio);
             fisheyeInfo.FOVRadius = (int)Math.Round(_radius * ratio);
             fisheyeInfo.ImageWidth = (int)_originImageWidth;
             fisheyeInfo.ImageHeight = (int)_originImageHeight;
@@ -284,7 +284,7 @@ namespace InsightViewer.Core.FisheyeDewarping
 
             // Clamping after every change keeps both a moved and a resized circle inside its
             // limits.
-            _center = FOVUtility.LimitCircleLocation(_pictureBoxRect, _rect, _center, _radius, FOVUtility.CircleBorderSize);
+            _center = FOVUtility.LimitCircleLocation(_pictureBoxRect, _originalImageRect, _center, _radius, FOVUtility.CircleBorderSize);
         }
 
         private void UpdateCircleCenter(int pointx, int pointy)

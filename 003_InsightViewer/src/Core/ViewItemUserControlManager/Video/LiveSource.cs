@@ -74,21 +74,21 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video
         /// </summary>
         protected void OnLiveStatusEvent(object sender, EventArgs e)
         {
-            if (e is LiveStatusEventArgs e1)
+            if (e is LiveStatusEventArgs statusArgs)
             {
                 var liveStatusFlags = new VideoUtility.TLiveStatusFlags
                 {
-                    bLiveStatusNone = e1.CurrentStatusFlags == StatusFlags.None,
-                    bLiveStatusMotion = (e1.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion,
-                    bLiveStatusNotification = (e1.CurrentStatusFlags & StatusFlags.Notification) ==
+                    bLiveStatusNone = statusArgs.CurrentStatusFlags == StatusFlags.None,
+                    bLiveStatusMotion = (statusArgs.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion,
+                    bLiveStatusNotification = (statusArgs.CurrentStatusFlags & StatusFlags.Notification) ==
                                               StatusFlags.Notification,
-                    bLiveStatusOffline = (e1.CurrentStatusFlags & StatusFlags.CameraConnectionLost) == StatusFlags.CameraConnectionLost,
-                    bLiveStatusRec = (e1.CurrentStatusFlags & StatusFlags.Recording) == StatusFlags.Recording,
-                    bLiveStatusLiveFeed = (e1.CurrentStatusFlags & StatusFlags.LiveFeed) == StatusFlags.LiveFeed,
-                    bLiveStatusClientLive = (e1.CurrentStatusFlags & StatusFlags.ClientLiveStopped) == StatusFlags.ClientLiveStopped,
-                    bLiveStatusDBFail = (e1.CurrentStatusFlags & StatusFlags.DatabaseFail) ==
+                    bLiveStatusOffline = (statusArgs.CurrentStatusFlags & StatusFlags.CameraConnectionLost) == StatusFlags.CameraConnectionLost,
+                    bLiveStatusRec = (statusArgs.CurrentStatusFlags & StatusFlags.Recording) == StatusFlags.Recording,
+                    bLiveStatusLiveFeed = (statusArgs.CurrentStatusFlags & StatusFlags.LiveFeed) == StatusFlags.LiveFeed,
+                    bLiveStatusClientLive = (statusArgs.CurrentStatusFlags & StatusFlags.ClientLiveStopped) == StatusFlags.ClientLiveStopped,
+                    bLiveStatusDBFail = (statusArgs.CurrentStatusFlags & StatusFlags.DatabaseFail) ==
                                         StatusFlags.DatabaseFail,
-                    bLiveStatusDiskFull = (e1.CurrentStatusFlags & StatusFlags.DatabaseDiskFull) == StatusFlags.DatabaseDiskFull
+                    bLiveStatusDiskFull = (statusArgs.CurrentStatusFlags & StatusFlags.DatabaseDiskFull) == StatusFlags.DatabaseDiskFull
                 };
                 LiveStatusEvent?.Invoke(liveStatusFlags);
             }
