@@ -93,7 +93,7 @@ namespace InsightViewer.Admin
 
             // Sends on a worker thread so the caller is not blocked. The task is not awaited, so
             // failures show up only in the log.
-            Task task = Task.Run(() =>
+            Task.Run(() =>
             {
                 try
                 {

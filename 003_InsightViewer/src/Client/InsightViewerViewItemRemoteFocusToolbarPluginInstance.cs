@@ -51,8 +51,7 @@ namespace InsightViewer.Client
                 // Payloads that are not a bool are ignored, so visibility stays unchanged.
                 if (data is bool)
                 {
-                    bool isVisible = (bool)data;
-                    Visible = isVisible;
+                    Visible = (bool)data;
                 }
             }
 

@@ -256,8 +256,7 @@ namespace InsightViewer.Client
                 var data = message.Data;
                 if (data is int)
                 {
-                    int speed = (int)data;
-                    _remoteFocusCgiDriverCmder.ZoomSpeed = speed;
+                    _remoteFocusCgiDriverCmder.ZoomSpeed = (int)data;
                 }
             }
 
@@ -272,8 +271,7 @@ namespace InsightViewer.Client
                 var data = message.Data;
                 if (data is int)
                 {
-                    int speed = (int)data;
-                    _remoteFocusCgiDriverCmder.FocusSpeed = speed;
+                    _remoteFocusCgiDriverCmder.FocusSpeed = (int)data;
                 }
             }
 
@@ -337,8 +335,7 @@ namespace InsightViewer.Client
         /// </summary>
         protected virtual void FireRightClickEvent(EventArgs e)
         {
-            EventHandler handler = RightClickEvent;
-            handler?.Invoke(this, e);
+            RightClickEvent?.Invoke(this, e);
         }
 
         private void OnPanelSizeChanged(object sender, EventArgs e)

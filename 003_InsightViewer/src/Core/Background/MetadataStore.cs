@@ -81,8 +81,7 @@ namespace InsightViewer.Core.Background
             {
                 if (value != null)
                 {
-                    var sample = value;
-                    _metadatas.Enqueue(sample);
+                    _metadatas.Enqueue(value);
                 }
 
                 Monitor.Pulse(_lock);

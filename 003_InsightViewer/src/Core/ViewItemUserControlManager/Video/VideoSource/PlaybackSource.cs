@@ -247,8 +247,7 @@ namespace InsightViewer.Core.ViewItemUserControlManager.Video.VideoSource
                 var commandResponse = responseCollection[0];
                 if (commandResponse is DateTime)
                 {
-                    var dateTime = (DateTime)commandResponse;
-                    ret = dateTime;
+                    ret = (DateTime)commandResponse;
                 }
             }
 
