@@ -126,7 +126,7 @@ namespace InsightViewer.Client
                 string valueStr = value is string ? (string)value : JsonConvert.SerializeObject(value, Formatting.Indented);
 
                 this.SetProperty(key, valueStr);
-                (this as ConfigurationItemBase).SaveProperties();
+                SaveProperties();
             }
             catch (Exception) { }
         }
