@@ -97,7 +97,7 @@ namespace InsightViewer.Client
         public override ToolbarPluginOverflowMode ToolbarPluginOverflowMode
         {
             // The panel always sits in the overflow menu, not on the toolbar strip.
-            get { return ToolbarPluginOverflowMode.AlwaysOverflow; }
+            get { return ToolbarPluginOverflowMode.AlwaysInOverflow; }
         }
 
         public override ToolbarPluginType ToolbarPluginType

@@ -9,7 +9,6 @@ namespace VideoOS.Platform.Client
     {
         AsNeeded,
         NeverInOverflow,
-        AlwaysOverflow,
         AlwaysInOverflow,
         Category
     }
