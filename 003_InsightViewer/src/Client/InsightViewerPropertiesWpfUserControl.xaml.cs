@@ -8,7 +8,7 @@ using VideoOS.Platform.UI;
 namespace InsightViewer.Client
 {
     /// <summary>
-    /// Interaction logic for DemoMeltalixEnhancerWorkSpacePluginWpfUserControl.xaml
+    /// Interaction logic for InsightViewerPropertiesWpfUserControl.xaml
     /// </summary>
     public partial class InsightViewerPropertiesWpfUserControl : PropertiesWpfUserControl
     {

@@ -4,7 +4,7 @@ using VideoOS.Platform.Client;
 namespace InsightViewer.Client
 {
     /// <summary>
-    /// Interaction logic for TiltToolbarPluginWpfUserControl.xaml
+    /// Interaction logic for InsightViewerRemoteFocusToolbarPluginWpfUserControl.xaml
     /// </summary>
     public partial class InsightViewerRemoteFocusToolbarPluginWpfUserControl : ToolbarPluginWpfUserControl
     {
