@@ -181,7 +181,7 @@ namespace Plugins.Tests
             first.Register();
             second.Register();
             first.UnRegister();
-            Item yard = Configuration.Instance.GetItem(new Guid("c0000000-0000-4000-8000-00000000000d"), Kind.Camera);
+            Item yard = Configuration.Instance.GetItem(new Guid(ServerFixture.CameraD), Kind.Camera);
             MessageCommunicationManager.Get(EnvironmentManager.Instance.MasterSite.ServerId).TransmitMessage(new Message(InsightViewerMessageId.FisheyeInfoChangedIndication, yard.FQID), null, null, null);
             WaitFor(() => received > 0);
             second.UnRegister();
